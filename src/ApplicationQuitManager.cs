@@ -13,7 +13,6 @@ using QuavaVex.SimSportsDevices.Devices;
 using QuavaVex.SimSportsDevices.Devices.Pedals;
 using Mediators.LedRendering;
 using ServicesAndManagers;
-using ServicesAndManagers.InputLocker;
 using ServicesAndManagers.ProfileManagers;
 using UnityEngine;
 using UnityEngine.Localization;

@@ -25,6 +25,7 @@ public class DebugManager : SingletonMonoBehaviour<DebugManager>
         IsDebugging = Debug.isDebugBuild;
         IsPlaying = Application.isPlaying;
         IsEditor = Application.isEditor;
+        SubscribeToButtons();
     }
 
     private void OnApplicationPause(bool pauseStatus)

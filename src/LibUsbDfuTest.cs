@@ -34,7 +34,7 @@ public class LibUsbDfuTest : MonoBehaviour
         Device device;
         try
         {
-            device = Device.OpenFirst(UsbDevice.AllDevices, 0x2427, 0xB300);
+            device = Device.OpenFirst(UsbDevice.AllDevices, 0x2433, 0xB300);
         }
         catch (Exception e)
         {

@@ -41,8 +41,8 @@ namespace Mediators.LED
 		{
 			// The null check runs first, so connected and HasLEDs are never read on a missing
 			// device.
-			pedalHasLEDs = MediatorPedalsMaster.CurrentPedal != null && MediatorPedalsMaster.CurrentPedal.connected && MediatorPedalsMaster.CurrentPedal.HasLEDs();
-			wheelbaseHasLEDs = WheelbaseDataMediator.GetCurrentSimSportsWheelbase() != null && WheelbaseDataMediator.GetCurrentSimSportsWheelbase().connected && WheelbaseDataMediator.GetCurrentSimSportsWheelbase().HasLEDs();
+			pedalHasLEDs = MediatorPedalsMaster.CurrentPedal != null && MediatorPedalsMaster.CurrentPedal.connected && MediatorPedalsMaster.CurrentPedal.HasLeds();
+			wheelbaseHasLEDs = WheelbaseDataMediator.GetCurrentSimSportsWheelbase() != null && WheelbaseDataMediator.GetCurrentSimSportsWheelbase().connected && WheelbaseDataMediator.GetCurrentSimSportsWheelbase().HasLeds();
 			
 			ShowNone(!pedalHasLEDs && !wheelbaseHasLEDs);
 			// True when exactly one device has LEDs. No choice is needed then, so the toggle group

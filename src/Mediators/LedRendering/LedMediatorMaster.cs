@@ -6,7 +6,6 @@ using QuavaVex.SimSportsDevices;
 using QuavaVex.SimSportsDevices.Devices;
 using QuavaVex.SimSportsDevices.Manager;
 using Assets.Race_Hub_Scripts.Services.SimData;
-using Device.Events;
 using Display.LED;
 using Display.Profile;
 using Display.ProfileCoreLogic;
@@ -135,6 +134,7 @@ namespace Mediators.LedRendering
 			ProfileManagerHandler.LED.AddProfileChangeAction(OnProfileChange);
 
 			GlobalDeviceManager.MediatorDeviceChangedEvent += DeviceChanged;
+			ApplicationQuitManager.AddApplicationQuitAction(() => StartCoroutine(CO_waitForColorOnQuit()));
 		}
 
 		private void DeviceChanged(object sender, DeviceChangedEventArgs e)

@@ -35,7 +35,8 @@ namespace QuavaVex.Services.SoftwareUpdate {
 
         public static Version OnlineVersion { get; private set; }
 
-        public const string     DOWNLOAD_URL_BASE      = "https://downloads.vendor.example/";
+        public static readonly string DOWNLOAD_URL_BASE = Environment.GetEnvironmentVariable("DOWNLOAD_URL_BASE") ?? "https://downloads.vendor.example/";
+        private static readonly string LEGACY_DOWNLOAD_URL_BASE = Environment.GetEnvironmentVariable("LEGACY_DOWNLOAD_URL_BASE") ?? "http://updates.legacy.example/";
         public const string     FIRMWARE_URL_BASE      = "firmware/";
         public const string     RACEHUB_URL_BASE       = "racehub/";
         public const string     RACEHUB_URL_BASE_DEV   = "racehubdev/";
@@ -481,13 +482,13 @@ namespace QuavaVex.Services.SoftwareUpdate {
         public static string DownloadLatestFirmware(SimDeviceType deviceType, string fwType) {
             string fileName = "";
             string savePath = "";
-            var    tUrl     = "http://updates.legacy.example/ice/";
+            var    tUrl     = LEGACY_DOWNLOAD_URL_BASE + "ice/";
             fileName = "SimSports_" + fwType + ".hex";
             savePath = DownloadFolder + fileName;
             if (deviceType == SimDeviceType.Display) {
                 fileName = "UGTLCDV2-" + fwType + ".hex";
                 savePath = DownloadFolder + fileName;
-                tUrl     = "http://updates.legacy.example/lcd/";
+                tUrl     = LEGACY_DOWNLOAD_URL_BASE + "lcd/";
             }
 
             try {
@@ -1031,10 +1032,10 @@ namespace QuavaVex.Services.SoftwareUpdate {
                     ServicesAndManagers.SingletonMonoBehaviour<GetSWVersion>.Instance.versionType == SWVersionType.RELEASECANDIDATE ||
                     DebugManager.IsDebugging                                                      ||
                     DebugManager.IsEditor) {//Check for release version
-                    url = "https://downloads.vendor.example/racehub/" + fileName;
+                    url = DOWNLOAD_URL_BASE + RACEHUB_URL_BASE + fileName;
                 }
                 else {//Check for dev version
-                    url = "https://downloads.vendor.example/racehubdev/" + fileName;
+                    url = DOWNLOAD_URL_BASE + RACEHUB_URL_BASE_DEV + fileName;
                 }
                 fileData = client.DownloadData(url);
                 foundFileOnline = true;

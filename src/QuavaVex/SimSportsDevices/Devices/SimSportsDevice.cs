@@ -1,4 +1,3 @@
-using QuavaVex.Mappings;
 using QuavaVex.Services;
 using QuavaVex.Services.DAO;
 using QuavaVex.Services.SoftwareUpdate;
@@ -18,7 +17,6 @@ using System.Threading.Tasks;
 using QuavaVex.Services.USBHandler;
 using Race_Hub_Scripts.Events;
 using System.Threading;
-using MadWizard.WinUSBNet.DeviceIO;
 
 namespace QuavaVex.SimSportsDevices.Devices
 {

@@ -12,7 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using static QuavaVex.Services.USBHandler;
+using QuavaVex.Services.USBHandler;
 
 namespace Assets.Race_Hub_Scripts.Services.Analog
 {

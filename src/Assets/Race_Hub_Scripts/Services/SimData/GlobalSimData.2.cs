@@ -1,20 +1,9 @@
 using QuavaVex.Services;
-using Assets.Race_Hub_Scripts.GeneralEvents;
-using Assets.Race_Hub_Scripts.ScriptableObjects.Audio;
-using Assets.Race_Hub_Scripts.Services.Helpers.PersonalBestData;
-using Assets.Race_Hub_Scripts.Services.HistoryMemory;
-using Assets.Race_Hub_Scripts.Services.PanelFolders;
-using Assets.Race_Hub_Scripts.Services.PerfectLapCalculator;
-using Assets.Race_Hub_Scripts.Services.SimHubAPI;
-using Assets.Race_Hub_Scripts.Services.TextToSpeech;
-using Assets.Race_Hub_Scripts.UiDisplayData;
-using Assets.Scripts.Race_Hub_Scripts.Services.SimData;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Xml.Schema;
 using UnityEngine;
-using static PanelStatesManager;
 
 namespace Assets.Race_Hub_Scripts.Services.SimData
 {
@@ -36,7 +25,7 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
                     sector = 1;
                 }
             }
-            else if (sector < sectorStartIndex.Length)
+            else if (sector > sectorStartIndex.Length)
             {
                 validSector = false;
             }

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using QuavaVex.Services;
 using QuavaVex.Services.DAO;
 using QuavaVex.Services.SoftwareUpdate;
-using QuavaVex.Services.Utility;
 using QuavaVex.SimSportsDevices.Devices.Display;
 using QuavaVex.SimSportsDevices.Manager;
 
