@@ -1,0 +1,7 @@
+namespace Assets.Race_Hub_Scripts.Services.SimData
+{
+    public enum TimeType
+    {
+        empty = 0
+    }
+}

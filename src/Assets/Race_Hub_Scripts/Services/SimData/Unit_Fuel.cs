@@ -1,0 +1,8 @@
+namespace Assets.Race_Hub_Scripts.Services.SimData
+{
+    public enum Unit_Fuel
+    {
+        Unknown,
+        Liters
+    }
+}

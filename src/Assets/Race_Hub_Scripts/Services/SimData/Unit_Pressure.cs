@@ -1,0 +1,7 @@
+namespace Assets.Race_Hub_Scripts.Services.SimData
+{
+    public enum Unit_Pressure
+    {
+        Unknown
+    }
+}

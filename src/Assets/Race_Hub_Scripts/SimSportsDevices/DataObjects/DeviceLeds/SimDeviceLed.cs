@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.DeviceLeds
+{
+    public class SimDeviceLed
+    {
+        public Color Color = Color.black;
+    }
+}

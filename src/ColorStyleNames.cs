@@ -1,0 +1,4 @@
+public static class ColorStyleNames
+{
+    public const string PRIMARYBACKGROUND = "PrimaryBackground";
+}

@@ -1,0 +1,9 @@
+public enum DevicePropertyEventType
+{
+    ConnectionStatus,
+    FirmwareVersion,
+    DeviceOverrides,
+    ClutchConnection,
+    RGB,
+    TouchInput
+}

@@ -1,0 +1,9 @@
+namespace Display.LED
+{
+    public enum CameraRendererCameraIdentifier
+    {
+        Pedals,
+        Wheelbase,
+        SteeringWheel
+    }
+}

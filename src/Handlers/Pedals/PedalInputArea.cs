@@ -1,0 +1,9 @@
+namespace Handlers.Pedals
+{
+    public enum PedalInputArea
+    {
+        Primary,
+        DeadzoneLow,
+        DeadzoneHigh
+    }
+}

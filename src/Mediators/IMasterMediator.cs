@@ -1,0 +1,15 @@
+using UnityEngine;
+
+namespace Mediators
+{
+    public interface IMasterMediator
+    {
+        void OnPanelEnable();
+
+        void OnPanelDisable();
+
+        void OnSubPanelEnable(GameObject subPanel);
+
+        void OnSubPanelDisable(GameObject subPanel);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Mediators.LedRendering
+{
+    public enum DeviceIdleModeEffect
+    {
+        None = 0,
+        Breathing = 1,
+        Wave = 2,
+        Rainbow = 3,
+        Random = 4
+    }
+}

@@ -1,0 +1,12 @@
+namespace Mediators.Pedals
+{
+    public enum PedalCalibration
+    {
+        InnerDeadzone,
+        OuterDeadzone,
+        MinCalibration,
+        MaxCalibration,
+        SensorMax,
+        SensorMin
+    }
+}

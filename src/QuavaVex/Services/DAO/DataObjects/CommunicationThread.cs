@@ -1,0 +1,7 @@
+namespace QuavaVex.Services.DAO.DataObjects
+{
+    public class CommunicationThread
+    {
+        public byte[] Buffer;
+    }
+}

@@ -1,0 +1,10 @@
+namespace QuavaVex.Services.DAO
+{
+    public enum QueueExecutionState
+    {
+        PrimaryQueue,
+        ReplacementQueue,
+        SendLedOverride,
+        NoActions
+    }
+}

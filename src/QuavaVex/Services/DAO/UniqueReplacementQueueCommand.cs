@@ -1,0 +1,7 @@
+namespace QuavaVex.Services.DAO
+{
+    public enum UniqueReplacementQueueCommand
+    {
+        GetInput
+    }
+}

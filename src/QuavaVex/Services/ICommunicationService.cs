@@ -1,0 +1,7 @@
+namespace QuavaVex.Services
+{
+    public interface ICommunicationService
+    {
+        void GetDeviceInfoAndStatus();
+    }
+}

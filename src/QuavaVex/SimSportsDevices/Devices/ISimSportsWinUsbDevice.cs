@@ -1,0 +1,6 @@
+namespace QuavaVex.SimSportsDevices.Devices
+{
+    public interface ISimSportsWinUsbDevice
+    {
+    }
+}

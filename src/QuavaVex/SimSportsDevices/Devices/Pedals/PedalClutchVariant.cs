@@ -1,0 +1,7 @@
+namespace QuavaVex.SimSportsDevices.Devices.Pedals
+{
+    public enum PedalClutchVariant : byte
+    {
+        ClutchVariantHall = 0
+    }
+}

@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace QuavaVex.SimSportsDevices.Devices.Wheel
+{
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct USB_FIRMWARE_VERSION_RESP_V2
+    {
+        public byte UsbCollection;
+        public byte UsbGroupCommand;
+        public USB_FIRMWARE_VERSION_TYPE FirmwareVersion;
+        public USB_FIRMWARE_VERSION_TYPE BootloaderVersion;
+    }
+}

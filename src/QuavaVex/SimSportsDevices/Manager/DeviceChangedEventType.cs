@@ -1,0 +1,8 @@
+namespace QuavaVex.SimSportsDevices.Manager
+{
+    public enum DeviceChangedEventType
+    {
+        Added,
+        Removed
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuavaVex.SimSportsDevices
+{
+    public enum SimDeviceClass
+    {
+        Invicta,
+        Initium,
+        PreCommonRacingPedals
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuavaVex.SimSportsDevices
+{
+    public enum SimDeviceManufacturer
+    {
+        Calvelin
+    }
+}

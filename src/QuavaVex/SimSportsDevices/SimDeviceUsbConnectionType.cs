@@ -1,0 +1,9 @@
+namespace QuavaVex.SimSportsDevices
+{
+    public enum SimDeviceUsbConnectionType
+    {
+        Win32,
+        WinUsb,
+        HiCan
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Race_Hub_Scripts.Events
+{
+    public class DeviceFirmwareUpdateStateChangedArgs : EventArgs
+    {
+    }
+}

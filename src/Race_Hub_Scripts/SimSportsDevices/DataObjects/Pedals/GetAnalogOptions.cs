@@ -1,0 +1,7 @@
+namespace Race_Hub_Scripts.SimSportsDevices.DataObjects.Pedals
+{
+    public enum GetAnalogOptions : byte
+    {
+        Get_Calibration_Mode = 0x11
+    }
+}

@@ -1,0 +1,14 @@
+using QuavaVex.Services.DAO;
+using System.Runtime.InteropServices;
+
+namespace Race_Hub_Scripts.SimSportsDevices.DataObjects.Pedals
+{
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct USB_GET_PEDAL_POSITION_COMMAND_TYPE
+    {
+        public DeviceCollection UsbCollection;
+        public PedalSubFunctions UsbGroupCommand;
+        public byte AnalogIndex;
+        public byte PedalPosition;
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Race_Hub_Scripts.SimSportsDevices.DataObjects
+{
+    [Serializable]
+    public class SimSportsPedalIdentifier : SimSportsDeviceIdentifier
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Race_Hub_Scripts.UIManager
+{
+    public enum ContentPanelType
+    {
+        LEDCONFIG
+    }
+}

@@ -1,0 +1,7 @@
+public enum SWVersionType
+{
+    RELEASE,
+    RELEASECANDIDATE,
+    REVIEWERRELEASE,
+    DEV
+}

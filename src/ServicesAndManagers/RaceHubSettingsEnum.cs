@@ -1,0 +1,7 @@
+namespace ServicesAndManagers
+{
+    public enum RaceHubSettingsEnum
+    {
+        LedIdleMode
+    }
+}
