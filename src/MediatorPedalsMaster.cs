@@ -42,6 +42,7 @@ public class MediatorPedalsMaster : SingletonMonoBehaviour<MediatorPedalsMaster>
     private bool _enableActionsRan;
     private PedalInputHolder[] _lastDispatchedInputHolders;
     private float _lastPeripheralCheckTime;
+    private static EventHandler<DeviceChangedEventArgs> _deviceChangedHandler;
 
     private void Awake()
     {
@@ -64,7 +65,10 @@ public class MediatorPedalsMaster : SingletonMonoBehaviour<MediatorPedalsMaster>
             subPanelMediator.Init();
         }
 
-        GlobalDeviceManager.MediatorDeviceChangedEvent += OnDeviceChanged;
+        // The event is static: the master of a newly loaded scene takes over the old master's subscription.
+        GlobalDeviceManager.MediatorDeviceChangedEvent -= _deviceChangedHandler;
+        _deviceChangedHandler = OnDeviceChanged;
+        GlobalDeviceManager.MediatorDeviceChangedEvent += _deviceChangedHandler;
         FollowPedal();
     }
 

@@ -24,7 +24,7 @@ namespace Tests
     {
         // The download server stand-in on the tests' port, started in a built scene (the online check reads the update
         // service's address). It serves a copy of stubs/downloads whose installer addresses name that port, not 8000.
-        private sealed class DownloadServer : IDisposable
+        internal sealed class DownloadServer : IDisposable
         {
             private readonly Process process;
 

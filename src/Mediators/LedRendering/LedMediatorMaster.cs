@@ -186,8 +186,7 @@ namespace Mediators.LedRendering
 			ChangeDesiredMediatorState(LedMediatorState.IdleNoEffects);
 			
 			GetSavedSettings();
-			// The first connected device with LEDs enables the idle menu button and ends the loop;
-			// with no connected devices the button is left as it is.
+			// The first connected device with LEDs enables the idle menu button and ends the loop.
 			foreach (var device in GlobalDeviceManager.ConnectedSimSportsDevices)
 			{
 				if (device.Value.HasLeds())
@@ -195,9 +194,9 @@ namespace Mediators.LedRendering
 					ledMediatorIdleMode.idleMenuButton.SetInteractable(true);
 					return;
 				}
-
-				ledMediatorIdleMode.idleMenuButton.SetInteractable(false);
 			}
+
+			ledMediatorIdleMode.idleMenuButton.SetInteractable(false);
 		}
 
 		public void OnPanelDisable()
@@ -513,9 +512,9 @@ namespace Mediators.LedRendering
 					ledMediatorIdleMode.idleMenuButton.SetInteractable(true);
 					return;
 				}
-
-				ledMediatorIdleMode.idleMenuButton.SetInteractable(false);
 			}
+
+			ledMediatorIdleMode.idleMenuButton.SetInteractable(false);
 		}
 
 		public static bool GetDeviceAnyAssistsState(SimDeviceType deviceType)

@@ -47,7 +47,7 @@ namespace Mediators.Pedals
         private bool _isCalibrating;
         
         /// <summary>
-        /// Snapshot of each pin's calibration and deadzone taken when the UI is reset, used to tell
+        /// Snapshot of each pin's calibration and deadzone taken when the UI is reset and after each deadzone save, used to tell
         /// whether a finished slider drag changed anything worth saving.
         /// </summary>
         private Dictionary<PedalPin, ReadOnlyAnalogPin> _analogPinsDict = new Dictionary<PedalPin, ReadOnlyAnalogPin>();
@@ -197,6 +197,7 @@ namespace Mediators.Pedals
             }
 
             MediatorPedalsMaster.SaveSettingsToCurrentPedal();
+            CopyCurrentPedalAnalogPins();
         }
 
         /// <summary>

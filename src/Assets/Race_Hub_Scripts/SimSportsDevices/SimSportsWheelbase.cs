@@ -103,6 +103,26 @@ namespace Assets.Race_Hub_Scripts.SimSportsDevices
             USBDeviceService.DetectConnectedCanDevices();
         }
 
+        // Its CAN devices and CAN bootloader go with it (unplugged, rebooted or failed): nothing reaches them any more.
+        public override bool DiscardDeviceInstance()
+        {
+            var discarded = base.DiscardDeviceInstance();
+            List<SimSportsDevice> canDevices;
+            lock (ConnectedCanDevices)
+            {
+                canDevices = new List<SimSportsDevice>(ConnectedCanDevices);
+                ConnectedCanDevices.Clear();
+            }
+
+            foreach (var canDevice in canDevices)
+            {
+                canDevice.DiscardDeviceInstance();
+            }
+
+            USBDeviceService.DropCanBootloaderDevice(this);
+            return discarded;
+        }
+
         public override void EnterBootloaderMode()
         {
             CommunicationService.RebootToBootloaderSynchronously();

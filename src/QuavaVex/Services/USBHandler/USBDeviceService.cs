@@ -210,23 +210,6 @@ namespace QuavaVex.Services.USBHandler
                     continue;
                 }
 
-                if (device is SimSportsWheelbase wheelbase)
-                {
-                    List<SimSportsDevice> canDevices;
-                    lock (wheelbase.ConnectedCanDevices)
-                    {
-                        canDevices = wheelbase.ConnectedCanDevices.ToList();
-                        wheelbase.ConnectedCanDevices.Clear();
-                    }
-
-                    foreach (var canDevice in canDevices)
-                    {
-                        canDevice.DiscardDeviceInstance();
-                    }
-
-                    DropCanBootloaderDevice(wheelbase);
-                }
-
                 device.DiscardDeviceInstance();
             }
 
@@ -240,7 +223,7 @@ namespace QuavaVex.Services.USBHandler
             }
         }
 
-        private static void DropCanBootloaderDevice(SimSportsWheelbase wheelbase)
+        public static void DropCanBootloaderDevice(SimSportsWheelbase wheelbase)
         {
             var bootloaderDevice = wheelbase.ConnectedCanBootloaderDevice;
             wheelbase.ConnectedCanBootloaderDevice = null;

@@ -1,0 +1,359 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using Assets.Race_Hub_Scripts.Services.SimData;
+using Display.LED;
+using Display.Profile;
+using Display.ProfileCoreLogic;
+using Host;
+using Mediators.LedRendering;
+using QuavaVex.Services;
+using QuavaVex.Services.USBHandler;
+using QuavaVex.SimSportsDevices;
+using QuavaVex.SimSportsDevices.Manager;
+using ServicesAndManagers;
+using Stubs;
+using Stubs.Devices;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+    public class LedTests
+    {
+        private static readonly DeviceIdleModeEffect[] Effects = (DeviceIdleModeEffect[])Enum.GetValues(typeof(DeviceIdleModeEffect));
+
+        // The LED scene on a reset player; idle < 0 leaves the idle setting unset. The "Default" LED profile
+        // outlives a scene (static), so it is put back to full brightness.
+        private static LedMediatorMaster Build(int idle = -1, bool fullBrightness = true)
+        {
+            Player.Reset();
+            Player.IsFocused = true;
+            ApplicationQuitManager.IsQuitting = false;
+            GlobalData.Initialize();
+            if (idle >= 0)
+            {
+                PlayerPrefs.SetInt("LedIdleMode", idle);
+            }
+            Scene.BuildCore(quitTimeoutSeconds: 5f, inputLockerMinTime: 0f);
+            Scene.BuildPedalPanel();
+            var master = Scene.BuildLeds();
+            if (fullBrightness)
+            {
+                LedMediatorMaster.IdleModeBrightness = 1f;
+                LedMediatorMaster.ProfilesUpdated();
+            }
+            Frames(2);
+            return master;
+        }
+
+        private static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Player.RunFrame();
+            }
+        }
+
+        private static void RunUntil(Func<bool> condition)
+        {
+            Assert.Equal(PlayerExit.Stopped, Player.Run(condition, 10));
+        }
+
+        // Plugs/unplugs stand-ins as the host does after WM_DEVICECHANGE and waits for the device event.
+        private static void Change(Action bus, Func<bool> done)
+        {
+            bus();
+            USBDeviceService.CheckForUsbDevices();
+            RunUntil(() => done() && !USBDeviceService.IsCheckingForUsbDevices);
+            Frames(1);
+        }
+
+        private static PedalStandIn Plug(byte ledLayout = 1)
+        {
+            var pedal = new PedalStandIn { LedLayout = ledLayout };
+            Change(() => Usb.Attach(pedal), () => MediatorPedalsMaster.pedalFound);
+            return pedal;
+        }
+
+        // Another pedal takes the old one's place in one scan (another path, so the scan sees a new device).
+        private static PedalStandIn Swap(PedalStandIn old, byte ledLayout)
+        {
+            var pedal = new PedalStandIn(old.Path + "2") { LedLayout = ledLayout };
+            Change(() =>
+            {
+                Usb.Detach(old);
+                Usb.Attach(pedal);
+            }, () => MediatorPedalsMaster.pedalFound && MediatorPedalsMaster.CurrentPedal.GetDeviceHashId() == pedal.Path.GetHashCode());
+            return pedal;
+        }
+
+        private static void Unplug(PedalStandIn pedal)
+        {
+            Change(() => Usb.Detach(pedal), () => !MediatorPedalsMaster.pedalFound);
+        }
+
+        private static void Click(string button) => Scene.Find<Button>(button).Click();
+
+        private static string[] ActiveEffects() => Effects.Where(e => Scene.Find<GameObject>("Leds.Idle." + e).activeSelf).Select(e => e.ToString()).ToArray();
+
+        private static void AssertPedalLeds(PedalStandIn pedal, int level)
+        {
+            RunUntil(() => pedal.Leds.All(c => c.R == level && c.G == level && c.B == level));
+        }
+
+        private static bool Active(string name) => Scene.Find<GameObject>(name).activeSelf;
+
+        private static LEDProfileManager Profiles => ProfileManagerHandler.LED;
+
+        private static LEDProfile Profile(string id, float brightness) => new LEDProfile { id = id, serializablesSingle = new DefaultLEDSerializables { idleModeBrightness = brightness } };
+
+        [Fact]
+        public void J47_IdleWithoutSimShowsChosenEffectAndLightsPedal()
+        {
+            var master = Build((int)DeviceIdleModeEffect.Wave);
+            var pedal = Plug();
+            try
+            {
+                Assert.Equal(LedMediatorState.Idle, master.mediatorStateCurrent);
+                Assert.Equal(new[] { "Wave" }, ActiveEffects());
+                Assert.True(LedMediatorMaster.isRunning && LedMediatorMaster.RenderIdleMode);
+                Assert.True(Scene.Find<CameraRenderer>("Leds.Camera.Pedals").enabled);
+                AssertPedalLeds(pedal, 255);
+            }
+            finally
+            {
+                Unplug(pedal);
+            }
+        }
+
+        [Fact]
+        public void J48_UnsetIdleSettingBecomesRandomAndSettingChangesSwitchEffect()
+        {
+            var master = Build();
+            Assert.Equal((int)DeviceIdleModeEffect.Random, PlayerPrefs.GetInt("LedIdleMode", -1));
+            Assert.Equal(DeviceIdleModeEffect.Random, LedMediatorMaster.GetCurrentIdleEffect());
+            Assert.Contains(Assert.Single(ActiveEffects()), new[] { "Breathing", "Wave", "Rainbow" });
+
+            SettingsManager.SetEnumSetting(RaceHubSettingsEnum.LedIdleMode, DeviceIdleModeEffect.Rainbow);
+            Frames(1);
+            Assert.Equal(new[] { "Rainbow" }, ActiveEffects());
+
+            SettingsManager.SetEnumSetting(RaceHubSettingsEnum.LedIdleMode, DeviceIdleModeEffect.None);
+            Frames(1);
+            Assert.Empty(ActiveEffects());
+            Assert.Equal(LedMediatorState.IdleNoEffects, master.mediatorStateCurrent);
+        }
+
+        [Fact]
+        public void J49_BrightnessDragShowsPercentLetGoSavesDefaultProfileChangeReloadsWithoutSaving()
+        {
+            Build();
+            var slider = Scene.Find<Slider>("Leds.IdleBrightness");
+            var text = Scene.Find<TextMeshProUGUI>("Leds.IdleBrightness.Text");
+
+            slider.value = 0.4f;
+            Assert.Equal(("40%", 0.4f, 1f), (text.text, LedMediatorMaster.IdleModeBrightness, Profiles.GetCurrentProfile().serializablesSingle.idleModeBrightness));
+            Scene.Find<SliderHandler>("Leds.IdleBrightness").OnPointerUp(null);
+            Assert.Equal(("Default", 0.4f), (Profiles.GetCurrentProfile().id, Profiles.GetCurrentProfile().serializablesSingle.idleModeBrightness));
+
+            Profiles.UpdateOrAddProfile(Profile("Other", 0.7f), true);
+            Assert.Equal(("70%", 0.7f, 0.7f, "Other"), (text.text, slider.value, LedMediatorMaster.IdleModeBrightness, Profiles.GetCurrentProfile().id));
+        }
+
+        [Fact]
+        public void J50_CarAssistToggleSavesDefaultProfileWithCurrentBrightnessAsCurrent()
+        {
+            Build();
+            Profiles.UpdateOrAddProfile(Profile("Other", 0.6f), true);
+
+            Scene.Find<Toggle>("Leds.CarAssists.Pedals").isOn = true;
+
+            Assert.Equal(("Default", 0.6f, 0), (Profiles.GetCurrentProfile().id, Profiles.GetCurrentProfile().serializablesSingle.idleModeBrightness, Profiles.DefaultProfileIndex));
+        }
+
+        [Fact]
+        public void J51_OpenPanelStopsIdleEffectAndDisablesIdleMenuWithoutLedDeviceClosingRestartsIt()
+        {
+            var master = Build((int)DeviceIdleModeEffect.Breathing);
+            Click("Leds.Open");
+            Frames(1);
+            Assert.Equal(LedMediatorState.IdleNoEffects, master.mediatorStateCurrent);
+            Assert.Empty(ActiveEffects());
+            Assert.False(Scene.Find<Button>("Leds.IdleMenu").interactable);
+
+            Click("Leds.Close");
+            Frames(1);
+            Assert.Equal(new[] { "Breathing" }, ActiveEffects());
+        }
+
+        [Fact]
+        public void J52_SubPanelOpenNotifiesOnlyItsMediator()
+        {
+            var master = Build((int)DeviceIdleModeEffect.Breathing);
+            Click("Leds.Brightness.Open");
+            Frames(1);
+            Assert.Equal(LedMediatorState.Idle, master.mediatorStateCurrent);
+
+            Click("Leds.Devices.Open");
+            Frames(1);
+            Assert.Equal(LedMediatorState.IdleNoEffects, master.mediatorStateCurrent);
+            Click("Leds.Devices.Close");
+        }
+
+        [Fact]
+        public void J53_DevicePageShowsPedalLedsOrOverridePageAndFollowsPlugging()
+        {
+            Build();
+            var pedal = Plug();
+            try
+            {
+                Click("Leds.Open");
+                Click("Leds.Devices.Open");
+                Assert.True(Active("Leds.Page.Menu") && Active("Leds.PedalsObjects") && Active("Leds.PedalsToggle"));
+                Assert.False(Active("Leds.Page.Override") || Active("Leds.WheelbaseObjects") || Active("Leds.DeviceChoice"));
+                Assert.Equal(new Vector3(0f, 0.25f, -1.5f), Scene.Find<GameObject>("Pedals.Model").transform.position);
+
+                pedal = Swap(pedal, 0);
+                Assert.True(Active("Leds.Page.Override"));
+                Assert.False(Active("Leds.Page.Menu") || Active("Leds.PedalsObjects") || Active("Leds.DeviceChoice.Visual"));
+            }
+            finally
+            {
+                Click("Leds.Devices.Close");
+                Unplug(pedal);
+            }
+        }
+
+        [Fact]
+        public void J54_DesiredStateFromCodeAndUiBecomesCurrent()
+        {
+            var master = Build((int)DeviceIdleModeEffect.Breathing);
+            master.ChangeDesiredMediatorStateFromUI((int)LedMediatorState.Blank);
+            Frames(1);
+            Assert.Equal(LedMediatorState.Blank, master.mediatorStateCurrent);
+
+            LedMediatorMaster.ChangeDesiredMediatorState(LedMediatorState.Idle);
+            Frames(1);
+            Assert.Equal(LedMediatorState.Idle, master.mediatorStateCurrent);
+        }
+
+        [Fact]
+        public void J55_LedQueriesAndFlagDemo()
+        {
+            var master = Build((int)DeviceIdleModeEffect.Wave);
+            Assert.Equal(Effects, LedMediatorMaster.GetDeviceIdleEffects().Select(e => e.Key));
+            Assert.Equal(DeviceIdleModeEffect.Wave, LedMediatorMaster.GetCurrentIdleEffect());
+            Assert.True(LedMediatorMaster.CheckIfDeviceLEDEffectAllowed(SimDeviceClass.Invicta));
+            Assert.False(LedMediatorMaster.CheckIfDeviceLEDEffectAllowed(SimDeviceClass.Initium));
+
+            Scene.Find<Toggle>("Leds.CarAssists.Pedals").isOn = true;
+            Assert.True(LedMediatorMaster.GetDeviceAnyAssistsState(SimDeviceType.Pedal));
+            Assert.False(LedMediatorMaster.GetDeviceAnyAssistsState(SimDeviceType.Wheelbase));
+
+            master.SetFlagDemoState(true);
+            Assert.True(master.GetFlagDemoState());
+            ErrorInformer.TakeQueuedLines();
+            master.PlaySteeringWheelFlagDemo();
+            Assert.Contains(ErrorInformer.TakeQueuedLines(), l => l.Contains("green flag demo"));
+        }
+
+        [Fact]
+        public void J56_IdleMenuButtonFollowsPluggedLedDevices()
+        {
+            Build();
+            var button = Scene.Find<Button>("Leds.IdleMenu");
+            var pedal = Plug(0);
+            try
+            {
+                Assert.False(button.interactable);
+                pedal = Swap(pedal, 1);
+                Assert.True(button.interactable);
+            }
+            finally
+            {
+                Unplug(pedal);
+            }
+            Assert.False(button.interactable);
+        }
+
+        [Fact]
+        public void J57_QuitSendsDarkPedalFrameAndSetsQuitColourWithoutForceQuit()
+        {
+            var master = Build((int)DeviceIdleModeEffect.Breathing);
+            var pedal = Plug();
+            try
+            {
+                AssertPedalLeds(pedal, 255);
+                var watch = Stopwatch.StartNew();
+                Application.Quit();
+                Assert.Equal(PlayerExit.Quit, Player.Run(timeoutSeconds: 10));
+                Assert.True(watch.Elapsed.TotalSeconds < 5, "quit waited for the force-quit timer");
+                Assert.True(master.hasSetColorOnQuit);
+                Assert.All(pedal.Leds, c => Assert.Equal(0, c.R + c.G + c.B));
+            }
+            finally
+            {
+                Usb.Detach(pedal);
+            }
+        }
+
+        [Fact]
+        public void StatePriorityIsQuittingGameFocusThenDesiredAndPedalFrameFollows()
+        {
+            var master = Build((int)DeviceIdleModeEffect.Breathing);
+            var camera = Scene.Find<CameraRenderer>("Leds.Camera.Pedals");
+            var pedal = Plug();
+            void Expect(LedMediatorState state, bool render, int level)
+            {
+                Frames(1);
+                Assert.Equal((state, render), (master.mediatorStateCurrent, camera.enabled));
+                AssertPedalLeds(pedal, level);
+            }
+            try
+            {
+                master.ChangeDesiredMediatorStateFromUI((int)LedMediatorState.IdleNoEffects);
+                Expect(LedMediatorState.IdleNoEffects, false, 0);
+                Player.IsFocused = false;
+                Expect(LedMediatorState.Background, false, 255);
+                GlobalData.SimRunning = Sim_ID.UdpTelemetry;
+                GlobalData.ConnectionInfo = ConnectionState.Connected;
+                Expect(LedMediatorState.Game, true, 255);
+                ApplicationQuitManager.IsQuitting = true;
+                Expect(LedMediatorState.Quitting, false, 0);
+
+                ApplicationQuitManager.IsQuitting = false;
+                GlobalData.Initialize();
+                LedMediatorMaster.ChangeDesiredMediatorState(LedMediatorState.Idle);
+                SettingsManager.SetEnumSetting(RaceHubSettingsEnum.LedIdleMode, DeviceIdleModeEffect.None);
+                Expect(LedMediatorState.Blank, false, 0);
+                Player.IsFocused = true;
+                Expect(LedMediatorState.IdleNoEffects, false, 0);
+            }
+            finally
+            {
+                Player.IsFocused = true;
+                ApplicationQuitManager.IsQuitting = false;
+                GlobalData.Initialize();
+                Unplug(pedal);
+            }
+        }
+
+        [Fact]
+        public void ProfileWithoutBrightnessKeepsItAndSavedDefaultIsLoadedAtNextStart()
+        {
+            Build();
+            Scene.Find<Slider>("Leds.IdleBrightness").value = 0.3f;
+            Scene.Find<SliderHandler>("Leds.IdleBrightness").OnPointerUp(null);
+            Profiles.UpdateOrAddProfile(new LEDProfile { id = "Empty" }, true);
+            Profiles.UpdateOrAddProfile(Profile("Unset", float.NaN), true);
+            Assert.Equal(0.3f, LedMediatorMaster.IdleModeBrightness);
+
+            LedMediatorMaster.IdleModeBrightness = 1f;
+            Build(fullBrightness: false);
+            Assert.Equal(("Default", 0.3f, 0.3f), (Profiles.GetCurrentProfile().id, LedMediatorMaster.IdleModeBrightness, Scene.Find<Slider>("Leds.IdleBrightness").value));
+        }
+    }
+}
