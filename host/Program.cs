@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using QuavaVex.Services.USBHandler;
+using QuavaVex.SimSportsDevices;
+using QuavaVex.SimSportsDevices.Devices;
+using QuavaVex.SimSportsDevices.Devices.BootloaderDevices;
+using QuavaVex.SimSportsDevices.Manager;
 using SFB;
 using Stubs;
 using Stubs.Devices;
@@ -29,9 +34,10 @@ namespace Host
   press <throttle|brake|clutch> <0..1>   push a pedal to a share of its travel
   clutch <on|off>                   connect or disconnect the clutch pedal
   touch <x> <y> | touch release     touch the wheel display or let go
-  plug <pedals|wheelbase|display>   plug a device in
+  plug <pedals|wheelbase|display>   plug a device in (<pedals|wheelbase|display>-dfu: in bootloader mode; pedals: old STM one)
   unplug <pedals|wheelbase|display> unplug a device
   pick <path>                       the file the next file dialog returns
+  update <pedals|wheelbase|wheel|display>   the update button of a device (connected or in bootloader mode)
   panel <name> <open|close>         the menu buttons of a panel or sub-panel (pedals, pedals.calibration, pedals.maps,
                                     leds, leds.devices, leds.brightness, leds.carassists, leds.idlemode)
   sim <start|stop>                  start or stop the stand-in sim (port from SIM_TELEMETRY_PORT)
@@ -129,11 +135,22 @@ namespace Host
                     case "touch":
                         Touch(words);
                         break;
+                    case "plug" when words[1].ToLowerInvariant() == "pedals-dfu":
+                        pedals.LegacyBootloader = true;
+                        pedals.EnterBootloader();
+                        break;
+                    case "plug" when words[1].ToLowerInvariant() is "wheelbase-dfu" or "display-dfu":
+                        Usb.Detach(Device(words[1][..^4]));
+                        Usb.Attach(words[1][0] == 'w' ? wheelbase.Bootloader : display.Bootloader);
+                        break;
                     case "plug":
                         Usb.Attach(Device(words[1]));
                         break;
                     case "unplug":
                         Usb.Detach(Device(words[1]));
+                        break;
+                    case "update":
+                        Update(words[1]);
                         break;
                     case "pick":
                         StandaloneFileBrowser.NextPaths = new[] { rest };
@@ -212,6 +229,22 @@ namespace Host
                 default:
                     throw new ArgumentException("plug or unplug pedals, wheelbase or display");
             }
+        }
+
+        // A device is named by the last device type its firmware names (the display's firmware also names the wheel).
+        private static void Update(string name)
+        {
+            int kind = Array.IndexOf(new[] { "pedals", "wheelbase", "wheel", "display" }, name.ToLowerInvariant());
+            var type = kind >= 0 ? SimDeviceType.Pedal + kind : throw new ArgumentException("update pedals, wheelbase, wheel or display");
+            Func<List<Enum>, bool> named = identifiers => identifiers.OfType<SimDeviceType>().Last() == type;
+            SimSportsDevice device = GlobalDeviceManager.ConnectedSimSportsDevices.Values.FirstOrDefault(d => d.Initialized && named(d.GetFirmwareIdentifiers()));
+            if (device != null)
+            {
+                device.UpdateFirmware();
+                return;
+            }
+            (GlobalDeviceManager.BootloaderDevices.Values.FirstOrDefault(d => named(d.GetFirmwareIdentifiers()))
+                ?? throw new ArgumentException($"no {name} connected")).UpdateFirmware();
         }
 
         private static void Sim(bool start)

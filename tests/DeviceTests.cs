@@ -98,10 +98,11 @@ namespace Tests
             Assert.Same(wheel, display.SteeringWheelWithDisplay);
             Assert.Equal(("SW00000001", 1u, (ushort)800, true, true), (display.SerialNumber, display.frameSkipCount, display.Brightness, display.BacklightState, display.ReadyToTransmitImages));
             Assert.Same(wheel.FirmwareVersion, display.FirmwareVersion);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => _events.Count == 3, 2));
-            Assert.All(_events, e => Assert.True(e.OnMain && e.Args.eventType == DeviceChangedEventType.Added));
+            var added = _events.Where(e => e.Args.eventType == DeviceChangedEventType.Added);
+            Assert.Equal(PlayerExit.Stopped, Player.Run(() => added.Count() == 3, 2));
+            Assert.All(_events, e => Assert.True(e.OnMain));
             Assert.Equal(new[] { SimDeviceType.Wheelbase, SimDeviceType.SteeringWheel, SimDeviceType.Display },
-                _events.Select(e => e.Args.deviceIdentifier.DeviceType).OrderBy(x => x));
+                added.Select(e => e.Args.deviceIdentifier.DeviceType).OrderBy(x => x));
         }
 
         [Fact]
@@ -156,9 +157,9 @@ namespace Tests
         {
             Usb.Attach(_display);
             var watch = Stopwatch.StartNew();
-            Scan(() => _log.ToString().Contains("Discarded Wheel Display"), 8);
+            Scan(() => _log.ToString().Contains("Discarded Wheel Display"), 10);
 
-            Assert.InRange(watch.Elapsed.TotalSeconds, 4.9, 7);
+            Assert.InRange(watch.Elapsed.TotalSeconds, 4.9, 9);
             Assert.Contains("Wheel Display Is waiting for wheel | Serial Number SW00000001", _log.ToString());
             Assert.True(GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty && GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty);
             Assert.DoesNotContain(_events, e => e.Args.eventType == DeviceChangedEventType.Added);

@@ -56,14 +56,6 @@ namespace Tests
             }
         }
 
-        private bool Shown(string line)
-        {
-            lock (ui)
-            {
-                return ui.Contains(line);
-            }
-        }
-
         // The core scene; notifications left queued by earlier tests are dropped and the log queue emptied.
         private static void BuildScene()
         {
@@ -85,14 +77,28 @@ namespace Tests
             return GlobalDeviceManager.ConnectedSimSportsDevices.Values.OfType<T>().FirstOrDefault(d => d.Initialized);
         }
 
+        // A file of the download server stand-in's copy (made when it starts).
+        private static byte[] Served(string file)
+        {
+            return File.ReadAllBytes(Path.Combine(TestSetup.Root, "downloads", "firmware", file));
+        }
+
         private static byte[] ServedImage(string key)
         {
-            var root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "downloads")))
+            return Served($"Calvelin SimSports Firmware - {key} - 1.3.0.bin");
+        }
+
+        // Waits for the notification, then drops it so the next one shows at once.
+        private void AssertNotified(string text)
+        {
+            Assert.Equal(PlayerExit.Stopped, Player.Run(() =>
             {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
-            return File.ReadAllBytes(Path.Combine(root, "stubs", "downloads", "firmware", $"Calvelin SimSports Firmware - {key} - 1.3.0.bin"));
+                lock (ui)
+                {
+                    return ui.Contains("[ui] Notification.Text.text = " + text);
+                }
+            }, 30));
+            DialogBoxHandler.AddToNotificationQueueSuccess("", 0f, true);
         }
 
         [Fact]
@@ -109,7 +115,7 @@ namespace Tests
                 ReadNewestFirmwareVersions();
                 pedal.UpdateFirmware();
                 Assert.True(SoftwareUpdateService.IsUpdatingFirmware);
-                Assert.Equal(PlayerExit.Stopped, Player.Run(() => Shown("[ui] Notification.Text.text = Completed update of Pedals"), 15));
+                AssertNotified("Completed update of Pedals");
             }
 
             Assert.False(SoftwareUpdateService.IsUpdatingFirmware);
@@ -138,14 +144,14 @@ namespace Tests
             {
                 ReadNewestFirmwareVersions();
                 wheel.UpdateFirmware();
-                Assert.Equal(PlayerExit.Stopped, Player.Run(() => Shown("[ui] Notification.Text.text = Completed update of Steering Wheel"), 15));
+                AssertNotified("Completed update of Steering Wheel");
                 Assert.False(SoftwareUpdateService.IsUpdatingFirmware);
                 Assert.Equal(ServedImage("SteeringWheel"), wheelNode.Bootloader.Image);
                 Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsSteeringWheelWithDisplay>() is { } found && found != wheel, 10));
                 Assert.Null(wheelbase.ConnectedCanBootloaderDevice);
 
                 wheelbase.UpdateFirmware();
-                Assert.Equal(PlayerExit.Stopped, Player.Run(() => Shown("[ui] Notification.Text.text = Completed update of Wheelbase"), 15));
+                AssertNotified("Completed update of Wheelbase");
             }
 
             Assert.Equal(ServedImage("Wheelbase"), standIn.Bootloader.Image);
@@ -153,26 +159,18 @@ namespace Tests
             Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsWheelbase>() is { } found && found != wheelbase && Found<SimSportsSteeringWheelWithDisplay>() != null, 10));
         }
 
-        // Waits for the notification, then drops it so the next one shows at once.
-        private void AssertNotified(string text)
-        {
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Shown("[ui] Notification.Text.text = " + text), 30));
-            DialogBoxHandler.AddToNotificationQueueSuccess("", 0f, true);
-        }
-
         [Fact]
         public void DevicesFoundInBootloaderModeUpdateFromThere()
         {
             BuildScene();
-            var pedal = new PedalStandIn();
             // The old STM bootloader boots the second stage, the pedals' own bootloader, which boots the pedals.
-            var ownBootloader = new DfuBootloaderStandIn("pedal#dfu", 0x2433, 0xB100, "Calvelin SimSports", "Invicta Pedals - DFU", () => pedal);
-            var stmBootloader = new DfuBootloaderStandIn("pedal#stm", 0x0483, 0xDF11, "Calvelin SimSports", "Pedals - DFU", () => ownBootloader);
+            var pedal = new PedalStandIn { LegacyBootloader = true };
+            pedal.EnterBootloader();
+            var stmBootloader = pedal.Bootloader;
             var wheelbase = new WheelbaseStandIn();
             var wheelNode = new SteeringWheelNodeStandIn();
             var wheelBootloaderNode = new SteeringWheelBootloaderNodeStandIn(wheelNode);
             wheelbase.Nodes.Add(wheelBootloaderNode);
-            Usb.Attach(stmBootloader);
             Usb.Attach(wheelbase);
             Assert.Equal(PlayerExit.Stopped, Player.Run(() => GlobalDeviceManager.BootloaderDevices.Count == 2, 10));
             var stmPedal = GlobalDeviceManager.BootloaderDevices.Values.OfType<SimSportsBootloaderPedal>().Single();
@@ -192,9 +190,9 @@ namespace Tests
                 AssertNotified("Completed update of Pedals");
             }
 
-            Assert.Equal(File.ReadAllBytes(Path.Combine(TestSetup.Root, "downloads", "firmware", "stm32f103vbi_bl_2nd_stage_dfu.bin")), stmBootloader.Image);
-            Assert.Equal(ServedImage("Pedal"), ownBootloader.Image);
-            Assert.Equal(0x0800_8000UL, ownBootloader.ImageAddress);
+            Assert.Equal(Served("stm32f103vbi_bl_2nd_stage_dfu.bin"), stmBootloader.Image);
+            Assert.Equal(ServedImage("Pedal"), pedal.Bootloader.Image);
+            Assert.Equal(0x0800_8000UL, pedal.Bootloader.ImageAddress);
             Assert.Contains("[ui] InputLocker.Message.text = Bootloader update has been applied. Updating pedal software", ui);
             Assert.False(SoftwareUpdateService.IsUpdatingFirmware);
             Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsPedal>() != null && GlobalDeviceManager.BootloaderDevices.IsEmpty, 10));

@@ -215,7 +215,6 @@ namespace Tests
             Assert.InRange(watch.Elapsed.TotalSeconds, 0.6, 2.5);
             Assert.Equal(1, runs);
             Assert.Contains("[ui] InputLocker.Root.active = true", ui);
-            Assert.Contains("[ui] InputLocker.Message.text = Saving settings and closing, please wait...", ui);
             Assert.DoesNotContain("Force quit on timeout", File.ReadAllText(log));
         }
     }

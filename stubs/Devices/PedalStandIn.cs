@@ -88,6 +88,23 @@ namespace Stubs.Devices
             _rawSeenMax[pin] = Math.Max(_rawSeenMax[pin], raw);
         }
 
+        // Reboots into the bootloader: the own one, or the old STM one, which once given the second stage boots as the own one.
+        public void EnterBootloader()
+        {
+            Bootloader = new DfuBootloaderStandIn(Path + "#dfu", 0x2433, 0xB100, "Calvelin SimSports", "Invicta Pedals - DFU", () => this);
+            if (LegacyBootloader)
+            {
+                DfuBootloaderStandIn secondStage = Bootloader;
+                Bootloader = new DfuBootloaderStandIn(Path + "#stm", 0x0483, 0xDF11, "Calvelin SimSports", "Pedals - DFU", () =>
+                {
+                    LegacyBootloader = false;
+                    return Bootloader = secondStage;
+                });
+            }
+
+            Restart(Bootloader);
+        }
+
         // raw, filtered, calibrated, deadzone, responseCurve, gamepad, sensorMin, sensorMax (PedalAnalogValues order).
         private ushort[] Values(int pin)
         {
@@ -151,10 +168,7 @@ namespace Stubs.Devices
                     Restart(this);
                     return null;
                 case 0x0B:
-                    Bootloader = LegacyBootloader
-                        ? new DfuBootloaderStandIn(Path + "#dfu", 0x0483, 0xDF11, "Calvelin SimSports", "Pedals - DFU", () => this)
-                        : new DfuBootloaderStandIn(Path + "#dfu", 0x2433, 0xB100, "Calvelin SimSports", "Invicta Pedals - DFU", () => this);
-                    Restart(Bootloader);
+                    EnterBootloader();
                     return null;
                 case 0x12:
                 case 0x13:
