@@ -5,7 +5,6 @@ using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.DeviceLeds;
 using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.FirmwareVersions;
 using Microsoft.Win32.SafeHandles;
 using QuavaVex.Services.DAO;
-using QuavaVex.Services.SoftwareUpdate;
 using QuavaVex.Services.USBHandler;
 using QuavaVex.SimSportsDevices;
 using QuavaVex.SimSportsDevices.Devices;
@@ -82,16 +81,7 @@ namespace Assets.Race_Hub_Scripts.SimSportsDevices
 
         public override void CheckFirmwareVersionState()
         {
-            if (FirmwareVersion is not VersionBasedFirmwareVersion version)
-            {
-                return;
-            }
-
-            SoftwareUpdateService.CheckFirmwareVersionVsOnline(GetFirmwareIdentifiers(), version);
-            if (version.UpdateState == UpdateState.UnsupportedTooOld && version.Updateable)
-            {
-                version.SetUpdateState(UpdateState.pending);
-            }
+            (FirmwareVersion as VersionBasedFirmwareVersion)?.CheckVersusOnline(GetFirmwareIdentifiers());
         }
 
         protected override void PostInitialize()

@@ -8,7 +8,6 @@ using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.DeviceLeds;
 using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.FirmwareVersions;
 using Microsoft.Win32.SafeHandles;
 using QuavaVex.Services.DAO;
-using QuavaVex.Services.SoftwareUpdate;
 using QuavaVex.SimSportsDevices.DataObjects;
 using QuavaVex.SimSportsDevices.Manager;
 using QuavaVex.Utils;
@@ -201,16 +200,7 @@ namespace QuavaVex.SimSportsDevices.Devices.Pedals
 
         public override void CheckFirmwareVersionState()
         {
-            if (FirmwareVersion is not VersionBasedFirmwareVersion version)
-            {
-                return;
-            }
-
-            SoftwareUpdateService.CheckFirmwareVersionVsOnline(GetFirmwareIdentifiers(), version);
-            if (version.UpdateState == UpdateState.UnsupportedTooOld && version.Updateable)
-            {
-                version.SetUpdateState(UpdateState.pending);
-            }
+            (FirmwareVersion as VersionBasedFirmwareVersion)?.CheckVersusOnline(GetFirmwareIdentifiers());
         }
 
         protected override void PreInitialize()

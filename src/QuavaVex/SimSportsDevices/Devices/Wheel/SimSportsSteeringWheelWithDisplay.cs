@@ -4,7 +4,6 @@ using System.Drawing;
 using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.DeviceLeds;
 using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.FirmwareVersions;
 using QuavaVex.Services.DAO;
-using QuavaVex.Services.SoftwareUpdate;
 using QuavaVex.SimSportsDevices.Manager;
 using Race_Hub_Scripts.SimSportsDevices.DataObjects;
 
@@ -69,16 +68,7 @@ namespace QuavaVex.SimSportsDevices.Devices.Wheel
 
         public override void CheckFirmwareVersionState()
         {
-            if (FirmwareVersion is not VersionBasedFirmwareVersion version)
-            {
-                return;
-            }
-
-            SoftwareUpdateService.CheckFirmwareVersionVsOnline(GetFirmwareIdentifiers(), version);
-            if (version.UpdateState == UpdateState.UnsupportedTooOld && version.Updateable)
-            {
-                version.SetUpdateState(UpdateState.pending);
-            }
+            (FirmwareVersion as VersionBasedFirmwareVersion)?.CheckVersusOnline(GetFirmwareIdentifiers());
         }
 
         protected override void PostInitialize()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using QuavaVex.Services.SoftwareUpdate;
 using QuavaVex.SimSportsDevices.Devices.Wheel;
 
@@ -34,6 +35,16 @@ namespace Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.FirmwareVersions
         {
             int compare = Version.CompareTo(newest);
             UpdateState = compare < 0 ? UpdateState.OutDated : compare == 0 ? UpdateState.Official : UpdateState.Beta;
+        }
+
+        // The devices' rule: too old but updatable is pending, so initialization stops and the update can run.
+        public void CheckVersusOnline(List<Enum> firmwareIdentifiers)
+        {
+            SoftwareUpdateService.CheckFirmwareVersionVsOnline(firmwareIdentifiers, this);
+            if (UpdateState == UpdateState.UnsupportedTooOld && Updateable)
+            {
+                UpdateState = UpdateState.pending;
+            }
         }
     }
 }
