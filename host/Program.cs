@@ -52,6 +52,8 @@ namespace Host
 
         public static int Main(string[] args)
         {
+            // `--editor` runs the program as the Unity editor would play it (Application.isEditor).
+            Player.IsEditor = args.Contains("--editor");
             Player.PlayerPrefsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "RaceHub", "prefs");
             // Loading the scene prints nothing; what changes once it runs does.
             bool printUi = Player.PrintUi;
