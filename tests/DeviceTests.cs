@@ -1,17 +1,11 @@
 using System;
-using System.Collections;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Color = System.Drawing.Color;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Threading;
 using Assets.Race_Hub_Scripts.SimSportsDevices;
-using Host;
-using QuavaVex;
 using QuavaVex.Services.SoftwareUpdate;
-using QuavaVex.Services.USBHandler;
 using QuavaVex.SimSportsDevices;
 using QuavaVex.SimSportsDevices.Devices;
 using QuavaVex.SimSportsDevices.Devices.BootloaderDevices;
@@ -19,29 +13,25 @@ using QuavaVex.SimSportsDevices.Devices.Display;
 using QuavaVex.SimSportsDevices.Devices.Wheel;
 using QuavaVex.SimSportsDevices.Manager;
 using Race_Hub_Scripts.SimSportsDevices.DataObjects.Display;
-using ServicesAndManagers;
 using Stubs;
 using Stubs.Devices;
 using UnityEngine;
 using Xunit;
+using static Tests.TestSetup;
 
 namespace Tests
 {
     public class DeviceTests : IDisposable
     {
-        private readonly TextWriter _console = Console.Out;
-        private readonly StringWriter _log = new StringWriter();
+        private readonly StringWriter _log = CaptureConsole();
         private readonly ConcurrentQueue<(DeviceChangedEventArgs Args, bool OnMain)> _events = new ConcurrentQueue<(DeviceChangedEventArgs, bool)>();
         private readonly WheelbaseStandIn _wheelbase = new WheelbaseStandIn();
         private readonly WheelDisplayStandIn _display = new WheelDisplayStandIn();
 
         public DeviceTests()
         {
-            Console.SetOut(TextWriter.Synchronized(_log));
             _wheelbase.Nodes.Add(new SteeringWheelNodeStandIn());
-            Player.Reset();
-            Scene.BuildCore(inputLockerMinTime: 0f);
-            SoftwareUpdateService.GetCurrentSoftwareVersion();
+            BuildCoreScene();
             GlobalDeviceManager.MediatorDeviceChangedEvent += OnDeviceChanged;
             Player.RunFrame();
         }
@@ -49,26 +39,13 @@ namespace Tests
         // Everything leaves the bus; the program lets go of it.
         public void Dispose()
         {
-            foreach (var device in Usb.Devices)
-            {
-                Usb.Detach(device);
-            }
-
-            Scan(() => GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty && GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty &&
-                       GlobalDeviceManager.BootloaderDevices.IsEmpty);
+            Assert.True(UnplugAll());
             GlobalDeviceManager.MediatorDeviceChangedEvent -= OnDeviceChanged;
-            Console.SetOut(_console);
         }
 
         private void OnDeviceChanged(object sender, DeviceChangedEventArgs args)
         {
             _events.Enqueue((args, Player.IsMainThread));
-        }
-
-        private static void Scan(Func<bool> until, double seconds = 5)
-        {
-            USBDeviceService.CheckForUsbDevices();
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => !USBDeviceService.IsCheckingForUsbDevices && until(), seconds));
         }
 
         private static T Connected<T>() where T : SimSportsDevice
@@ -99,7 +76,7 @@ namespace Tests
             Assert.Equal(("SW00000001", 1u, (ushort)800, true, true), (display.SerialNumber, display.frameSkipCount, display.Brightness, display.BacklightState, display.ReadyToTransmitImages));
             Assert.Same(wheel.FirmwareVersion, display.FirmwareVersion);
             var added = _events.Where(e => e.Args.eventType == DeviceChangedEventType.Added);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => added.Count() == 3, 2));
+            RunUntil(() => added.Count() == 3, 2);
             Assert.All(_events, e => Assert.True(e.OnMain));
             Assert.Equal(new[] { SimDeviceType.Wheelbase, SimDeviceType.SteeringWheel, SimDeviceType.Display },
                 added.Select(e => e.Args.deviceIdentifier.DeviceType).OrderBy(x => x));
@@ -121,7 +98,7 @@ namespace Tests
             Scan(() => Connected<SimSportsWheelbase>() == null && Connected<SimSportsSteeringWheelWithDisplay>() == null && wheelbase.disposed && wheel.disposed);
             Assert.Empty(wheelbase.ConnectedCanDevices);
             Assert.NotNull(Connected<SimSportsDisplayInWheel>());
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => _events.Count == 4, 2));
+            RunUntil(() => _events.Count == 4, 2);
             Assert.Equal(new[] { DeviceChangedEventType.Removed, DeviceChangedEventType.Added, DeviceChangedEventType.Removed, DeviceChangedEventType.Removed },
                 _events.Select(e => e.Args.eventType));
             Assert.All(_events, e => Assert.True(e.OnMain));
@@ -176,7 +153,7 @@ namespace Tests
             _display.Touch(true, 100, 2000);
             display.DisplayCommunicationService.GetDisplayTouchInputWithAction();
             display.DisplayCommunicationService.GetDisplayTouchInputWithAction();
-            Assert.True(SpinWait.SpinUntil(() => events.Count == 1 && display.DeviceCommunicator.IsQueueEmptyAndTasksDone(), 2000));
+            WaitFor(() => events.Count == 1 && display.DeviceCommunicator.IsQueueEmptyAndTasksDone(), 2000);
             var touch = Assert.IsType<DisplayTouchStatus>(events.Single().value);
             Assert.Equal((true, (ushort)100, (ushort)479), (touch.Touched, touch.X, touch.Y));
             display.SetTouchInput(100, 479);
@@ -188,7 +165,7 @@ namespace Tests
             Assert.Equal(Color.Red, events.Last().value);
 
             display.PrepareForDispose();
-            Assert.True(SpinWait.SpinUntil(() => display.ReadyToDispose, 2000));
+            WaitFor(() => display.ReadyToDispose, 2000);
             Assert.True(display.DisplayCommunicationService.HaltCommunication);
         }
 
@@ -223,17 +200,11 @@ namespace Tests
             var silent = new WheelbaseStandIn("hid#silent-wheelbase") { ReportsFirmware = false };
             _wheelbase.FirmwareMinor = 0;
             _wheelbase.FirmwareMajor = 0;
-            using (var server = StartDownloadServer())
+            using (new UpdateTests.DownloadServer())
             {
-                var done = false;
-                var check = (IEnumerator)typeof(SoftwareUpdateService).GetMethod("CO_CheckForUpdatesToAppAndDevices", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-                CoroutineHandler.StartCoroutineExternal(Then(check, () => done = true));
-                Assert.Equal(PlayerExit.Stopped, Player.Run(() => done, 20));
-                server.Kill();
-                server.WaitForExit();
+                UpdateTests.RunUpdateCheck();
             }
 
-            InternetConnectionService.CheckInternetConnectionState();
             Usb.Attach(_wheelbase);
             Usb.Attach(silent);
             Scan(() => Connected<SimSportsWheelbase>() != null && _log.ToString().Contains("Wheelbase firmware version was null - discarding"));
@@ -243,35 +214,6 @@ namespace Tests
             Assert.Contains("Wheelbase firmware is pending - stopping initialization", _log.ToString());
             Assert.Single(GlobalDeviceManager.GetAllDevicesOfType<SimSportsWheelbase>());
             Assert.True(GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty);
-        }
-
-        // The download server stand-in (stubs/downloads) on the tests' loopback port.
-        private static Process StartDownloadServer()
-        {
-            var root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "downloads")))
-            {
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            }
-
-            var server = Process.Start(new ProcessStartInfo("python3", $"-m http.server --bind 127.0.0.1 {TestSetup.DownloadPort} --directory stubs/downloads")
-            {
-                WorkingDirectory = root, RedirectStandardError = true, RedirectStandardOutput = true
-            });
-            server.BeginErrorReadLine();
-            server.BeginOutputReadLine();
-            Assert.True(SpinWait.SpinUntil(() =>
-            {
-                InternetConnectionService.CheckInternetConnectionState();
-                return InternetConnectionService.IsConnectedToInternet;
-            }, 10000));
-            return server;
-        }
-
-        private static IEnumerator Then(IEnumerator routine, Action after)
-        {
-            yield return routine;
-            after();
         }
     }
 }

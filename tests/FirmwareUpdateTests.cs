@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Assets.Race_Hub_Scripts.SimSportsDevices;
 using Host;
 using QuavaVex.MenuHandling.DialogBoxes;
@@ -15,53 +14,33 @@ using QuavaVex.SimSportsDevices.Devices.BootloaderDevices;
 using QuavaVex.SimSportsDevices.Devices.Pedals;
 using QuavaVex.SimSportsDevices.Devices.Wheel;
 using QuavaVex.SimSportsDevices.Manager;
-using ServicesAndManagers;
 using SFB;
 using Stubs;
 using Stubs.Devices;
-using UnityEngine;
 using Xunit;
+using static Tests.TestSetup;
 
 namespace Tests
 {
     public class FirmwareUpdateTests : IDisposable
     {
-        private readonly List<string> ui = new List<string>();
+        private readonly List<string> ui = CaptureUi();
 
         public FirmwareUpdateTests()
         {
-            Player.UiLineWritten += OnUiLine;
             Usb.Changed += USBDeviceService.CheckForUsbDevices;
         }
 
         public void Dispose()
         {
             Usb.Changed -= USBDeviceService.CheckForUsbDevices;
-            foreach (var device in Usb.Devices)
-            {
-                Usb.Detach(device);
-            }
-            USBDeviceService.CheckForUsbDevices();
-            Player.Run(() => !USBDeviceService.IsCheckingForUsbDevices && GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty &&
-                             GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty && GlobalDeviceManager.BootloaderDevices.IsEmpty, 5);
-            Player.UiLineWritten -= OnUiLine;
-            SoftwareUpdateService.IsUpdatingFirmware = false;
-        }
-
-        private void OnUiLine(string line)
-        {
-            lock (ui)
-            {
-                ui.Add(line);
-            }
+            UnplugAll();
         }
 
         // The core scene; notifications left queued by earlier tests are dropped and the log queue emptied.
         private static void BuildScene()
         {
-            Player.Reset();
-            Scene.BuildCore(inputLockerMinTime: 0f);
-            SoftwareUpdateService.GetCurrentSoftwareVersion();
+            BuildCoreScene();
             DialogBoxHandler.AddToNotificationQueueSuccess("", 0f, true);
             ErrorInformer.TakeQueuedLines();
         }
@@ -91,13 +70,13 @@ namespace Tests
         // Waits for the notification, then drops it so the next one shows at once.
         private void AssertNotified(string text)
         {
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() =>
+            RunUntil(() =>
             {
                 lock (ui)
                 {
                     return ui.Contains("[ui] Notification.Text.text = " + text);
                 }
-            }, 30));
+            }, 30);
             DialogBoxHandler.AddToNotificationQueueSuccess("", 0f, true);
         }
 
@@ -107,7 +86,7 @@ namespace Tests
             BuildScene();
             var standIn = new PedalStandIn();
             Usb.Attach(standIn);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsPedal>() != null, 10));
+            RunUntil(() => Found<SimSportsPedal>() != null);
             var pedal = Found<SimSportsPedal>();
 
             using (new UpdateTests.DownloadServer())
@@ -124,7 +103,7 @@ namespace Tests
             Assert.Contains("[ui] InputLocker.Root.active = true", ui);
             Assert.Contains("[ui] InputLocker.LoadingBar.value = 1", ui);
             Assert.True(pedal.disposed);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsPedal>() != null, 10));
+            RunUntil(() => Found<SimSportsPedal>() != null);
             Assert.Contains(ErrorInformer.TakeQueuedLines(), l => l.EndsWith("Firmware Download Progress: 100"));
         }
 
@@ -136,7 +115,7 @@ namespace Tests
             var wheelNode = new SteeringWheelNodeStandIn();
             standIn.Nodes.Add(wheelNode);
             Usb.Attach(standIn);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsSteeringWheelWithDisplay>() != null, 10));
+            RunUntil(() => Found<SimSportsSteeringWheelWithDisplay>() != null);
             var wheel = Found<SimSportsSteeringWheelWithDisplay>();
             var wheelbase = Found<SimSportsWheelbase>();
 
@@ -147,7 +126,7 @@ namespace Tests
                 AssertNotified("Completed update of Steering Wheel");
                 Assert.False(SoftwareUpdateService.IsUpdatingFirmware);
                 Assert.Equal(ServedImage("SteeringWheel"), wheelNode.Bootloader.Image);
-                Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsSteeringWheelWithDisplay>() is { } found && found != wheel, 10));
+                RunUntil(() => Found<SimSportsSteeringWheelWithDisplay>() is { } found && found != wheel);
                 Assert.Null(wheelbase.ConnectedCanBootloaderDevice);
 
                 wheelbase.UpdateFirmware();
@@ -156,7 +135,7 @@ namespace Tests
 
             Assert.Equal(ServedImage("Wheelbase"), standIn.Bootloader.Image);
             Assert.Equal(0x9000_0000UL, standIn.Bootloader.ImageAddress);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsWheelbase>() is { } found && found != wheelbase && Found<SimSportsSteeringWheelWithDisplay>() != null, 10));
+            RunUntil(() => Found<SimSportsWheelbase>() is { } found && found != wheelbase && Found<SimSportsSteeringWheelWithDisplay>() != null);
         }
 
         [Fact]
@@ -172,7 +151,7 @@ namespace Tests
             var wheelBootloaderNode = new SteeringWheelBootloaderNodeStandIn(wheelNode);
             wheelbase.Nodes.Add(wheelBootloaderNode);
             Usb.Attach(wheelbase);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => GlobalDeviceManager.BootloaderDevices.Count == 2, 10));
+            RunUntil(() => GlobalDeviceManager.BootloaderDevices.Count == 2);
             var stmPedal = GlobalDeviceManager.BootloaderDevices.Values.OfType<SimSportsBootloaderPedal>().Single();
             var canWheel = GlobalDeviceManager.BootloaderDevices.Values.OfType<SimSportsBootloaderSteeringWheel>().Single();
             Assert.Same(canWheel, Found<SimSportsWheelbase>().ConnectedCanBootloaderDevice);
@@ -183,7 +162,7 @@ namespace Tests
                 canWheel.UpdateFirmware();
                 AssertNotified("Completed update of Steering Wheel");
                 Assert.Equal(ServedImage("SteeringWheel"), wheelBootloaderNode.Image);
-                Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsSteeringWheelWithDisplay>() != null, 10));
+                RunUntil(() => Found<SimSportsSteeringWheelWithDisplay>() != null);
 
                 // The own bootloader id is waited for first, then the STM one is found.
                 stmPedal.UpdateFirmware();
@@ -195,7 +174,7 @@ namespace Tests
             Assert.Equal(0x0800_8000UL, pedal.Bootloader.ImageAddress);
             Assert.Contains("[ui] InputLocker.Message.text = Bootloader update has been applied. Updating pedal software", ui);
             Assert.False(SoftwareUpdateService.IsUpdatingFirmware);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsPedal>() != null && GlobalDeviceManager.BootloaderDevices.IsEmpty, 10));
+            RunUntil(() => Found<SimSportsPedal>() != null && GlobalDeviceManager.BootloaderDevices.IsEmpty);
         }
 
         // A wheelbase whose reboot to its bootloader never happens.
@@ -216,7 +195,7 @@ namespace Tests
             var bootloaderNode = new SteeringWheelBootloaderNodeStandIn(new SteeringWheelNodeStandIn(2));
             standIn.Nodes.Add(bootloaderNode);
             Usb.Attach(standIn);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsSteeringWheelWithDisplay>() != null && Found<SimSportsWheelbase>()?.ConnectedCanBootloaderDevice != null, 10));
+            RunUntil(() => Found<SimSportsSteeringWheelWithDisplay>() != null && Found<SimSportsWheelbase>()?.ConnectedCanBootloaderDevice != null);
             var wheelbase = Found<SimSportsWheelbase>();
             var canBootloader = wheelbase.ConnectedCanBootloaderDevice;
 
@@ -225,7 +204,7 @@ namespace Tests
                 ReadNewestFirmwareVersions();
                 // A wheel is not updated while its wheelbase has a CAN device in bootloader mode.
                 Found<SimSportsSteeringWheelWithDisplay>().UpdateFirmware();
-                Assert.True(SpinWait.SpinUntil(() => !SoftwareUpdateService.IsUpdatingFirmware, 5000));
+                WaitFor(() => !SoftwareUpdateService.IsUpdatingFirmware);
                 Assert.NotNull(Found<SimSportsSteeringWheelWithDisplay>());
 
                 // The CAN bootloader node is gone: its update is refused at the start.
@@ -245,10 +224,10 @@ namespace Tests
 
             // Offline and without installer files the firmware cannot be acquired.
             Usb.Detach(standIn);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty, 10));
+            RunUntil(() => GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty);
             var pedal = new PedalStandIn();
             Usb.Attach(pedal);
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found<SimSportsPedal>() != null, 10));
+            RunUntil(() => Found<SimSportsPedal>() != null);
             Found<SimSportsPedal>().UpdateFirmware();
             AssertNotified("Failed to download the update. Please check your internet connection.");
             Assert.False(SoftwareUpdateService.IsUpdatingFirmware);
@@ -269,7 +248,7 @@ namespace Tests
             StandaloneFileBrowser.NextPaths = new[] { image };
 
             Scene.Add<LibUsbDfuTest>("LibUsbDfuTest").doTest = true;
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => !bootloader.IsAttached, 5));
+            RunUntil(() => !bootloader.IsAttached, 5);
 
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, bootloader.Image);
             Assert.Equal(0x9000_0000UL, bootloader.ImageAddress);
@@ -285,17 +264,17 @@ namespace Tests
             var test = Scene.Add<LibUsbDfuTest>("LibUsbDfuTest");
             var lines = new List<string>();
             test.doTest = true;
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() =>
+            RunUntil(() =>
             {
                 lines.AddRange(ErrorInformer.TakeQueuedLines());
                 return lines.Any(l => l.EndsWith("Didn't find wheelbase in dfu mode"));
-            }, 5));
+            }, 5);
 
             var bootloader = new DfuBootloaderStandIn("wheelbase#dfu", 0x2433, 0xB300, "Calvelin SimSports", "Invicta Wheelbase - DFU", null);
             Usb.Attach(bootloader);
             StandaloneFileBrowser.NextPaths = Array.Empty<string>();
             test.doTest = true;
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => StandaloneFileBrowser.NextPaths == null, 5));
+            RunUntil(() => StandaloneFileBrowser.NextPaths == null, 5);
             Assert.True(bootloader.IsAttached);
             Assert.Null(bootloader.Image);
         }

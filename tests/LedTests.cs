@@ -8,9 +8,7 @@ using Display.ProfileCoreLogic;
 using Host;
 using Mediators.LedRendering;
 using QuavaVex.Services;
-using QuavaVex.Services.USBHandler;
 using QuavaVex.SimSportsDevices;
-using QuavaVex.SimSportsDevices.Manager;
 using ServicesAndManagers;
 using Stubs;
 using Stubs.Devices;
@@ -18,12 +16,20 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.TestSetup;
 
 namespace Tests
 {
-    public class LedTests
+    public class LedTests : IDisposable
     {
         private static readonly DeviceIdleModeEffect[] Effects = (DeviceIdleModeEffect[])Enum.GetValues(typeof(DeviceIdleModeEffect));
+
+        public void Dispose()
+        {
+            Player.IsFocused = true;
+            GlobalData.Initialize();
+            UnplugAll();
+        }
 
         // The LED scene on a reset player; idle < 0 leaves the idle setting unset. The "Default" LED profile
         // outlives a scene (static), so it is put back to full brightness.
@@ -57,24 +63,18 @@ namespace Tests
             }
         }
 
-        private static void RunUntil(Func<bool> condition)
-        {
-            Assert.Equal(PlayerExit.Stopped, Player.Run(condition, 10));
-        }
-
         // Plugs/unplugs stand-ins as the host does after WM_DEVICECHANGE and waits for the device event.
         private static void Change(Action bus, Func<bool> done)
         {
             bus();
-            USBDeviceService.CheckForUsbDevices();
-            RunUntil(() => done() && !USBDeviceService.IsCheckingForUsbDevices);
+            Scan(done);
             Frames(1);
         }
 
         private static PedalStandIn Plug(byte ledLayout = 1)
         {
-            var pedal = new PedalStandIn { LedLayout = ledLayout };
-            Change(() => Usb.Attach(pedal), () => MediatorPedalsMaster.pedalFound);
+            var pedal = TestSetup.Plug(new PedalStandIn { LedLayout = ledLayout }, () => MediatorPedalsMaster.pedalFound);
+            Frames(1);
             return pedal;
         }
 
@@ -90,21 +90,12 @@ namespace Tests
             return pedal;
         }
 
-        private static void Unplug(PedalStandIn pedal)
-        {
-            Change(() => Usb.Detach(pedal), () => !MediatorPedalsMaster.pedalFound);
-        }
-
-        private static void Click(string button) => Scene.Find<Button>(button).Click();
-
-        private static string[] ActiveEffects() => Effects.Where(e => Scene.Find<GameObject>("Leds.Idle." + e).activeSelf).Select(e => e.ToString()).ToArray();
+        private static string[] ActiveEffects() => Effects.Where(e => Active("Leds.Idle." + e)).Select(e => e.ToString()).ToArray();
 
         private static void AssertPedalLeds(PedalStandIn pedal, int level)
         {
             RunUntil(() => pedal.Leds.All(c => c.R == level && c.G == level && c.B == level));
         }
-
-        private static bool Active(string name) => Scene.Find<GameObject>(name).activeSelf;
 
         private static LEDProfileManager Profiles => ProfileManagerHandler.LED;
 
@@ -115,18 +106,11 @@ namespace Tests
         {
             var master = Build((int)DeviceIdleModeEffect.Wave);
             var pedal = Plug();
-            try
-            {
-                Assert.Equal(LedMediatorState.Idle, master.mediatorStateCurrent);
-                Assert.Equal(new[] { "Wave" }, ActiveEffects());
-                Assert.True(LedMediatorMaster.isRunning && LedMediatorMaster.RenderIdleMode);
-                Assert.True(Scene.Find<CameraRenderer>("Leds.Camera.Pedals").enabled);
-                AssertPedalLeds(pedal, 255);
-            }
-            finally
-            {
-                Unplug(pedal);
-            }
+            Assert.Equal(LedMediatorState.Idle, master.mediatorStateCurrent);
+            Assert.Equal(new[] { "Wave" }, ActiveEffects());
+            Assert.True(LedMediatorMaster.isRunning && LedMediatorMaster.RenderIdleMode);
+            Assert.True(Scene.Find<CameraRenderer>("Leds.Camera.Pedals").enabled);
+            AssertPedalLeds(pedal, 255);
         }
 
         [Fact]
@@ -208,23 +192,16 @@ namespace Tests
         {
             Build();
             var pedal = Plug();
-            try
-            {
-                Click("Leds.Open");
-                Click("Leds.Devices.Open");
-                Assert.True(Active("Leds.Page.Menu") && Active("Leds.PedalsObjects") && Active("Leds.PedalsToggle"));
-                Assert.False(Active("Leds.Page.Override") || Active("Leds.WheelbaseObjects") || Active("Leds.DeviceChoice"));
-                Assert.Equal(new Vector3(0f, 0.25f, -1.5f), Scene.Find<GameObject>("Pedals.Model").transform.position);
+            Click("Leds.Open");
+            Click("Leds.Devices.Open");
+            Assert.True(Active("Leds.Page.Menu") && Active("Leds.PedalsObjects") && Active("Leds.PedalsToggle"));
+            Assert.False(Active("Leds.Page.Override") || Active("Leds.WheelbaseObjects") || Active("Leds.DeviceChoice"));
+            Assert.Equal(new Vector3(0f, 0.25f, -1.5f), Scene.Find<GameObject>("Pedals.Model").transform.position);
 
-                pedal = Swap(pedal, 0);
-                Assert.True(Active("Leds.Page.Override"));
-                Assert.False(Active("Leds.Page.Menu") || Active("Leds.PedalsObjects") || Active("Leds.DeviceChoice.Visual"));
-            }
-            finally
-            {
-                Click("Leds.Devices.Close");
-                Unplug(pedal);
-            }
+            Swap(pedal, 0);
+            Assert.True(Active("Leds.Page.Override"));
+            Assert.False(Active("Leds.Page.Menu") || Active("Leds.PedalsObjects") || Active("Leds.DeviceChoice.Visual"));
+            Click("Leds.Devices.Close");
         }
 
         [Fact]
@@ -266,16 +243,10 @@ namespace Tests
             Build();
             var button = Scene.Find<Button>("Leds.IdleMenu");
             var pedal = Plug(0);
-            try
-            {
-                Assert.False(button.interactable);
-                pedal = Swap(pedal, 1);
-                Assert.True(button.interactable);
-            }
-            finally
-            {
-                Unplug(pedal);
-            }
+            Assert.False(button.interactable);
+            pedal = Swap(pedal, 1);
+            Assert.True(button.interactable);
+            Change(() => Usb.Detach(pedal), () => !MediatorPedalsMaster.pedalFound);
             Assert.False(button.interactable);
         }
 
@@ -284,20 +255,13 @@ namespace Tests
         {
             var master = Build((int)DeviceIdleModeEffect.Breathing);
             var pedal = Plug();
-            try
-            {
-                AssertPedalLeds(pedal, 255);
-                var watch = Stopwatch.StartNew();
-                Application.Quit();
-                Assert.Equal(PlayerExit.Quit, Player.Run(timeoutSeconds: 10));
-                Assert.True(watch.Elapsed.TotalSeconds < 5, "quit waited for the force-quit timer");
-                Assert.True(master.hasSetColorOnQuit);
-                Assert.All(pedal.Leds, c => Assert.Equal(0, c.R + c.G + c.B));
-            }
-            finally
-            {
-                Usb.Detach(pedal);
-            }
+            AssertPedalLeds(pedal, 255);
+            var watch = Stopwatch.StartNew();
+            Application.Quit();
+            Assert.Equal(PlayerExit.Quit, Player.Run(timeoutSeconds: 10));
+            Assert.True(watch.Elapsed.TotalSeconds < 5, "quit waited for the force-quit timer");
+            Assert.True(master.hasSetColorOnQuit);
+            Assert.All(pedal.Leds, c => Assert.Equal(0, c.R + c.G + c.B));
         }
 
         [Fact]
@@ -312,41 +276,30 @@ namespace Tests
                 Assert.Equal((state, render), (master.mediatorStateCurrent, camera.enabled));
                 AssertPedalLeds(pedal, level);
             }
-            try
-            {
-                master.ChangeDesiredMediatorStateFromUI((int)LedMediatorState.IdleNoEffects);
-                Expect(LedMediatorState.IdleNoEffects, false, 0);
-                Player.IsFocused = false;
-                Expect(LedMediatorState.Background, false, 255);
-                GlobalData.SimRunning = Sim_ID.UdpTelemetry;
-                GlobalData.ConnectionInfo = ConnectionState.Connected;
-                Expect(LedMediatorState.Game, true, 255);
-                ApplicationQuitManager.IsQuitting = true;
-                Expect(LedMediatorState.Quitting, false, 0);
+            master.ChangeDesiredMediatorStateFromUI((int)LedMediatorState.IdleNoEffects);
+            Expect(LedMediatorState.IdleNoEffects, false, 0);
+            Player.IsFocused = false;
+            Expect(LedMediatorState.Background, false, 255);
+            GlobalData.SimRunning = Sim_ID.UdpTelemetry;
+            GlobalData.ConnectionInfo = ConnectionState.Connected;
+            Expect(LedMediatorState.Game, true, 255);
+            ApplicationQuitManager.IsQuitting = true;
+            Expect(LedMediatorState.Quitting, false, 0);
 
-                ApplicationQuitManager.IsQuitting = false;
-                GlobalData.Initialize();
-                LedMediatorMaster.ChangeDesiredMediatorState(LedMediatorState.Idle);
-                SettingsManager.SetEnumSetting(RaceHubSettingsEnum.LedIdleMode, DeviceIdleModeEffect.None);
-                Expect(LedMediatorState.Blank, false, 0);
-                Player.IsFocused = true;
-                Expect(LedMediatorState.IdleNoEffects, false, 0);
-            }
-            finally
-            {
-                Player.IsFocused = true;
-                ApplicationQuitManager.IsQuitting = false;
-                GlobalData.Initialize();
-                Unplug(pedal);
-            }
+            ApplicationQuitManager.IsQuitting = false;
+            GlobalData.Initialize();
+            LedMediatorMaster.ChangeDesiredMediatorState(LedMediatorState.Idle);
+            SettingsManager.SetEnumSetting(RaceHubSettingsEnum.LedIdleMode, DeviceIdleModeEffect.None);
+            Expect(LedMediatorState.Blank, false, 0);
+            Player.IsFocused = true;
+            Expect(LedMediatorState.IdleNoEffects, false, 0);
         }
 
         [Fact]
         public void ProfileWithoutBrightnessKeepsItAndSavedDefaultIsLoadedAtNextStart()
         {
             Build();
-            Scene.Find<Slider>("Leds.IdleBrightness").value = 0.3f;
-            Scene.Find<SliderHandler>("Leds.IdleBrightness").OnPointerUp(null);
+            Slide("Leds.IdleBrightness", 0.3f);
             Profiles.UpdateOrAddProfile(new LEDProfile { id = "Empty" }, true);
             Profiles.UpdateOrAddProfile(Profile("Unset", float.NaN), true);
             Assert.Equal(0.3f, LedMediatorMaster.IdleModeBrightness);

@@ -8,7 +8,6 @@ using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.FirmwareVersions;
 using Host;
 using Mediators.LedRendering;
 using QuavaVex.Services.DAO;
-using QuavaVex.Services.USBHandler;
 using QuavaVex.SimSportsDevices.Devices.Pedals;
 using QuavaVex.SimSportsDevices.Manager;
 using QuavaVex.Utils;
@@ -18,38 +17,21 @@ using Stubs;
 using Stubs.Devices;
 using UnityEngine;
 using Xunit;
+using static Tests.TestSetup;
 using DrawingColor = System.Drawing.Color;
 
 namespace Tests
 {
     public class PedalDeviceTests : IDisposable
     {
-        private readonly TextWriter _console = Console.Out;
-        private readonly StringWriter _log = new StringWriter();
+        private readonly StringWriter _log = CaptureConsole();
         private PedalStandIn _device;
-
-        public PedalDeviceTests()
-        {
-            Console.SetOut(_log);
-        }
 
         public void Dispose()
         {
-            if (_device != null)
-            {
-                // A rebooting pedal comes back first; then everything leaves the bus and the program lets go of it.
-                SpinWait.SpinUntil(() => _device.RebootCount == 0 || _device.IsAttached, 2000);
-                foreach (var device in Usb.Devices)
-                {
-                    Usb.Detach(device);
-                }
-
-                USBDeviceService.CheckForUsbDevices();
-                Player.Run(() => !USBDeviceService.IsCheckingForUsbDevices && GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty &&
-                                 GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty, 5);
-            }
-
-            Console.SetOut(_console);
+            // A rebooting pedal comes back first; then everything leaves the bus and the program lets go of it.
+            SpinWait.SpinUntil(() => _device == null || _device.RebootCount == 0 || _device.IsAttached, 2000);
+            UnplugAll();
         }
 
         private static SimSportsPedal Found()
@@ -63,12 +45,10 @@ namespace Tests
             Player.Reset();
             Scene.BuildCore();
             Scene.Add<SoftwareUpdateManager>("SoftwareUpdateManager");
+            Player.RunFrame();
             _device = new PedalStandIn { FirmwareMajor = 2, FirmwareMinor = 5, FirmwareBuild = 2 };
             configure?.Invoke(_device);
-            Usb.Attach(_device);
-            Player.RunFrame();
-            USBDeviceService.CheckForUsbDevices();
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found() is { Initialized: true }, 10));
+            Plug(_device, () => Found() is { Initialized: true });
             return Found();
         }
 
@@ -77,7 +57,7 @@ namespace Tests
         {
             var done = false;
             pedal.analogService.AddDummyCommandToQueue(() => done = true);
-            Assert.True(SpinWait.SpinUntil(() => done, 5000));
+            WaitFor(() => done);
         }
 
         [Fact]
@@ -144,7 +124,7 @@ namespace Tests
             var service = pedal.PedalGeneralFunctionsService;
             service.SetAbsWithAction(true);
             service.SetFactoryDefaults((byte)SimSportsPedalHardwareId.PreCommonRacingPedals);
-            Assert.True(SpinWait.SpinUntil(() => _device.HardwareId == 3, 2000));
+            WaitFor(() => _device.HardwareId == 3, 2000);
             Assert.False(_device.Abs);
             service.GetHardwareIdWithAction();
             Fence(pedal);
@@ -152,7 +132,7 @@ namespace Tests
             Assert.Equal(0, _device.RebootCount);
 
             service.SetFactoryDefaults((byte)SimSportsPedalHardwareId.Invicta, rebootDevice: true);
-            Assert.True(SpinWait.SpinUntil(() => _device.RebootCount == 1, 2000));
+            WaitFor(() => _device.RebootCount == 1, 2000);
             Assert.Equal(1, _device.HardwareId);
         }
 
@@ -175,11 +155,10 @@ namespace Tests
             var pedal = Connect();
             pedal.PedalGeneralFunctionsService.RebootDeviceWithAction(discardDevice: true);
 
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found() == null, 5));
+            RunUntil(() => Found() == null, 5);
             Assert.Equal(1, _device.RebootCount);
-            Assert.True(SpinWait.SpinUntil(() => _device.IsAttached, 2000));
-            USBDeviceService.CheckForUsbDevices();
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => Found() is { Initialized: true }, 10));
+            WaitFor(() => _device.IsAttached, 2000);
+            Scan(() => Found() is { Initialized: true });
             Assert.NotSame(pedal, Found());
         }
 
@@ -255,9 +234,9 @@ namespace Tests
             pedal.LEDService.SetAllLedsWithAction(useReplacementQueue: false);
             Fence(pedal);
 
-            Assert.True(SpinWait.SpinUntil(() => _device.LedReports == 3, 2000));
+            WaitFor(() => _device.LedReports == 3, 2000);
             var expected = pedal.Leds.Select(l => ConverterUtil.ConvertUnityColorToSystemColor(ColorUnityColorToLEDConversionUtil.GetLEDColor(l.Color)).ToArgb());
-            Assert.True(SpinWait.SpinUntil(() => expected.SequenceEqual(_device.Leds.Select(c => c.ToArgb())), 2000));
+            WaitFor(() => expected.SequenceEqual(_device.Leds.Select(c => c.ToArgb())), 2000);
             Assert.False(buffer.isBeingTransmitted);
         }
 
@@ -292,7 +271,7 @@ namespace Tests
             dao.AddToQueue(() => gate.Wait(30000));
             try
             {
-                Assert.True(SpinWait.SpinUntil(() => dao.QueueCount() == 0, 2000));
+                WaitFor(() => dao.QueueCount() == 0, 2000);
                 dao.SendAllLeds(() => order.Enqueue("led"));
                 dao.AddToUniqueReplacementQueue(UniqueReplacementQueueCommand.GetInput, () => order.Enqueue("stale input"));
                 dao.AddToUniqueReplacementQueue(UniqueReplacementQueueCommand.GetInput, () => order.Enqueue("input"));
@@ -307,7 +286,7 @@ namespace Tests
                 gate.Set();
             }
 
-            Assert.True(SpinWait.SpinUntil(() => order.Count == 3, 5000));
+            WaitFor(() => order.Count == 3);
             Assert.Equal(new[] { "primary", "input", "led" }, order);
             Assert.Equal(500, ran);
             Assert.Contains("queue is over 500 long - action was not added", _log.ToString());

@@ -2,45 +2,30 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Serialization;
 using AwesomeCharts;
 using Host;
 using Mediators.Pedals;
 using QuavaVex.Services.SoftwareUpdate;
-using QuavaVex.Services.USBHandler;
 using QuavaVex.SimSportsDevices.Devices.Pedals;
-using QuavaVex.SimSportsDevices.Manager;
 using Race_Hub_Scripts.SimSportsDevices.DataObjects.Pedals;
 using Race_Hub_Scripts.SimSportsDevices.XML.Pedals;
 using ServicesAndManagers;
 using ServicesAndManagers.ProfileManagers;
-using Stubs;
 using Stubs.Devices;
-using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Tests.TestSetup;
 
 namespace Tests
 {
     public class PedalPanelTests : IDisposable
     {
-        private readonly TextWriter _console = Console.Out;
-        private readonly StringWriter _log = new StringWriter();
+        private StringWriter _log;
         private MediatorPedalsMaster _master;
-        private PedalStandIn _device;
 
-        public PedalPanelTests()
-        {
-            Console.SetOut(_log);
-        }
-
-        public void Dispose()
-        {
-            Unplug();
-            Console.SetOut(_console);
-        }
+        public void Dispose() => UnplugAll();
 
         // A stand-in whose echo of the calibration mode and in-progress flag is wrong, as a faulty pedal's would be.
         private class WrongEchoPedal : PedalStandIn
@@ -56,9 +41,11 @@ namespace Tests
             }
         }
 
-        // The pedals panel on a reset player; open = the panel and its calibration sub-panel shown, as the host starts.
+        // The pedals panel on a reset player, the console captured; open = the panel and its calibration sub-panel
+        // shown, as the host starts.
         private void Build(bool open = true)
         {
+            _log = CaptureConsole();
             Player.Reset();
             Scene.BuildCore(inputLockerMinTime: 0f);
             Scene.Add<SoftwareUpdateManager>("SoftwareUpdateManager");
@@ -71,32 +58,11 @@ namespace Tests
             }
         }
 
-        private PedalStandIn Plug(PedalStandIn device = null, Action<PedalStandIn> configure = null)
+        private static PedalStandIn Plug(PedalStandIn device = null, Action<PedalStandIn> configure = null)
         {
-            _device = device ?? new PedalStandIn();
-            configure?.Invoke(_device);
-            Usb.Attach(_device);
-            USBDeviceService.CheckForUsbDevices();
-            RunUntil(() => MediatorPedalsMaster.pedalFound && !USBDeviceService.IsCheckingForUsbDevices);
-            return _device;
-        }
-
-        private void Unplug()
-        {
-            if (_device == null)
-            {
-                return;
-            }
-            Usb.Detach(_device);
-            USBDeviceService.CheckForUsbDevices();
-            Player.Run(() => !USBDeviceService.IsCheckingForUsbDevices && GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty &&
-                             GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty, 5);
-            _device = null;
-        }
-
-        private static void RunUntil(Func<bool> condition)
-        {
-            Assert.Equal(PlayerExit.Stopped, Player.Run(condition, 10));
+            device ??= new PedalStandIn();
+            configure?.Invoke(device);
+            return TestSetup.Plug(device, () => MediatorPedalsMaster.pedalFound);
         }
 
         // Everything queued on the pedal before this has run, and the frames after it have handed the results on.
@@ -108,23 +74,7 @@ namespace Tests
             Player.RunFrame();
         }
 
-        private static void Click(string name) => Scene.Find<Button>(name).Click();
-
-        private static string Text(string name) => Scene.Find<TMP_Text>(name).text;
-
-        private static bool Active(string name) => Scene.Find<GameObject>(name).activeSelf;
-
         private static float X(string name, bool max) => (max ? Scene.Find<RectTransform>(name).anchorMax : Scene.Find<RectTransform>(name).anchorMin).x;
-
-        // A person drags the slider to the value and lets go.
-        private static void Slide(string name, float value, bool letGo = true)
-        {
-            Scene.Find<Slider>(name).value = value;
-            if (letGo)
-            {
-                Scene.Find<SliderHandler>(name).OnPointerUp(null);
-            }
-        }
 
         private static void Flip(string toggle) => Scene.Find<Toggle>(toggle).isOn = !Scene.Find<Toggle>(toggle).isOn;
 
@@ -408,7 +358,7 @@ namespace Tests
             Slide("Pedals.Throttle.Map.Point50", 0.25f);
             RunUntil(() => device.SavedCount == saved + 2);
             Guid guid = device.ProfileId;
-            Unplug();
+            UnplugAll();
 
             Build();
             Plug(device);
@@ -476,7 +426,7 @@ namespace Tests
             Plug(configure: d => d.CalibrationMode = 1);
             Assert.True(Scene.Find<Toggle>("Pedals.AutomaticCalibration").isOn);
             Assert.True(Active("Pedals.AutomaticCalibration.Visual"));
-            Unplug();
+            UnplugAll();
 
             Build();
             var device = Plug(new WrongEchoPedal());
@@ -486,7 +436,7 @@ namespace Tests
             Assert.Contains("Set Pedal Calibration mode failed - returned mode was Manual instead of Automatic.", _log.ToString());
             Assert.Equal(PedalCalibrationModeType.Manual, MediatorPedalsMaster.CurrentPedal.CalibrationMode);
             Assert.Equal("Calibrate", Text("Pedals.Throttle.Calibrate.Text"));
-            Unplug();
+            UnplugAll();
 
             Build();
             device = Plug(configure: d => d.DateFirmware = true);

@@ -8,48 +8,20 @@ using System.Threading.Tasks;
 using Host;
 using Mediators.LedRendering;
 using QuavaVex.Services.SoftwareUpdate;
-using QuavaVex.Services.USBHandler;
 using QuavaVex.SimSportsDevices.Manager;
 using ServicesAndManagers;
-using Stubs;
 using Stubs.Devices;
 using UnityEngine;
 using Xunit;
+using static Tests.TestSetup;
 
 namespace Tests
 {
     public class QuitTests : IDisposable
     {
-        private readonly List<string> ui = new List<string>();
+        private readonly List<string> ui = CaptureUi();
 
-        public QuitTests()
-        {
-            Player.UiLineWritten += OnUiLine;
-        }
-
-        public void Dispose()
-        {
-            // Everything leaves the bus and the program lets go of it (the editor quit keeps its device lists).
-            foreach (var device in Usb.Devices)
-            {
-                Usb.Detach(device);
-            }
-            USBDeviceService.CheckForUsbDevices();
-            SpinWait.SpinUntil(() => !USBDeviceService.IsCheckingForUsbDevices && GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty
-                                     && GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty, 5000);
-            Player.UiLineWritten -= OnUiLine;
-            ApplicationQuitManager.IsQuitting = false;
-            SoftwareUpdateService.IsUpdatingFirmware = false;
-            Player.IsEditor = false;
-        }
-
-        private void OnUiLine(string line)
-        {
-            lock (ui)
-            {
-                ui.Add(line);
-            }
-        }
+        public void Dispose() => UnplugAll();
 
         // The core scene with an idle LED master (the quit waits on its quit colour only when devices exist);
         // returns the log file, emptied.
@@ -81,11 +53,8 @@ namespace Tests
             Scene.BuildPedalPanel();
             Scene.BuildLeds();
             Scene.Add<SoftwareUpdateManager>("SoftwareUpdateManager");
-            Usb.Attach(pedal);
             Player.RunFrame();
-            USBDeviceService.CheckForUsbDevices();
-            Assert.Equal(PlayerExit.Stopped, Player.Run(found, 10));
-            return pedal;
+            return Plug(pedal, found);
         }
 
         [Fact]
@@ -137,7 +106,7 @@ namespace Tests
             Assert.InRange(watch.Elapsed.TotalSeconds, 1.5, 3);
             Assert.Contains("Force quit on timeout", File.ReadAllText(log));
             // The pedal gives up its initialization on its own and lets go of its threads.
-            Assert.True(SpinWait.SpinUntil(() => device.disposed, 5000));
+            WaitFor(() => device.disposed);
         }
 
         [Fact]

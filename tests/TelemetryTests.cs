@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Threading;
 using Assets.Race_Hub_Scripts.Services.SimData;
 using Host;
 using QuavaVex.Services;
@@ -12,6 +11,7 @@ using QuavaVex.Services.SoftwareUpdate;
 using Stubs.Sim;
 using UnityEngine;
 using Xunit;
+using static Tests.TestSetup;
 
 namespace Tests
 {
@@ -56,8 +56,6 @@ namespace Tests
         }
 
         private static CustomTimes Info(KeyShort key) => (CustomTimes)GlobalSimData.GetValue_Player_InfoDict(key);
-
-        private static void WaitFor(Func<bool> condition, int ms = 5000) => Assert.True(SpinWait.SpinUntil(condition, ms));
 
         [Fact]
         public void GameDataManagerKeepsFirstInstanceStartsSimConnectAndStopsItAtQuit()

@@ -9,7 +9,6 @@ using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects.FirmwareVersions;
-using Host;
 using QuavaVex;
 using QuavaVex.Services;
 using QuavaVex.Services.SoftwareUpdate;
@@ -17,6 +16,7 @@ using QuavaVex.SimSportsDevices;
 using ServicesAndManagers;
 using UnityEngine;
 using Xunit;
+using static Tests.TestSetup;
 
 namespace Tests
 {
@@ -55,7 +55,7 @@ namespace Tests
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(1) };
-                Assert.True(SpinWait.SpinUntil(() =>
+                WaitFor(() =>
                 {
                     try
                     {
@@ -65,7 +65,7 @@ namespace Tests
                     {
                         return false;
                     }
-                }, 10000));
+                }, 10000);
                 InternetConnectionService.CheckInternetConnectionState();
             }
 
@@ -77,23 +77,15 @@ namespace Tests
             }
         }
 
-        // A scene with the core services; the update service's static constructor (once a process) has run.
-        private static void BuildScene()
-        {
-            Player.Reset();
-            Scene.BuildCore(inputLockerMinTime: 0f);
-            SoftwareUpdateService.GetCurrentSoftwareVersion();
-        }
-
         // The check the service's timer starts: through CoroutineHandler and the player loop; returns its log lines.
-        private static List<string> RunUpdateCheck()
+        internal static List<string> RunUpdateCheck()
         {
             ErrorInformer.TakeQueuedLines();
             var done = false;
             var check = (IEnumerator)typeof(SoftwareUpdateService)
                 .GetMethod("CO_CheckForUpdatesToAppAndDevices", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             CoroutineHandler.StartCoroutineExternal(Then(check, () => done = true));
-            Assert.Equal(PlayerExit.Stopped, Player.Run(() => done, 20));
+            RunUntil(() => done, 20);
             return ErrorInformer.TakeQueuedLines();
         }
 
@@ -115,7 +107,7 @@ namespace Tests
             Player.UiLineWritten += onUi;
             try
             {
-                BuildScene();
+                BuildCoreScene();
                 startLines = ErrorInformer.TakeQueuedLines();
                 using (new DownloadServer())
                 {
@@ -158,7 +150,7 @@ namespace Tests
         [Fact]
         public void DeviceFirmwareStateFollowsNewestAndSupportedVersions()
         {
-            BuildScene();
+            BuildCoreScene();
             using (new DownloadServer())
             {
                 RunUpdateCheck();
@@ -179,7 +171,7 @@ namespace Tests
         [Fact]
         public void AppVersionStateByVersionThenBuildNumberAndVersionTexts()
         {
-            BuildScene();
+            BuildCoreScene();
             try
             {
                 using (new DownloadServer())
@@ -214,7 +206,7 @@ namespace Tests
         [Fact]
         public void InstallerDownloadsWithProgressWhenOnlineOnly()
         {
-            BuildScene();
+            BuildCoreScene();
             var progress = new ConcurrentQueue<(float part, bool done)>();
             var failures = 0;
             Action<float, int, bool> onProgress = (part, bytesPerSecond, done) => progress.Enqueue((part, done));
@@ -224,12 +216,12 @@ namespace Tests
                 RunUpdateCheck();
             }
             Assert.NotNull(SoftwareUpdateService.DownloadAndInstallNewestVersion(onProgress, onFailure));
-            Assert.True(SpinWait.SpinUntil(() => failures == 1, 5000));
+            WaitFor(() => failures == 1);
             using (new DownloadServer())
             {
                 // The returned action would start the installer and quit: it is not run here.
                 Assert.NotNull(SoftwareUpdateService.DownloadAndInstallNewestVersion(onProgress, onFailure));
-                Assert.True(SpinWait.SpinUntil(() => progress.Any(p => p.done), 5000));
+                WaitFor(() => progress.Any(p => p.done));
             }
             Assert.Equal(1, failures);
             Assert.Contains(progress, p => !p.done && p.part > 0f);
@@ -242,7 +234,7 @@ namespace Tests
         [Fact]
         public void LegacyFirmwareDownloadSavesHexNamedByFirmwareString()
         {
-            BuildScene();
+            BuildCoreScene();
             // Two layouts: type letters at 7 and 17 around dd.mm.yy at 9, or at 4 and 15 around dd.mm.yy at 7.
             var pedalType = SoftwareUpdateService.GetFirmwareType("SimPed PP25.08.21rF");
             var displayType = SoftwareUpdateService.GetFirmwareType("LCD_V2 05.03.20rB");
