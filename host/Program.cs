@@ -171,7 +171,7 @@ namespace Host
                         break;
                 }
             }
-            catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is FormatException)
+            catch (Exception e) when (e is ArgumentException || e is IndexOutOfRangeException || e is FormatException || e is OverflowException)
             {
                 Console.WriteLine($"Cannot do '{line}': {e.Message}");
             }
@@ -253,7 +253,7 @@ namespace Host
         {
             if (!start)
             {
-                sim?.Stop();
+                sim?.Dispose();
                 sim = null;
                 return;
             }

@@ -34,7 +34,7 @@ namespace Host
 
         public static IEnumerable<string> Names => objects.Keys;
 
-        public static GameObject NewObject(string name, bool active = true)
+        private static GameObject NewObject(string name, bool active = true)
         {
             var gameObject = new GameObject(name);
             gameObject.SetActive(active);
@@ -52,7 +52,7 @@ namespace Host
             return component;
         }
 
-        public static void Set(object target, params (string field, object value)[] fields)
+        private static void Set(object target, params (string field, object value)[] fields)
         {
             foreach (var (name, value) in fields)
             {
@@ -85,9 +85,9 @@ namespace Host
             return gameObject as T ?? gameObject.GetComponent<T>() ?? throw new ArgumentException($"{name} has no {typeof(T).Name}");
         }
 
-        public static TextMeshProUGUI Text(string name) => Add<TextMeshProUGUI>(name);
+        private static TextMeshProUGUI Text(string name) => Add<TextMeshProUGUI>(name);
 
-        public static Button Button(string name) => Add<Button>(name);
+        private static Button Button(string name) => Add<Button>(name);
 
         // The app-wide services every other part of the scene relies on.
         public static void BuildCore(float quitTimeoutSeconds = 5f, float inputLockerMinTime = 2f)
@@ -128,15 +128,10 @@ namespace Host
                 localizer.localizedStrings.Add(Pair(type, new LocalizedString("Devices", type.ToString())));
             }
             Add<LocalizationStringManager>("LocalizationStringManager", ("simDeviceTypeLocalizer", localizer));
-            BuildTelemetry();
+            Add<GameDataManager>("GameDataManager", ("enableGameData", true));
             BuildPedalPanel();
             BuildLeds();
             BuildUpdate();
-        }
-
-        public static GameDataManager BuildTelemetry()
-        {
-            return Add<GameDataManager>("GameDataManager", ("enableGameData", true));
         }
 
         // Update service start and the DFU test object; LibUsbDfuTest runs when its doTest flag is set.
@@ -323,11 +318,25 @@ namespace Host
             Button(name + ".Open").onClick.AddListener(() =>
             {
                 panel.SetActive(true);
-                if (subPanel) master.OnSubPanelEnable(panel); else master.OnPanelEnable();
+                if (subPanel)
+                {
+                    master.OnSubPanelEnable(panel);
+                }
+                else
+                {
+                    master.OnPanelEnable();
+                }
             });
             Button(name + ".Close").onClick.AddListener(() =>
             {
-                if (subPanel) master.OnSubPanelDisable(panel); else master.OnPanelDisable();
+                if (subPanel)
+                {
+                    master.OnSubPanelDisable(panel);
+                }
+                else
+                {
+                    master.OnPanelDisable();
+                }
                 panel.SetActive(false);
             });
         }

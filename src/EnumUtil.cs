@@ -12,7 +12,7 @@ public static class EnumUtil
 
     public static string GetStringFromEnums(List<Enum> enums)
     {
-        return string.Concat(enums.Select(x => x.ToString()));
+        return GetStringFromEnums(enums.ToArray());
     }
 
     public static int EnumToInt<T>(T value) where T : struct, Enum

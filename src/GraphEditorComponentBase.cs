@@ -45,7 +45,7 @@ public class GraphEditorComponentBase : MonoBehaviour
 
     public float GetYValue(float x)
     {
-        return Interpolate(_points.OrderBy(p => p.Position).ToList(), x);
+        return GetYValuesFromExternalEntries(new[] { x }, _points)[0];
     }
 
     public float[] GetYValuesFromExternalEntries(float[] xValues, List<LineEntry> entries)

@@ -6,10 +6,8 @@ using System.Linq;
 using Assets.Race_Hub_Scripts.SimSportsDevices.DataObjects;
 using Mediators;
 using Mediators.Pedals;
-using QuavaVex.SimSportsDevices;
 using QuavaVex.SimSportsDevices.Devices.Pedals;
 using QuavaVex.SimSportsDevices.Manager;
-using Race_Hub_Scripts.SimSportsDevices.DataObjects.Pedals;
 using ServicesAndManagers;
 using ServicesAndManagers.ProfileManagers;
 using UnityEngine;
@@ -153,9 +151,7 @@ public class MediatorPedalsMaster : SingletonMonoBehaviour<MediatorPedalsMaster>
     {
         foreach (SubPanelMediatorBase subPanelMediator in _subPanelMediators)
         {
-            if (subPanelMediator.subPanel == null) continue;
-
-            if (subPanelMediator.subPanel.Equals(subPanel))
+            if (subPanelMediator.subPanel != null && subPanelMediator.subPanel.Equals(subPanel))
             {
                 subPanelMediator.OnSubPanelEnable();
             }
@@ -166,9 +162,7 @@ public class MediatorPedalsMaster : SingletonMonoBehaviour<MediatorPedalsMaster>
     {
         foreach (SubPanelMediatorBase subPanelMediator in _subPanelMediators)
         {
-            if (subPanelMediator.subPanel == null) continue;
-
-            if (subPanelMediator.subPanel.Equals(subPanel))
+            if (subPanelMediator.subPanel != null && subPanelMediator.subPanel.Equals(subPanel))
             {
                 subPanelMediator.OnSubPanelDisable();
             }
@@ -207,15 +201,8 @@ public class MediatorPedalsMaster : SingletonMonoBehaviour<MediatorPedalsMaster>
         {
             return false;
         }
-        if (pedal.MechOverridesContainer.HasOverrides)
-        {
-            return true;
-        }
-
-        SimSportsPedalHardwareId hardwareId = pedal.MechOverridesContainer.HwIdActual;
-        return hardwareId != SimSportsPedalHardwareId.None &&
-               Enum.TryParse(hardwareId.ToString(), out SimDeviceClass hardwareClass) &&
-               hardwareClass != pedal.GetDeviceIdentifier().DeviceClass;
+        return pedal.MechOverridesContainer.HasOverrides ||
+               DeviceUpgradeMediator.FindActivePedalClassFromOverride() != pedal.GetDeviceIdentifier().DeviceClass;
     }
 
     public PedalCalibrationRangeInfo GetPedalPinRangeInfo(PedalPin pin)

@@ -21,7 +21,7 @@ namespace Stubs.Devices
 
         public ulong ImageAddress { get; private set; }
 
-        protected override void StoreSegment(ulong address, byte[] data)
+        protected internal override void StoreSegment(ulong address, byte[] data)
         {
             if (Image == null)
             {
@@ -39,7 +39,7 @@ namespace Stubs.Devices
             ImageAddress = start;
         }
 
-        protected override void Manifest()
+        protected internal override void Manifest()
         {
             Usb.Detach(this);
             UsbStandInDevice application = _applicationDevice?.Invoke();

@@ -3,7 +3,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Text;
-using System.Threading.Tasks;
 
 namespace Stubs.Devices
 {
@@ -45,8 +44,6 @@ namespace Stubs.Devices
         // Reboots into the old STM bootloader (0x0483:0xDF11) instead of the own one (0x2433:0xB100).
         public bool LegacyBootloader { get; set; }
         public DfuBootloaderStandIn Bootloader { get; private set; }
-        public int RebootMs { get; set; } = 100;
-        public int RebootCount { get; private set; }
 
         public string Serial { get; set; } = "PD00000001";
         public byte HardwareId { get; set; } = 1;
@@ -58,7 +55,6 @@ namespace Stubs.Devices
         public byte LedLayout { get; set; } = 1;
         public byte LedCount { get; set; } = 45;
         public byte[] Overrides { get; } = new byte[4];
-        public byte[] OverrideFlags { get; } = new byte[4];
 
         public byte CalibrationMode { get; set; }
         public bool CalibrationInProgress { get; set; }
@@ -204,7 +200,6 @@ namespace Stubs.Devices
                     if (report[2] < Overrides.Length)
                     {
                         Overrides[report[2]] = report[3];
-                        OverrideFlags[report[2]] = report[4];
                     }
 
                     break;
@@ -353,20 +348,11 @@ namespace Stubs.Devices
             }
 
             Array.Fill(Overrides, NotOverridden);
-            Array.Fill(OverrideFlags, (byte)0);
             CalibrationMode = 0;
             CalibrationInProgress = false;
             Abs = false;
             ProfileId = Guid.Empty;
             Rgb = Color.FromArgb(255, 255, 255);
-        }
-
-        // Leaves the bus and comes back, after RebootMs, as the given device (itself, or its bootloader).
-        private void Restart(UsbStandInDevice comeBack)
-        {
-            RebootCount++;
-            Usb.Detach(this);
-            Task.Delay(RebootMs).ContinueWith(_ => Usb.Attach(comeBack));
         }
 
         private static double FollowCurve(byte[] points, double x)

@@ -8,7 +8,7 @@ namespace Stubs.Devices
     public class WheelDisplayStandIn : WinUsbStandInDevice
     {
         // The interface GUID the project enumerates displays by (SimSportsDisplayInWheel).
-        public static readonly Guid DisplayInterfaceGuid = new Guid("4a98fe50-36ce-47f7-8428-84c54c72425f");
+        private static readonly Guid DisplayInterfaceGuid = new Guid("4a98fe50-36ce-47f7-8428-84c54c72425f");
 
         private const int PacketSize = 64;
 

@@ -3,7 +3,6 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Text;
-using System.Threading.Tasks;
 
 namespace Stubs.Devices
 {
@@ -24,7 +23,6 @@ namespace Stubs.Devices
         public bool ReportsFirmware { get; set; } = true;
         public string Serial { get; set; } = "WB00000001";
         public DfuBootloaderStandIn Bootloader { get; }
-        public int RebootMs { get; set; } = 100;
 
         // Lock the list itself while changing or reading it.
         public List<CanNodeStandIn> Nodes { get; } = new List<CanNodeStandIn>();
@@ -64,8 +62,7 @@ namespace Stubs.Devices
                     Encoding.ASCII.GetBytes(Serial).CopyTo(reply, 1);
                     break;
                 case 0x0B:
-                    Usb.Detach(this);
-                    Task.Delay(RebootMs).ContinueWith(_ => Usb.Attach(Bootloader));
+                    Restart(Bootloader);
                     return null;
                 case 0x60:
                     lock (Nodes)

@@ -44,7 +44,7 @@ namespace LibUsbDfu
                 for (int offset = 0; offset < segment.Data.Length; offset += blockSize)
                 {
                     byte[] block = segment.Data.AsSpan(offset, Math.Min(blockSize, segment.Data.Length - offset)).ToArray();
-                    GetAttachedDevice().Store(segment.StartAddress + (ulong)offset, block);
+                    GetAttachedDevice().StoreSegment(segment.StartAddress + (ulong)offset, block);
                     done += block.Length;
                     ReportProgress((int)(done * 100 / total));
                 }
@@ -53,7 +53,7 @@ namespace LibUsbDfu
 
         public void Manifest()
         {
-            GetAttachedDevice().ManifestImage();
+            GetAttachedDevice().Manifest();
         }
 
         public void Close()

@@ -24,15 +24,15 @@ namespace Stubs.Sim
             target = new IPEndPoint(IPAddress.Loopback, port);
         }
 
-        public int SimId { get; set; } = 1;
+        private const int SimId = 1;
+        private const byte SectorCount = 3;
+        private const float TrackLengthM = 1500f;
+        private const int SampleIntervalMs = 30;
+        private const double PitBoxSeconds = 2.0;
+
         public int DriverId { get; set; } = 7;
-        public byte SectorCount { get; set; } = 3;
-        public float TrackLengthM { get; set; } = 1500f;
         // Sim seconds per real second: 10 drives a lap of about 50 s in about 5 s.
         public double TimeScale { get; set; } = 1.0;
-        public int SampleIntervalMs { get; set; } = 30;
-        public double PitBoxSeconds { get; set; } = 2.0;
-        public int LapsCompleted { get; private set; }
 
         public void Start()
         {
@@ -86,7 +86,7 @@ namespace Stubs.Sim
         {
             var clock = Stopwatch.StartNew();
             double last = 0, boxTime = 0, lapTime = 0, distance = 0;
-            LapsCompleted = 0;
+            bool outLap = true;
             while (running)
             {
                 double now = clock.Elapsed.TotalSeconds;
@@ -103,7 +103,7 @@ namespace Stubs.Sim
                 }
                 else
                 {
-                    if (LapsCompleted == 0 && fraction < 0.1)
+                    if (outLap && fraction < 0.1)
                     {
                         pit = PitLane;
                         speed = 60 / 3.6;
@@ -118,7 +118,7 @@ namespace Stubs.Sim
                     {
                         distance -= TrackLengthM;
                         lapTime = 0;
-                        LapsCompleted++;
+                        outLap = false;
                     }
                     fraction = distance / TrackLengthM;
                 }

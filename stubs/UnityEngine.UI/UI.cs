@@ -46,30 +46,8 @@ namespace UnityEngine.UI
         }
 
         private float _value;
-        private float _minValue;
-        private float _maxValue = 1f;
 
         public SliderEvent onValueChanged { get; } = new SliderEvent();
-
-        public float minValue
-        {
-            get => _minValue;
-            set
-            {
-                _minValue = value;
-                Set(_value, true);
-            }
-        }
-
-        public float maxValue
-        {
-            get => _maxValue;
-            set
-            {
-                _maxValue = value;
-                Set(_value, true);
-            }
-        }
 
         public float value
         {
@@ -84,7 +62,7 @@ namespace UnityEngine.UI
 
         private void Set(float input, bool notify)
         {
-            float clamped = Mathf.Clamp(input, _minValue, _maxValue);
+            float clamped = Mathf.Clamp(input, 0f, 1f);
             if (clamped == _value)
             {
                 return;

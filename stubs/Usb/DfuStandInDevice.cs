@@ -17,18 +17,8 @@ namespace Stubs
             return null;
         }
 
-        protected abstract void StoreSegment(ulong address, byte[] data);
+        protected internal abstract void StoreSegment(ulong address, byte[] data);
 
-        protected abstract void Manifest();
-
-        internal void Store(ulong address, byte[] data)
-        {
-            StoreSegment(address, data);
-        }
-
-        internal void ManifestImage()
-        {
-            Manifest();
-        }
+        protected internal abstract void Manifest();
     }
 }

@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 
 namespace Stubs
@@ -10,6 +11,8 @@ namespace Stubs
     public abstract class HidStandInDevice : UsbStandInDevice
     {
         public const int ReportSize = 64;
+
+        private const int RebootMs = 100;
 
         private readonly object _pipeLock = new object();
         private readonly object _writeLock = new object();
@@ -20,6 +23,8 @@ namespace Stubs
         protected HidStandInDevice(string path, int vid, int pid) : base(path, vid, pid)
         {
         }
+
+        public int RebootCount { get; private set; }
 
         public SafeFileHandle Open(FileAccess access)
         {
@@ -68,6 +73,14 @@ namespace Stubs
                 {
                 }
             }
+        }
+
+        // Leaves the bus and comes back, after RebootMs, as the given device (itself, or its bootloader).
+        protected void Restart(UsbStandInDevice comeBack)
+        {
+            RebootCount++;
+            Usb.Detach(this);
+            Task.Delay(RebootMs).ContinueWith(_ => Usb.Attach(comeBack));
         }
 
         protected internal override void OnDetached()

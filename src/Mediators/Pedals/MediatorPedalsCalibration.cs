@@ -47,8 +47,8 @@ namespace Mediators.Pedals
         private bool _isCalibrating;
         
         /// <summary>
-        /// Snapshot of each pin's calibration and deadzone taken when the UI is reset and after each deadzone save, used to tell
-        /// whether a finished slider drag changed anything worth saving.
+        /// Snapshot of each pin's calibration and deadzone taken when the UI is reset and after each deadzone
+        /// save, used to tell whether a finished slider drag changed anything worth saving.
         /// </summary>
         private Dictionary<PedalPin, ReadOnlyAnalogPin> _analogPinsDict = new Dictionary<PedalPin, ReadOnlyAnalogPin>();
 

@@ -30,11 +30,8 @@ namespace Assets.Race_Hub_Scripts.Classes
         public List<int> bestLapNums;
         public List<int>[] bestSectorsLapNums;
 
-        private readonly bool hasOpponentsData;
-
         public DriverRH(int sectorCount, int lapsCompleted, double trackLength, bool hasOpponentsData, PersonalBestData.Unit unit, int resolution, string carClass = null)
         {
-            this.hasOpponentsData = hasOpponentsData;
             laps = new List<Lap> { new Lap(sectorCount) };
             lapsData = new List<int[]>();
             if (trackLength > 0)

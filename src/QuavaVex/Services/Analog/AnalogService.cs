@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using QuavaVex.Services.DAO;
 using QuavaVex.Services.USBHandler;
 using QuavaVex.SimSportsDevices.DataObjects;
@@ -8,7 +9,6 @@ namespace QuavaVex.Services.Analog
 {
     public class AnalogService
     {
-        private const byte GetAnalogOptionsCommand = 0x31;
         private const byte CalibrationsAndDeadzonesSubCommand = 0x0D;
 
         public readonly DeviceUsbCommunicator DAO;
@@ -89,7 +89,7 @@ namespace QuavaVex.Services.Analog
             DAO.AddToQueue(() =>
             {
                 var reply = DAO.SendDataWithReturn(AnalogUtilPIC.CreateGetCalibrationsAndDeadzonesDataPackage(pinNum),
-                    thread => thread.Buffer[2] == GetAnalogOptionsCommand && thread.Buffer[3] == CalibrationsAndDeadzonesSubCommand && thread.Buffer[4] == pinNum);
+                    thread => thread.Buffer[2] == (byte)SubFunctionAnalog.GET_ANALOG_OPT && thread.Buffer[3] == CalibrationsAndDeadzonesSubCommand && thread.Buffer[4] == pinNum);
                 if (reply[0] != (byte)CommunicationResult.Success)
                 {
                     ErrorInformer.AddErrorMessage($"GetCalibrationsAndDeadzones failed in device {DAO.Device.GetDeviceName()} with result: {(CommunicationResult)reply[0]}");
@@ -97,15 +97,13 @@ namespace QuavaVex.Services.Analog
                 }
 
                 var pin = deviceAnalogSettings.AnalogPins[pinNum];
-                pin.CalibrationMax = ReadBigEndian(reply, 5);
-                pin.CalibrationMin = ReadBigEndian(reply, 7);
-                pin.DeadzoneMaxPercent = ReadBigEndian(reply, 9);
-                pin.DeadzoneMinPercent = ReadBigEndian(reply, 11);
+                pin.CalibrationMax = BinaryPrimitives.ReadUInt16BigEndian(reply.AsSpan(5));
+                pin.CalibrationMin = BinaryPrimitives.ReadUInt16BigEndian(reply.AsSpan(7));
+                pin.DeadzoneMaxPercent = BinaryPrimitives.ReadUInt16BigEndian(reply.AsSpan(9));
+                pin.DeadzoneMinPercent = BinaryPrimitives.ReadUInt16BigEndian(reply.AsSpan(11));
                 pin.ResponseCurveActive = reply[13] != 0;
             });
         }
-
-        private static ushort ReadBigEndian(byte[] buffer, int offset) => (ushort)((buffer[offset] << 8) | buffer[offset + 1]);
 
         public void AddDummyCommandToQueue(Action callback)
         {

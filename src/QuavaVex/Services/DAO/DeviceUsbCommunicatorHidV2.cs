@@ -61,7 +61,7 @@ namespace QuavaVex.Services.DAO
             }
         }
 
-        private static byte[] ToReply(CommunicationResult result, byte[] report)
+        internal static byte[] ToReply(CommunicationResult result, byte[] report)
         {
             var reply = new byte[ReportSize + 1];
             reply[0] = (byte)result;
@@ -69,10 +69,10 @@ namespace QuavaVex.Services.DAO
             return reply;
         }
 
-        private static Func<byte[], bool> ById(uint expectedIncomingReportId)
+        internal static Func<byte[], bool> ById(uint expectedIncomingReportId)
             => report => expectedIncomingReportId == UInt32.MaxValue || report[0] == expectedIncomingReportId;
 
-        private static Func<byte[], bool> ByValidation(Func<CommunicationThread, bool> validationFunc)
+        internal static Func<byte[], bool> ByValidation(Func<CommunicationThread, bool> validationFunc)
             => report => validationFunc(new CommunicationThread { Buffer = ToReply(CommunicationResult.Success, report) });
 
         private bool WriteReport(byte[] outBytes, int timeout)

@@ -3,6 +3,7 @@ using MadWizard.WinUSBNet;
 using QuavaVex.Services.DAO.DataObjects;
 using QuavaVex.Services.USBHandler;
 using QuavaVex.SimSportsDevices.Devices;
+using static QuavaVex.Services.DAO.DeviceUsbCommunicatorHidV2;
 
 namespace QuavaVex.Services.DAO
 {
@@ -23,20 +24,6 @@ namespace QuavaVex.Services.DAO
             outPipe = usbDevice.Interfaces[0].OutPipe;
             inPipe = usbDevice.Interfaces[0].InPipe;
         }
-
-        private static byte[] ToReply(CommunicationResult result, byte[] packet)
-        {
-            var reply = new byte[PacketSize + 1];
-            reply[0] = (byte)result;
-            packet?.CopyTo(reply, 1);
-            return reply;
-        }
-
-        private static Func<byte[], bool> ById(uint expectedIncomingReportId)
-            => packet => expectedIncomingReportId == UInt32.MaxValue || packet[0] == expectedIncomingReportId;
-
-        private static Func<byte[], bool> ByValidation(Func<CommunicationThread, bool> validationFunc)
-            => packet => validationFunc(new CommunicationThread { Buffer = ToReply(CommunicationResult.Success, packet) });
 
         private bool WritePacket(byte[] outBytes, int timeout)
         {

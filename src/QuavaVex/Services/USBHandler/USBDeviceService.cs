@@ -106,17 +106,23 @@ namespace QuavaVex.Services.USBHandler
                 TryAddDevice(() =>
                 {
                     var path = hidDevice.DevicePath;
-                    if (IsMatch(SimSportsPedal.PidVidHolders, hidDevice.VendorId, hidDevice.ProductId))
+                    var isPedal = IsMatch(SimSportsPedal.PidVidHolders, hidDevice.VendorId, hidDevice.ProductId);
+                    if (!isPedal && !IsMatch(SimSportsWheelbase.PidVidHolders, hidDevice.VendorId, hidDevice.ProductId))
                     {
-                        return new SimSportsPedal(path, Win32Native.OpenHidDevice(path, FileAccess.Write), Win32Native.OpenHidDevice(path, FileAccess.Read));
+                        return null;
                     }
 
-                    if (IsMatch(SimSportsWheelbase.PidVidHolders, hidDevice.VendorId, hidDevice.ProductId))
+                    // Unplugged since the enumeration: a device built on invalid handles would leave its worker thread running.
+                    var writeHandle = Win32Native.OpenHidDevice(path, FileAccess.Write);
+                    var readHandle = Win32Native.OpenHidDevice(path, FileAccess.Read);
+                    if (writeHandle.IsInvalid || readHandle.IsInvalid)
                     {
-                        return new SimSportsWheelbase(path, Win32Native.OpenHidDevice(path, FileAccess.Write), Win32Native.OpenHidDevice(path, FileAccess.Read));
+                        writeHandle.Dispose();
+                        readHandle.Dispose();
+                        return null;
                     }
 
-                    return null;
+                    return isPedal ? new SimSportsPedal(path, writeHandle, readHandle) : new SimSportsWheelbase(path, writeHandle, readHandle);
                 });
             }
 

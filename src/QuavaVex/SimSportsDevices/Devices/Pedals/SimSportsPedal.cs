@@ -132,21 +132,14 @@ namespace QuavaVex.SimSportsDevices.Devices.Pedals
 
         public void SetActualMechLayout()
         {
-            if (MechLayout == null)
-            {
-                ActualMechLayout = null;
-            }
-            else
-            {
-                ActualMechLayout = MechOverridesContainer.overridesLoaded ? MechOverridesContainer.ApplyTo(MechLayout) : MechLayout;
-            }
+            ActualMechLayout = MechOverridesContainer.overridesLoaded ? MechOverridesContainer.ApplyTo(MechLayout) : MechLayout;
 
             var leds = new List<SimDeviceLed>();
-            if (ActualMechLayout != null && ActualMechLayout.LedLayout != PedalLedLayoutType.LedLayoutNone)
+            if (HasLeds())
             {
                 for (int i = 0; i < ActualMechLayout.LedCount; i++)
                 {
-                    leds.Add(new SimDeviceLed { Color = UnityEngine.Color.black });
+                    leds.Add(new SimDeviceLed());
                 }
             }
 
