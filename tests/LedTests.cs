@@ -9,6 +9,7 @@ using Host;
 using Mediators.LedRendering;
 using QuavaVex.Services;
 using QuavaVex.SimSportsDevices;
+using QuavaVex.SimSportsDevices.Manager;
 using ServicesAndManagers;
 using Stubs;
 using Stubs.Devices;
@@ -205,6 +206,23 @@ namespace Tests
         }
 
         [Fact]
+        public void PedalRemovedReadsAsNotConnectedToTheDevicePage()
+        {
+            Build();
+            Plug();
+            Click("Leds.Open");
+            Click("Leds.Devices.Open");
+            var device = MediatorPedalsMaster.CurrentPedal;
+
+            // The first step of a discard: the event is handled before the dispose has run.
+            GlobalDeviceManager.TryRemoveDevice(device.GetDeviceHashId(), out _);
+            Frames(1);
+            Assert.True(Active("Leds.Page.Override"));
+            device.Dispose();
+            Click("Leds.Devices.Close");
+        }
+
+        [Fact]
         public void J54_DesiredStateFromCodeAndUiBecomesCurrent()
         {
             var master = Build((int)DeviceIdleModeEffect.Breathing);
@@ -262,6 +280,29 @@ namespace Tests
             Assert.True(watch.Elapsed.TotalSeconds < 5, "quit waited for the force-quit timer");
             Assert.True(master.hasSetColorOnQuit);
             Assert.All(pedal.Leds, c => Assert.Equal(0, c.R + c.G + c.B));
+        }
+
+        [Fact]
+        public void PedalFrameRenderedBeforeItsLedsShortenFitsThemAndRenderingGoesOn()
+        {
+            Build();
+            var pedal = Plug();
+            AssertPedalLeds(pedal, 255);
+            var device = MediatorPedalsMaster.CurrentPedal;
+            using (var gate = new System.Threading.ManualResetEventSlim())
+            {
+                device.analogService.AddDummyCommandToQueue(() => gate.Wait(5000));
+                LedMediatorMaster.IdleModeBrightness = 0f;
+                Frames(1);
+                pedal.LedCount = 20;
+                device.PedalGeneralFunctionsService.GetMechLayoutWithAction();
+                gate.Set();
+            }
+            RunUntil(() => pedal.Leds.Take(20).All(c => c.R + c.G + c.B == 0));
+
+            LedMediatorMaster.IdleModeBrightness = 1f;
+            RunUntil(() => pedal.Leds.Take(20).All(c => c.R == 255));
+            Assert.Equal(20, device.Leds.Count);
         }
 
         [Fact]

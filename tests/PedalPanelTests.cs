@@ -345,6 +345,26 @@ namespace Tests
         }
 
         [Fact]
+        public void SavesBeforeThePedalEchoesItsNewProfileIdGoToOneProfile()
+        {
+            Build();
+            var device = Plug();
+            string folder = Path.GetDirectoryName(ProfilePath(Guid.Empty));
+            int files = Directory.Exists(folder) ? Directory.GetFiles(folder).Length : 0;
+            using (var gate = new System.Threading.ManualResetEventSlim())
+            {
+                MediatorPedalsMaster.CurrentPedal.analogService.AddDummyCommandToQueue(() => gate.Wait(5000));
+                MediatorPedalsMaster.SaveSettingsToCurrentPedal();
+                MediatorPedalsMaster.SaveSettingsToCurrentPedal();
+                gate.Set();
+            }
+            RunUntil(() => !_master.IsSaving);
+
+            Assert.Equal(files + 1, Directory.GetFiles(folder).Length);
+            Assert.Equal(device.ProfileId, ReadProfile(device.ProfileId).guid);
+        }
+
+        [Fact]
         public void J46_ProfilesAreStoredAndFoundAgainByTheGameProfileId()
         {
             Build();

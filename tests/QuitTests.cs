@@ -44,8 +44,8 @@ namespace Tests
             return log;
         }
 
-        // The scene with the pedal panel and the LEDs, a pedal stand-in plugged in and found until the condition holds.
-        private static PedalStandIn BuildScene(float quitTimeoutSeconds, PedalStandIn pedal, Func<bool> found)
+        // The scene with the pedal panel and the LEDs, a stand-in plugged in and found until the condition holds.
+        private static T BuildScene<T>(float quitTimeoutSeconds, T device, Func<bool> found) where T : Stubs.UsbStandInDevice
         {
             Player.Reset();
             ApplicationQuitManager.IsQuitting = false;
@@ -54,7 +54,7 @@ namespace Tests
             Scene.BuildLeds();
             Scene.Add<SoftwareUpdateManager>("SoftwareUpdateManager");
             Player.RunFrame();
-            return Plug(pedal, found);
+            return Plug(device, found);
         }
 
         [Fact]
@@ -139,6 +139,36 @@ namespace Tests
             Assert.True(File.Exists(profile));
             Assert.True(pedal.SavedCount > saved);
             Assert.True(device.disposed);
+        }
+
+        // A wheelbase that answers nothing until let go: it stays initializing.
+        private sealed class HeldWheelbase : WheelbaseStandIn
+        {
+            public readonly ManualResetEventSlim Gate = new ManualResetEventSlim();
+
+            protected override byte[] HandleReport(byte[] report)
+            {
+                Gate.Wait(5000);
+                return base.HandleReport(report);
+            }
+        }
+
+        [Fact]
+        public void DeviceInitialisedAfterTheQuitTookTheDeviceListsBringsNoWheelAndIsDisposed()
+        {
+            var wheelbase = new HeldWheelbase();
+            wheelbase.Nodes.Add(new SteeringWheelNodeStandIn());
+            BuildScene(3f, wheelbase, () => !GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty);
+            var device = GlobalDeviceManager.InitializingSimSportsDevices.Values.Single();
+
+            Application.Quit();
+            RunUntil(() => GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty);
+            wheelbase.Gate.Set();
+            WaitFor(() => device.Initialized);
+            Assert.Equal(PlayerExit.Quit, Player.Run(timeoutSeconds: 5));
+
+            Assert.True(device.disposed);
+            Assert.True(GlobalDeviceManager.ConnectedSimSportsDevices.IsEmpty && GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty);
         }
 
         [Fact]

@@ -21,6 +21,13 @@ namespace Mediators.LedRendering
         {
             var buffer = currentBuffer;
             buffer.isBeingTransmitted = true;
+            // The pedal's worker may have shortened its LEDs (SetActualMechLayout) since the frame was rendered.
+            var leds = buffer.GetBuffer();
+            int ledCount = MediatorPedalsMaster.CurrentPedal?.Leds.Count ?? 0;
+            if (leds.Count > ledCount)
+            {
+                leds.RemoveRange(ledCount, leds.Count - ledCount);
+            }
             return buffer;
         }
 

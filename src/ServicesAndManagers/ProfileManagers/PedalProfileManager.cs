@@ -62,6 +62,8 @@ namespace ServicesAndManagers.ProfileManagers
                     {
                         guid = Guid.NewGuid();
                         guidIsNew = true;
+                        // Held until the pedal echoes it, so saves before the echo reach the same profile.
+                        pedal.currentProfileGuid = guid;
                     }
                     container = new PedalProfileXmlContainer(CopyProfile(GetDefaultProfileForPedal(pedal), guid), GetProfilePath(guid));
                     Instance.GetLoadedProfiles().Add(container);

@@ -36,7 +36,11 @@ namespace QuavaVex.SimSportsDevices.Manager
         public static void MoveFromInitializingToConnected(SimSportsDevice device)
         {
             var hashId = device.GetDeviceHashId();
-            InitializingSimSportsDevices.TryRemove(hashId, out _);
+            // A device no longer listed (discarded, or taken by the quit) is not listed again.
+            if (!InitializingSimSportsDevices.TryRemove(hashId, out _))
+            {
+                return;
+            }
             ConnectedSimSportsDevices[hashId] = device;
             RaiseOnMainThread(new DeviceChangedEventArgs(device.GetDeviceIdentifier(), DeviceChangedEventType.Added));
         }
@@ -51,6 +55,8 @@ namespace QuavaVex.SimSportsDevices.Manager
                 return false;
             }
 
+            // Its handlers must not find it connected while its dispose has yet to run.
+            device.connected = false;
             RaiseOnMainThread(new DeviceChangedEventArgs(device.GetDeviceIdentifier(), DeviceChangedEventType.Removed));
             return true;
         }
