@@ -55,15 +55,16 @@ namespace Host
             // `--editor` runs the program as the Unity editor would play it (Application.isEditor).
             Player.IsEditor = args.Contains("--editor");
             Player.PlayerPrefsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unity3d", "RaceHub", "prefs");
-            // Loading the scene prints nothing; what changes once it runs does.
+            // Loading the scene prints nothing; from the first frame on, what the program sets prints (a dialog it opens
+            // while the start page comes up included).
             bool printUi = Player.PrintUi;
             Player.PrintUi = false;
             Scene.BuildAll();
+            Player.PrintUi = printUi;
             // Start of every object, then the start page: the pedals panel with its calibration sub-panel.
             Player.RunFrame();
             Scene.Find<Button>("Pedals.Open").Click();
             Scene.Find<Button>("Pedals.Calibration.Open").Click();
-            Player.PrintUi = printUi;
             // Windows reports a device change to the program once it runs; the program then scans the bus.
             Usb.Changed += USBDeviceService.CheckForUsbDevices;
             wheelbase.Nodes.Add(new SteeringWheelNodeStandIn());
@@ -115,10 +116,10 @@ namespace Host
                         Console.WriteLine("Sliders: " + NamesOf<Slider>());
                         break;
                     case "click":
-                        Scene.Find<Button>(rest).Click();
+                        Usable(Scene.Find<Button>(rest)).Click();
                         break;
                     case "toggle":
-                        Toggle toggle = Scene.Find<Toggle>(rest);
+                        Toggle toggle = Usable(Scene.Find<Toggle>(rest));
                         toggle.isOn = !toggle.isOn;
                         break;
                     case "slide":
@@ -175,12 +176,24 @@ namespace Host
             {
                 Console.WriteLine($"Cannot do '{line}': {e.Message}");
             }
+            // As Unity's event system does with a UI handler that throws: logged, and the program goes on.
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        // As in Unity, a control inactive in the hierarchy, or not interactable itself or through a canvas group
+        // above it, takes no click, toggle or drag.
+        private static T Usable<T>(T control) where T : Selectable
+        {
+            return control.gameObject.activeInHierarchy && control.IsInteractable() ? control : throw new ArgumentException($"{control.name} cannot be used now");
         }
 
         // A person drags the slider, then lets go: every pointer-up handler on it hears that.
         private static void Slide(string name, float value)
         {
-            Scene.Find<Slider>(name).value = value;
+            Usable(Scene.Find<Slider>(name)).value = value;
             foreach (IPointerUpHandler handler in Scene.Find<GameObject>(name).GetComponents<IPointerUpHandler>())
             {
                 handler.OnPointerUp(new PointerEventData());
@@ -239,7 +252,7 @@ namespace Host
             int kind = Array.IndexOf(new[] { "pedals", "wheelbase", "wheel", "display" }, name.ToLowerInvariant());
             var type = kind >= 0 ? SimDeviceType.Pedal + kind : throw new ArgumentException("update pedals, wheelbase, wheel or display");
             Func<List<Enum>, bool> named = identifiers => identifiers.OfType<SimDeviceType>().Last() == type;
-            SimSportsDevice device = GlobalDeviceManager.ConnectedSimSportsDevices.Values.FirstOrDefault(d => d.Initialized && named(d.GetFirmwareIdentifiers()));
+            SimSportsDevice device = GlobalDeviceManager.ConnectedSimSportsDevices.Values.FirstOrDefault(d => named(d.GetFirmwareIdentifiers()));
             if (device != null)
             {
                 device.UpdateFirmware();

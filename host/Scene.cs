@@ -164,9 +164,9 @@ namespace Host
             {
                 string p = "Pedals." + pin;
                 var handler = new PedalCalibrationDataHandler();
-                Set(handler, ("calibrationBarHandler", CalibrationBar(p)));
-                handlers.Add(Pair(pin, handler));
                 buttonGroups.Add(Add<CanvasGroup>(p + ".Buttons"));
+                Set(handler, ("calibrationBarHandler", CalibrationBar(p, buttonGroups.Last())));
+                handlers.Add(Pair(pin, handler));
                 maps.Add(Pair(pin, PedalMap(p)));
             }
 
@@ -213,8 +213,9 @@ namespace Host
             var ledBase = new LedMediatorBase { subPanel = NewObject("Leds.Devices", false) };
             var choice = NewObject("Leds.DeviceChoice", false);
             var pedalsToggle = choice.AddComponent<Toggle>();
-            Set(choice.AddComponent<ToggleGroupHandler>(), ("pedalsToggle", pedalsToggle),
-                ("visualRoot", NewObject("Leds.DeviceChoice.Visual")), ("prefsKey", "LedDeviceChoicePedals"));
+            var choiceVisual = NewObject("Leds.DeviceChoice.Visual");
+            Set(choice.AddComponent<ToggleGroupHandler>(), ("pedalsToggle", Under(choiceVisual.transform, pedalsToggle)),
+                ("visualRoot", choiceVisual), ("prefsKey", "LedDeviceChoicePedals"));
             choice.SetActive(true);
             Set(ledBase, ("_toggleGroupHandler", choice.GetComponent<ToggleGroupHandler>()),
                 ("wheelbaseObjects", NewObject("Leds.WheelbaseObjects", false)), ("wheelbaseToggle", NewObject("Leds.WheelbaseToggle", false)),
@@ -258,17 +259,20 @@ namespace Host
             return master;
         }
 
-        private static CalibrationBarHandler CalibrationBar(string p)
+        // The bar's canvas group holds its sliders and its button group, which holds its buttons.
+        private static CalibrationBarHandler CalibrationBar(string p, CanvasGroup buttons)
         {
+            var group = Add<CanvasGroup>(p + ".Bar.Group");
+            Under(group, buttons);
             var message = Add<CalibrationMessageHandler>(p + ".Message", ("messageText", Text(p + ".Message.Text")), ("titleText", Text(p + ".Message.Title")));
             var images = Enumerable.Range(0, 3).Select(i => Add<Image>(p + ".Area" + i)).ToList();
-            return Add<CalibrationBarHandler>(p + ".Bar", ("bottomSlider", Slider(p + ".InnerDeadzone")), ("topSlider", Slider(p + ".OuterDeadzone")),
-                ("inputSlider", Add<Slider>(p + ".Input")), ("areaImages", images),
-                ("calibrationButton", Button(p + ".Calibrate")), ("cancelButton", Button(p + ".Cancel")),
+            return Add<CalibrationBarHandler>(p + ".Bar", ("bottomSlider", Under(group, Slider(p + ".InnerDeadzone"))),
+                ("topSlider", Under(group, Slider(p + ".OuterDeadzone"))), ("inputSlider", Add<Slider>(p + ".Input")), ("areaImages", images),
+                ("calibrationButton", Under(buttons, Button(p + ".Calibrate"))), ("cancelButton", Under(buttons, Button(p + ".Cancel"))),
                 ("calibrationButtonText", Text(p + ".Calibrate.Text")), ("cancelButtonText", Text(p + ".Cancel.Text")),
                 ("inputValueText", Text(p + ".InputValue")), ("bottomSliderText", Text(p + ".InnerDeadzone.Text")),
                 ("topSliderText", Text(p + ".OuterDeadzone.Text")), ("pedalMapsWarning", NewObject(p + ".MapsWarning", false)),
-                ("canvasGroup", Add<CanvasGroup>(p + ".Bar.Group")), ("subTitleInputText", Text(p + ".SubTitle")),
+                ("canvasGroup", group), ("subTitleInputText", Text(p + ".SubTitle")),
                 ("valueInputSliderText", Text(p + ".InputSliderValue")), ("calibrationMessageHandler", message));
         }
 
@@ -306,7 +310,8 @@ namespace Host
             var gameObject = NewObject(name, false);
             var toggle = gameObject.AddComponent<Toggle>();
             var handler = gameObject.AddComponent<ToggleButtonHandler>();
-            Set(handler, ("toggle", toggle), ("visualRoot", NewObject(name + ".Visual")));
+            var visualRoot = NewObject(name + ".Visual");
+            Set(handler, ("toggle", Under(visualRoot.transform, toggle)), ("visualRoot", visualRoot));
             gameObject.SetActive(true);
             return handler;
         }
@@ -339,6 +344,13 @@ namespace Host
                 }
                 panel.SetActive(false);
             });
+        }
+
+        // Puts the child under the parent, as the scene file's hierarchy does.
+        private static T Under<T>(Component parent, T child) where T : Component
+        {
+            child.transform.parent = parent.transform;
+            return child;
         }
 
         private static SerializableKeyValuePair<TKey, TVal> Pair<TKey, TVal>(TKey key, TVal val)

@@ -450,12 +450,12 @@ namespace Tests
 
             Build();
             var device = Plug(new WrongEchoPedal());
-            Flip("Pedals.AutomaticCalibration");
             Click("Pedals.Throttle.Calibrate");
             RunUntil(() => _log.ToString().Contains("Failed to set pedals calibration in progress"));
-            Assert.Contains("Set Pedal Calibration mode failed - returned mode was Manual instead of Automatic.", _log.ToString());
-            Assert.Equal(PedalCalibrationModeType.Manual, MediatorPedalsMaster.CurrentPedal.CalibrationMode);
             Assert.Equal("Calibrate", Text("Pedals.Throttle.Calibrate.Text"));
+            Flip("Pedals.AutomaticCalibration");
+            RunUntil(() => _log.ToString().Contains("Set Pedal Calibration mode failed - returned mode was Manual instead of Automatic."));
+            Assert.Equal(PedalCalibrationModeType.Manual, MediatorPedalsMaster.CurrentPedal.CalibrationMode);
             UnplugAll();
 
             Build();

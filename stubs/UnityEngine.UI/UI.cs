@@ -20,6 +20,22 @@ namespace UnityEngine.UI
                 UiRenderer.Write(this, "interactable", value);
             }
         }
+
+        // Its own flag and every enabled canvas group on it or above it.
+        public bool IsInteractable()
+        {
+            for (Transform level = transform; level != null; level = level.parent)
+            {
+                foreach (CanvasGroup group in level.gameObject.GetComponents<CanvasGroup>())
+                {
+                    if (group.enabled && !group.interactable)
+                    {
+                        return false;
+                    }
+                }
+            }
+            return interactable;
+        }
     }
 
     public class Button : Selectable
@@ -32,7 +48,7 @@ namespace UnityEngine.UI
 
         public void Click()
         {
-            if (gameObject.activeSelf && interactable)
+            if (gameObject.activeInHierarchy && IsInteractable())
             {
                 onClick.Invoke();
             }

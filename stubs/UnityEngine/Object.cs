@@ -88,6 +88,8 @@ namespace UnityEngine
 
         public bool activeSelf => _active;
 
+        public bool activeInHierarchy => _active && (_transform.parent == null || _transform.parent.gameObject.activeInHierarchy);
+
         public Transform transform => _transform;
 
         public void SetActive(bool value)
@@ -120,6 +122,7 @@ namespace UnityEngine
                     if (_transform != null)
                     {
                         newTransform.positionValue = _transform.positionValue;
+                        newTransform.parent = _transform.parent;
                         components.Remove(_transform);
                     }
                     _transform = newTransform;
@@ -206,6 +209,8 @@ namespace UnityEngine
     public class Transform : Component
     {
         internal Vector3 positionValue;
+
+        public Transform parent { get; set; }
 
         public Vector3 position
         {
