@@ -156,7 +156,8 @@ namespace Tests
             pedal.PedalGeneralFunctionsService.RebootDeviceWithAction(discardDevice: true);
 
             RunUntil(() => Found() == null, 5);
-            Assert.Equal(1, _device.RebootCount);
+            // The stand-in handles the reboot on its own thread.
+            WaitFor(() => _device.RebootCount == 1, 2000);
             WaitFor(() => _device.IsAttached, 2000);
             Scan(() => Found() is { Initialized: true });
             Assert.NotSame(pedal, Found());

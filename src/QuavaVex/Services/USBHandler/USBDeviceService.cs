@@ -266,13 +266,19 @@ namespace QuavaVex.Services.USBHandler
 
                     foreach (var node in newNodes)
                     {
-                        var wheel = new SimSportsSteeringWheelWithDisplay(wheelbase.GetDeviceUSBPath() + "/can/" + node.CanNodeId, node, wheelbase.DeviceCommunicator);
+                        SimSportsSteeringWheelWithDisplay wheel;
                         lock (wheelbase.ConnectedCanDevices)
                         {
+                            // A wheelbase no longer listed (discarded, or taken by the quit) gets no new device to let go of.
+                            if (!GlobalDeviceManager.ConnectedSimSportsDevices.ContainsKey(wheelbase.GetDeviceHashId()))
+                            {
+                                break;
+                            }
+                            wheel = new SimSportsSteeringWheelWithDisplay(wheelbase.GetDeviceUSBPath() + "/can/" + node.CanNodeId, node, wheelbase.DeviceCommunicator);
                             wheelbase.ConnectedCanDevices.Add(wheel);
+                            GlobalDeviceManager.InitializingSimSportsDevices[wheel.GetDeviceHashId()] = wheel;
                         }
 
-                        GlobalDeviceManager.InitializingSimSportsDevices[wheel.GetDeviceHashId()] = wheel;
                         wheel.Initialize();
                     }
 
