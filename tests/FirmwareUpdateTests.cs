@@ -102,7 +102,7 @@ namespace Tests
             Assert.Equal(0x0800_8000UL, standIn.Bootloader.ImageAddress);
             Assert.Contains("[ui] InputLocker.Root.active = true", ui);
             Assert.Contains("[ui] InputLocker.LoadingBar.value = 1", ui);
-            Assert.True(pedal.disposed);
+            WaitFor(() => pedal.disposed);
             RunUntil(() => Found<SimSportsPedal>() != null);
             Assert.Contains(ErrorInformer.TakeQueuedLines(), l => l.EndsWith("Firmware Download Progress: 100"));
         }

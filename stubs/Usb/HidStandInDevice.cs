@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Win32.SafeHandles;
 
 namespace Stubs
@@ -80,7 +79,12 @@ namespace Stubs
         {
             RebootCount++;
             Usb.Detach(this);
-            Task.Delay(RebootMs).ContinueWith(_ => Usb.Attach(comeBack));
+            // On a thread of its own: a device's reboot does not wait for the thread pool, which the program's blocking tasks can hold up.
+            new Thread(() =>
+            {
+                Thread.Sleep(RebootMs);
+                Usb.Attach(comeBack);
+            }) { IsBackground = true }.Start();
         }
 
         protected internal override void OnDetached()
