@@ -216,7 +216,9 @@ namespace QuavaVex.Services.USBHandler
                     continue;
                 }
 
+                // Gone from the bus: a device plugged back at its path is found, even while this one's dispose still runs.
                 device.DiscardDeviceInstance();
+                RemoveExistingWinUsbDevice(device);
             }
 
             foreach (var entry in GlobalDeviceManager.BootloaderDevices)
@@ -300,7 +302,12 @@ namespace QuavaVex.Services.USBHandler
 
         public static void RemoveExistingWinUsbDevice(SimSportsDevice device)
         {
-            WinUsbDevicePaths.TryRemove(device.GetDeviceUSBPath(), out _);
+            // The entry stays with a newer instance at the same path (plugged back before this one's dispose ended).
+            var hashId = device.GetDeviceHashId();
+            if (!GlobalDeviceManager.ConnectedSimSportsDevices.ContainsKey(hashId) && !GlobalDeviceManager.InitializingSimSportsDevices.ContainsKey(hashId))
+            {
+                WinUsbDevicePaths.TryRemove(device.GetDeviceUSBPath(), out _);
+            }
         }
     }
 }
