@@ -98,7 +98,7 @@ namespace QuavaVex.Services.USBHandler
             foreach (var hidDevice in hidDevices)
             {
                 var hashId = hidDevice.DevicePath.GetHashCode();
-                if (GlobalDeviceManager.ConnectedSimSportsDevices.ContainsKey(hashId) || GlobalDeviceManager.InitializingSimSportsDevices.ContainsKey(hashId))
+                if (IsListed(hashId))
                 {
                     continue;
                 }
@@ -173,6 +173,11 @@ namespace QuavaVex.Services.USBHandler
             }
 
             DetectConnectedCanDevices();
+        }
+
+        private static bool IsListed(int hashId)
+        {
+            return GlobalDeviceManager.ConnectedSimSportsDevices.ContainsKey(hashId) || GlobalDeviceManager.InitializingSimSportsDevices.ContainsKey(hashId);
         }
 
         private static bool IsMatch(IEnumerable<PidVidHolder> holders, int vid, int pid)
@@ -303,8 +308,7 @@ namespace QuavaVex.Services.USBHandler
         public static void RemoveExistingWinUsbDevice(SimSportsDevice device)
         {
             // The entry stays with a newer instance at the same path (plugged back before this one's dispose ended).
-            var hashId = device.GetDeviceHashId();
-            if (!GlobalDeviceManager.ConnectedSimSportsDevices.ContainsKey(hashId) && !GlobalDeviceManager.InitializingSimSportsDevices.ContainsKey(hashId))
+            if (!IsListed(device.GetDeviceHashId()))
             {
                 WinUsbDevicePaths.TryRemove(device.GetDeviceUSBPath(), out _);
             }
