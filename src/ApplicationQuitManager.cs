@@ -126,12 +126,15 @@ public class ApplicationQuitManager : SingletonMonoBehaviour<ApplicationQuitMana
         }
         
         List<SimSportsDevice> devices = new List<SimSportsDevice>();
-        devices.AddRange(GlobalDeviceManager.ConnectedSimSportsDevices.Values);
-        devices.AddRange(GlobalDeviceManager.InitializingSimSportsDevices.Values);
-        // The device lists are cleared so that no other code keeps using these devices while they
-        // are released.
-        GlobalDeviceManager.ConnectedSimSportsDevices.Clear();
-        GlobalDeviceManager.InitializingSimSportsDevices.Clear();
+        lock (GlobalDeviceManager.ListsLock)
+        {
+            devices.AddRange(GlobalDeviceManager.ConnectedSimSportsDevices.Values);
+            devices.AddRange(GlobalDeviceManager.InitializingSimSportsDevices.Values);
+            // The device lists are cleared so that no other code keeps using these devices while they
+            // are released.
+            GlobalDeviceManager.ConnectedSimSportsDevices.Clear();
+            GlobalDeviceManager.InitializingSimSportsDevices.Clear();
+        }
         
         // When there are no devices, this wait is skipped even if the quit color was never set.
         while (!SingletonMonoBehaviour<LedMediatorMaster>.Instance.hasSetColorOnQuit && devices.Any())

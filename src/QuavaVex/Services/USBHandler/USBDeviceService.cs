@@ -273,17 +273,24 @@ namespace QuavaVex.Services.USBHandler
 
                     foreach (var node in newNodes)
                     {
-                        SimSportsSteeringWheelWithDisplay wheel;
+                        var wheel = new SimSportsSteeringWheelWithDisplay(wheelbase.GetDeviceUSBPath() + "/can/" + node.CanNodeId, node, wheelbase.DeviceCommunicator);
+                        bool listed;
                         lock (wheelbase.ConnectedCanDevices)
+                        lock (GlobalDeviceManager.ListsLock)
                         {
-                            // A wheelbase no longer listed (discarded, or taken by the quit) gets no new device to let go of.
-                            if (!GlobalDeviceManager.ConnectedSimSportsDevices.ContainsKey(wheelbase.GetDeviceHashId()))
+                            // A wheelbase no longer listed (discarded, or taken by the quit) is not given the wheel.
+                            listed = GlobalDeviceManager.ConnectedSimSportsDevices.ContainsKey(wheelbase.GetDeviceHashId());
+                            if (listed)
                             {
-                                break;
+                                wheelbase.ConnectedCanDevices.Add(wheel);
+                                GlobalDeviceManager.InitializingSimSportsDevices[wheel.GetDeviceHashId()] = wheel;
                             }
-                            wheel = new SimSportsSteeringWheelWithDisplay(wheelbase.GetDeviceUSBPath() + "/can/" + node.CanNodeId, node, wheelbase.DeviceCommunicator);
-                            wheelbase.ConnectedCanDevices.Add(wheel);
-                            GlobalDeviceManager.InitializingSimSportsDevices[wheel.GetDeviceHashId()] = wheel;
+                        }
+
+                        if (!listed)
+                        {
+                            wheel.Dispose();
+                            break;
                         }
 
                         wheel.Initialize();

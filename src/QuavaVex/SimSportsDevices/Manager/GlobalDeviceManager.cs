@@ -25,6 +25,9 @@ namespace QuavaVex.SimSportsDevices.Manager
             new SimSportsBootloaderWheelBase(null, null)
         };
 
+        // Held around every move into the device lists and the quit's take-and-clear of them.
+        public static readonly object ListsLock = new object();
+
         public static ConcurrentDictionary<int, SimSportsDevice> ConnectedSimSportsDevices { get; } = new ConcurrentDictionary<int, SimSportsDevice>();
 
         public static ConcurrentDictionary<int, SimSportsDevice> InitializingSimSportsDevices { get; } = new ConcurrentDictionary<int, SimSportsDevice>();
@@ -36,12 +39,15 @@ namespace QuavaVex.SimSportsDevices.Manager
         public static void MoveFromInitializingToConnected(SimSportsDevice device)
         {
             var hashId = device.GetDeviceHashId();
-            // A device no longer listed (discarded, or taken by the quit) is not listed again.
-            if (!InitializingSimSportsDevices.TryRemove(hashId, out _))
+            lock (ListsLock)
             {
-                return;
+                // A device no longer listed (discarded, or taken by the quit) is not listed again.
+                if (!InitializingSimSportsDevices.TryRemove(hashId, out _))
+                {
+                    return;
+                }
+                ConnectedSimSportsDevices[hashId] = device;
             }
-            ConnectedSimSportsDevices[hashId] = device;
             RaiseOnMainThread(new DeviceChangedEventArgs(device.GetDeviceIdentifier(), DeviceChangedEventType.Added));
         }
 
