@@ -292,6 +292,16 @@ namespace Tests
             Assert.Equal(500, ran);
             Assert.Contains("queue is over 500 long - action was not added", _log.ToString());
 
+            // A throwing specified or queued action is logged; the worker goes on and is not left busy.
+            dao.SetExecuteSpecifiedAction(() =>
+            {
+                dao.UnsetExecuteSpecifiedAction();
+                throw new InvalidOperationException();
+            });
+            Fence(pedal);
+            dao.AddToQueue(() => throw new InvalidOperationException());
+            WaitFor(dao.IsQueueEmptyAndTasksDone);
+
             var watch = Stopwatch.StartNew();
             dao.Dispose();
             Assert.True(watch.ElapsedMilliseconds < 1200);
@@ -373,7 +383,7 @@ namespace Tests
             Assert.Null(AnalogUtilPIC.CreateGetAnalogmodeDataPackage(0));
             Assert.Equal(new byte[] { 2, 0x31, 0x06, 1 }, AnalogUtilPIC.CreateGetAnalogmodeDataPackage(1));
             Assert.Null(AnalogUtilPIC.CreateGetCalibrationMaxDataPackage(-1));
-            Assert.Equal(new byte[] { 2, 0x30, 0x04, 1, 0x12, 0x34 }, AnalogUtilPIC.CreateSetCalibrationMaxDataPackage(1, 0x1234));
+            Assert.Equal(new byte[] { 2, 0x30, 0x03, 1, 0x12, 0x34 }, AnalogUtilPIC.CreateSetCalibrationMaxDataPackage(1, 0x1234));
             Assert.Equal(100, AnalogUtilPIC.CreateSetResponseCurveValueDataPackage(0, 3, 150)[5]);
             Assert.Equal(0, AnalogUtilPIC.CreateSetResponseCurveValueDataPackage(0, 3, -5)[5]);
             Assert.Equal(new byte[] { 2, 0x30, 0x0D, 2, 0x03, 0xE8, 0, 1, 0, 2, 0, 3, 1 },

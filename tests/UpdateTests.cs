@@ -91,7 +91,8 @@ namespace Tests
 
         private static IEnumerator Then(IEnumerator routine, Action after)
         {
-            yield return routine;
+            // As a coroutine of its own, so that a check ended by an exception is waited for too.
+            yield return UnityEngine.Object.FindObjectOfType<CoroutineHandler>().StartCoroutine(routine);
             after();
         }
 
@@ -116,6 +117,13 @@ namespace Tests
                     Assert.Contains(lines, l => l.Contains("Local version is : 1.0.0 Online version is: 1.1.0"));
                     Assert.Contains(lines, l => l.EndsWith("Checked for software updates"));
                     Assert.DoesNotContain(lines, l => l.Contains("ERROR"));
+
+                    // A version file that does not parse ends that check; the next one runs.
+                    var versionFile = Path.Combine(Root, "downloads", "racehub", "currentswversion.txt");
+                    File.WriteAllText(versionFile, "1.1.x");
+                    Assert.Contains(RunUpdateCheck(), l => l.Contains("Error while parsing online SW version: 1.1.x"));
+                    File.WriteAllText(versionFile, "1.1.0");
+                    Assert.Contains(RunUpdateCheck(), l => l.Contains("Online version is: 1.1.0"));
                 }
                 if (firstRun)
                 {

@@ -224,7 +224,7 @@ namespace Stubs.Devices
             return reply;
         }
 
-        // Sub-commands as the project's builders name them (set 0x03 = calibration minimum, 0x04 = maximum).
+        // Sub-commands as the project's builders name them (0x03 = calibration maximum, 0x04 = minimum).
         private void SetAnalogOption(byte[] report)
         {
             int pin = report[3];
@@ -232,10 +232,10 @@ namespace Stubs.Devices
             switch (report[2])
             {
                 case 0x03 when pin < Pins:
-                    CalibrationMin[pin] = value;
+                    CalibrationMax[pin] = value;
                     break;
                 case 0x04 when pin < Pins:
-                    CalibrationMax[pin] = value;
+                    CalibrationMin[pin] = value;
                     break;
                 case 0x0B when pin < Pins:
                     DeadzoneMax[pin] = value;

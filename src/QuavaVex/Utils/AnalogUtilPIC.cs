@@ -103,7 +103,7 @@ namespace QuavaVex.Utils
             byte[] valueBytes = Convert16BitToBytes(value);
             // The 16-bit value follows the pin byte, high byte first, for 6 bytes in all. The same
             // layout applies to the other single-value setters below.
-            return CreateCommandPackage(ZERO_INDEXED, pinNum, 0x02, 0x30, 0x04, (byte)pinNum, valueBytes[0], valueBytes[1]);
+            return CreateCommandPackage(ZERO_INDEXED, pinNum, 0x02, 0x30, 0x03, (byte)pinNum, valueBytes[0], valueBytes[1]);
         }
         /// <summary>
         /// Provides the HID command package to set the minimum calibration value in the flash for the specified pin number's index.
@@ -114,7 +114,7 @@ namespace QuavaVex.Utils
         public static byte[] CreateSetCalibrationMinDataPackage(int pinNum, ushort value)
         {
             byte[] valueBytes = Convert16BitToBytes(value);
-            return CreateCommandPackage(ZERO_INDEXED, pinNum, 0x02, 0x30, 0x03, (byte)pinNum, valueBytes[0], valueBytes[1]);
+            return CreateCommandPackage(ZERO_INDEXED, pinNum, 0x02, 0x30, 0x04, (byte)pinNum, valueBytes[0], valueBytes[1]);
         }
         /// <summary>
         /// Provides the HID command package to set the maximum deadzone value in the flash for the specified pin number's index.

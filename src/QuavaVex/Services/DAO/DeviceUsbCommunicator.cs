@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -40,7 +41,7 @@ namespace QuavaVex.Services.DAO
         
         protected Thread thread;
 
-        protected System.Collections.Generic.Queue<Action> Queue;
+        protected ConcurrentQueue<Action> Queue;
 
 
         
@@ -75,6 +76,7 @@ namespace QuavaVex.Services.DAO
 
         private int LastHostedDeviceIndex;
         private bool CheckedOwnQueues;
+        private bool isHosted;
 
 
         public DeviceUsbCommunicator(string usbPath, SimSportsDevice device, int queueSleepTime = 1, bool clearLedActionSet = true)
@@ -83,7 +85,7 @@ namespace QuavaVex.Services.DAO
             Device = device;
             QueueSleepTime = queueSleepTime;
             _clearLedActionSet = clearLedActionSet;
-            Queue = new Queue<Action>(500);
+            Queue = new ConcurrentQueue<Action>();
 
             hostedDeviceCommunicators.Add(this);
 
@@ -94,15 +96,21 @@ namespace QuavaVex.Services.DAO
 
         public void AddHostedDevice(DeviceUsbCommunicator communicator)
         {
-            hostedDeviceCommunicators.Add(communicator);
+            lock (hostedDeviceCommunicators)
+                hostedDeviceCommunicators.Add(communicator);
+            communicator.isHosted = true;
         }
 
         public void RemoveHostedDevice(DeviceUsbCommunicator communicator)
         {
-            if (!hostedDeviceCommunicators.Contains(communicator))
-                return;
+            lock (hostedDeviceCommunicators)
+            {
+                if (!hostedDeviceCommunicators.Contains(communicator))
+                    return;
 
-            hostedDeviceCommunicators.Remove(communicator);
+                hostedDeviceCommunicators.Remove(communicator);
+            }
+            communicator.isHosted = false;
         }
 
         public virtual void AddToQueue(Action action)
@@ -177,24 +185,27 @@ namespace QuavaVex.Services.DAO
 
         private void SetCommunicatorToExecuteFrom()
         {
-            while (true)
+            lock (hostedDeviceCommunicators)
             {
-                // Round-robin: each pass of the worker moves to the next hosted communicator, so
-                // one busy device cannot starve the others. Null entries are dropped in place and
-                // the index wraps to 0.
-                LastHostedDeviceIndex++;
-                if (LastHostedDeviceIndex >= hostedDeviceCommunicators.Count) LastHostedDeviceIndex = 0;
-                if (hostedDeviceCommunicators[LastHostedDeviceIndex] != null)
+                while (true)
                 {
-                    break;
+                    // Round-robin: each pass of the worker moves to the next hosted communicator, so
+                    // one busy device cannot starve the others. Null entries are dropped in place and
+                    // the index wraps to 0.
+                    LastHostedDeviceIndex++;
+                    if (LastHostedDeviceIndex >= hostedDeviceCommunicators.Count) LastHostedDeviceIndex = 0;
+                    if (hostedDeviceCommunicators[LastHostedDeviceIndex] != null)
+                    {
+                        break;
+                    }
+
+                    hostedDeviceCommunicators.RemoveAt(LastHostedDeviceIndex);
                 }
 
-                hostedDeviceCommunicators.RemoveAt(LastHostedDeviceIndex);
-            }
-
-            if (hostedDeviceCommunicators.Count != 0)
-            {
-                currentCommunicatorToExecuteFrom = hostedDeviceCommunicators[LastHostedDeviceIndex];
+                if (hostedDeviceCommunicators.Count != 0)
+                {
+                    currentCommunicatorToExecuteFrom = hostedDeviceCommunicators[LastHostedDeviceIndex];
+                }
             }
         }
 
@@ -232,40 +243,48 @@ namespace QuavaVex.Services.DAO
                 if (!DebugManager.IsPlaying)
                     return;
 
-                // A halt keeps reading from the device instead of sending, so incoming reports are
-                // drained during the halt. Example: HaltQueueExecutionForTime(2.5f) loops about
-                // 250 times at 10 ms each.
-                while ((DateTime.Now - dateTimeAtHaltRequest).TotalSeconds < timeToHaltFor)
+                // A hosted communicator's queues are run by its host's worker, so its own stands aside.
+                if (isHosted)
                 {
-                    ReadData();
-                    Thread.Sleep(10);
+                    Thread.Sleep(QueueSleepTime);
+                    continue;
                 }
 
-                // Direct sends and firmware updates own the device. The worker spins here and
-                // reports itself paused until both end.
-                while ((isSendingDirect || SoftwareUpdateService.IsUpdatingFirmware) && DebugManager.IsPlaying)
-                {
-                    ExecutionThreadPaused = true;
-                    Thread.Sleep(1);
-                }
-                if (ExecutionThreadPaused)
-                    ExecutionThreadPaused = false;
-
-                // Runs the specified action over and over, without checking the queues or
-                // disposal, until UnsetExecuteSpecifiedAction clears the flag.
-                while (_executeSpecifiedAction)
-                    _specifiedAction();
-
-                SetCommunicatorToExecuteFrom();
-
-                // The state is read from the chosen communicator's queues, not this one's, so a
-                // hosted device's work runs on this thread.
-                QueueExecutionState = currentCommunicatorToExecuteFrom.CheckExecutionState();
-
-                // An exception from one action is logged, and the loop goes on with the next pass,
-                // so a single failing command does not kill the worker.
+                // An exception from a halt read, the specified action or one queued action is logged,
+                // and the loop goes on with the next pass, so a single failing command does not kill
+                // the worker.
                 try
                 {
+                    // A halt keeps reading from the device instead of sending, so incoming reports are
+                    // drained during the halt. Example: HaltQueueExecutionForTime(2.5f) loops about
+                    // 250 times at 10 ms each.
+                    while ((DateTime.Now - dateTimeAtHaltRequest).TotalSeconds < timeToHaltFor)
+                    {
+                        ReadData();
+                        Thread.Sleep(10);
+                    }
+
+                    // Direct sends and firmware updates own the device. The worker spins here and
+                    // reports itself paused until both end.
+                    while ((isSendingDirect || SoftwareUpdateService.IsUpdatingFirmware) && DebugManager.IsPlaying)
+                    {
+                        ExecutionThreadPaused = true;
+                        Thread.Sleep(1);
+                    }
+                    if (ExecutionThreadPaused)
+                        ExecutionThreadPaused = false;
+
+                    // Runs the specified action over and over, without checking the queues or
+                    // disposal, until UnsetExecuteSpecifiedAction clears the flag.
+                    while (_executeSpecifiedAction)
+                        _specifiedAction();
+
+                    SetCommunicatorToExecuteFrom();
+
+                    // The state is read from the chosen communicator's queues, not this one's, so a
+                    // hosted device's work runs on this thread.
+                    QueueExecutionState = currentCommunicatorToExecuteFrom.CheckExecutionState();
+
                     switch (QueueExecutionState)
                     {
                         case QueueExecutionState.PrimaryQueue:
@@ -288,7 +307,7 @@ namespace QuavaVex.Services.DAO
                 }
                 catch (Exception e)
                 {
-                    ErrorInformer.AddErrorMessage("Error while executing from queue of device " + currentCommunicatorToExecuteFrom.Device.GetDeviceName());
+                    ErrorInformer.AddErrorMessage("Error while executing from queue of device " + (currentCommunicatorToExecuteFrom ?? this).Device.GetDeviceName());
                     ErrorInformer.AddException(e);
                 }
             }
@@ -296,15 +315,19 @@ namespace QuavaVex.Services.DAO
 
         protected void ExecuteFromReplacementQueue()
         {
-            // The busy flag is set before the early return, so it stays true if disposal or
-            // disconnection is seen here.
-            isSendingFromQueue = true;
             if (disposePending || Device?.connected == false)
                 return;
 
-            var action = currentCommunicatorToExecuteFrom.UniqueReplacementQueue.Dequeue();
-            action?.Invoke();
-            isSendingFromQueue = false;
+            isSendingFromQueue = true;
+            try
+            {
+                var action = currentCommunicatorToExecuteFrom.UniqueReplacementQueue.Dequeue();
+                action?.Invoke();
+            }
+            finally
+            {
+                isSendingFromQueue = false;
+            }
         }
 
         protected void ExecutePrimaryQueueAction()
@@ -313,20 +336,24 @@ namespace QuavaVex.Services.DAO
                 return;
 
             isSendingFromQueue = true;
-
-            var action = currentCommunicatorToExecuteFrom.Queue.Dequeue();
-            action?.Invoke();
-
-            isSendingFromQueue = false;
+            try
+            {
+                currentCommunicatorToExecuteFrom.Queue.TryDequeue(out var action);
+                action?.Invoke();
+            }
+            finally
+            {
+                isSendingFromQueue = false;
+            }
         }
 
         private void ExecuteLedAction()
         {
-            currentCommunicatorToExecuteFrom._ledAction();
-
             // With clearLedActionSet true (the default), the LED action runs once per SendAllLeds
-            // call. With false it stays set and repeats whenever the queues are idle.
+            // call. With false it stays set and repeats whenever the queues are idle. The flag is
+            // cleared before the run, so a SendAllLeds during the run is not lost.
             currentCommunicatorToExecuteFrom._ledActionSet = !currentCommunicatorToExecuteFrom._clearLedActionSet;
+            currentCommunicatorToExecuteFrom._ledAction();
         }
 
         public virtual bool IsQueueEmptyAndTasksDone()

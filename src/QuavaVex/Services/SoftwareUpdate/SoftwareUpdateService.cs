@@ -256,8 +256,12 @@ namespace QuavaVex.Services.SoftwareUpdate {
             }
 
             
-            CheckForUpdatesToAppAndDevices();
-            _isSearchingForUpdates = false;
+            try {
+                CheckForUpdatesToAppAndDevices();
+            }
+            finally {
+                _isSearchingForUpdates = false;
+            }
         }
 
         private static void CheckForUpdatesToAppAndDevices() {
