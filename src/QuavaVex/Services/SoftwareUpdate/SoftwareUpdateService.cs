@@ -36,7 +36,7 @@ namespace QuavaVex.Services.SoftwareUpdate {
         public static Version OnlineVersion { get; private set; }
 
         public static readonly string DOWNLOAD_URL_BASE = Environment.GetEnvironmentVariable("DOWNLOAD_URL_BASE") ?? "https://downloads.vendor.example/";
-        private static readonly string LEGACY_DOWNLOAD_URL_BASE = Environment.GetEnvironmentVariable("LEGACY_DOWNLOAD_URL_BASE") ?? "http://updates.legacy.example/";
+        private static readonly string LEGACY_DOWNLOAD_URL_BASE = Environment.GetEnvironmentVariable("LEGACY_DOWNLOAD_URL_BASE") ?? "https://updates.legacy.example/";
         public const string     FIRMWARE_URL_BASE      = "firmware/";
         public const string     RACEHUB_URL_BASE       = "racehub/";
         public const string     RACEHUB_URL_BASE_DEV   = "racehubdev/";
@@ -716,6 +716,8 @@ namespace QuavaVex.Services.SoftwareUpdate {
             }
 
             if (!GetFirmwareFileFromDisc(stringFromEnums, out byte[] file)) {
+                usbDevice.Close();
+                usbDevice.Dispose();
                 return;
             }
 
@@ -796,6 +798,12 @@ namespace QuavaVex.Services.SoftwareUpdate {
                 bootloaderInfo.MaxWaitTimeMs = 30000;
                 openUsbDevice                = TryOpenUsbDevice(bootloaderInfo, out usbDevice);
             }
+            else {
+                usbDevice.Close();
+                usbDevice.Dispose();
+                DisableFirmwareUpdateMode();
+                return false;
+            }
 
             if (!openUsbDevice || usbDevice == null) {
                 DisableFirmwareUpdateMode();
@@ -833,6 +841,8 @@ namespace QuavaVex.Services.SoftwareUpdate {
             }
             catch (Exception e) {
                 ErrorInformer.AddException(e);
+                usbDevice.Close();
+                usbDevice.Dispose();
                 return false;
             }
 
