@@ -217,13 +217,13 @@ namespace QuavaVex.SimSportsDevices.Devices
 		{
 			if (initializingCurrently)
 				return; // dont initialize same device twice
+			initializingCurrently = true;
 			_ = Task.Run(() =>
 			{
 				try
 				{
 					if (setup)
 						SetupForInitialize();
-					initializingCurrently = true;
 					// Polls every 5 ms until no firmware update is running and the software update
 					// service has initialized, so the device is not queried mid-update.
 					while (SoftwareUpdateService.IsUpdatingFirmware || !ServicesAndManagers.SoftwareUpdateManager.SoftwareUpdateServiceInitialized)

@@ -182,20 +182,28 @@ namespace QuavaVex.SimSportsDevices.Devices.BootloaderDevices
         {
             Task.Run(() =>
             {
-                CheckBootloader();
+                try
+                {
+                    CheckBootloader();
+                }
+                catch (Exception e)
+                {
+                    ErrorInformer.AddException(e);
+                    UnsafeFlag = true;
+                }
 
                 base.Initialize();
             });
         }
 
         /// <summary>
-        /// The first bootloader id is accepted by its ids alone. The other id must also report the
-        /// expected product and manufacturer strings; any mismatch sets UnsafeFlag, which is passed
-        /// on to the firmware update. A null descriptor string throws inside the task.
+        /// A CAN device and the first bootloader id are accepted by their ids alone. The other id
+        /// must also report the expected product and manufacturer strings; any mismatch, or a check
+        /// that throws, sets UnsafeFlag, which is passed on to the firmware update.
         /// </summary>
         private void CheckBootloader()
         {
-            if (PidVidHolder.Vid == 9267 && PidVidHolder.Pid == 45312)
+            if (isCanDevice || PidVidHolder.Vid == 9267 && PidVidHolder.Pid == 45312)
             {
                 UnsafeFlag = false;
                 return;

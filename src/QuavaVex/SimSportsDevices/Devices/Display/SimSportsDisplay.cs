@@ -67,7 +67,7 @@ namespace QuavaVex.SimSportsDevices.Devices.Display
         /// </summary>
         public SimSportsDisplay(string USBPath, SafeFileHandle writeHandle, SafeFileHandle readHandle,
             uint bufferSize = 64, Dictionary<int, SafeFileHandle> gamepadCollectionHandles = null) : base(USBPath,
-            writeHandle, readHandle, 1, null)
+            writeHandle, readHandle, 1, gamepadCollectionHandles)
         {
         }
 
@@ -136,15 +136,15 @@ namespace QuavaVex.SimSportsDevices.Devices.Display
                             Thread.Sleep(100);
                         }
 
-                        // Falls back to the first registered wheel with a display, even when one
-                        // was already set during the wait. With several such wheels, the choice
-                        // depends on manager order.
+                        // Falls back to the first registered wheel with a display when none was
+                        // set during the wait. With several such wheels, the choice depends on
+                        // manager order.
                         var wheel = GlobalDeviceManager
                             .GetAllDevicesOfType
                                 <SimSportsSteeringWheelWithDisplay>()
                             .FirstOrDefault();
 
-                        if (wheel != null)
+                        if (wheel != null && SteeringWheelWithDisplay == null)
                         {
                             SetSteeringWheel(wheel);
                         }
