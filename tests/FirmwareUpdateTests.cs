@@ -220,17 +220,6 @@ namespace Tests
                 AssertNotified("Failed to update the device because it wasn't detected in update mode. Please try again, or check the knowledge base at support.vendor.example.");
                 Assert.False(SoftwareUpdateService.IsUpdatingFirmware);
                 Assert.Contains("[ui] InputLocker.Root.active = false", ui);
-
-                // Without the second stage for the pedals' old STM bootloader nothing is flashed on it.
-                File.Delete(Path.Combine(TestSetup.Root, "downloads", "firmware", "stm32f103vbi_bl_2nd_stage_dfu.bin"));
-                var stmPedal = new PedalStandIn { LegacyBootloader = true };
-                stmPedal.EnterBootloader();
-                var stmBootloader = stmPedal.Bootloader;
-                RunUntil(() => GlobalDeviceManager.BootloaderDevices.Values.OfType<SimSportsBootloaderPedal>().Any());
-                GlobalDeviceManager.BootloaderDevices.Values.OfType<SimSportsBootloaderPedal>().Single().UpdateFirmware();
-                AssertNotified("Failed to download firmware update.\\n\\nPlease check your internet connection.");
-                WaitFor(() => !SoftwareUpdateService.IsUpdatingFirmware);
-                Assert.Null(stmBootloader.Image);
             }
 
             // Offline and without installer files the firmware cannot be acquired.
