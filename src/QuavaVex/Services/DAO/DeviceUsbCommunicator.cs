@@ -265,8 +265,8 @@ namespace QuavaVex.Services.DAO
                     }
 
                     // Direct sends and firmware updates own the device. The worker spins here and
-                    // reports itself paused until both end.
-                    while ((isSendingDirect || SoftwareUpdateService.IsUpdatingFirmware) && DebugManager.IsPlaying)
+                    // reports itself paused until both end or the communicator is disposed.
+                    while ((isSendingDirect || SoftwareUpdateService.IsUpdatingFirmware) && DebugManager.IsPlaying && !disposePending)
                     {
                         ExecutionThreadPaused = true;
                         Thread.Sleep(1);
