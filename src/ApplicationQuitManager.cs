@@ -147,6 +147,9 @@ public class ApplicationQuitManager : SingletonMonoBehaviour<ApplicationQuitMana
             device.PrepareForDispose();
         }
         bool isSaving = false;
+        // Dispose tasks below remove devices from the list on worker threads, so the main thread
+        // reads a copy of it, refreshed under the list's lock on each pass.
+        SimSportsDevice[] devicesSnapshot = devices.ToArray();
 
         // Uses Time.time, so a paused time scale would stretch this loop; the force-quit timer
         // uses real time.
@@ -157,14 +160,19 @@ public class ApplicationQuitManager : SingletonMonoBehaviour<ApplicationQuitMana
                 EnableInputLocker();
             }
 
-            if (devices.All(x => x.disposed))
+            lock (devices)
+            {
+                devicesSnapshot = devices.ToArray();
+            }
+
+            if (devicesSnapshot.All(x => x.disposed))
             {
                 break;
             }
 
-            for (int i = 0; i < devices.Count; i++)
+            for (int i = 0; i < devicesSnapshot.Length; i++)
             {
-                var device = devices[i];
+                var device = devicesSnapshot[i];
                 // Only the first pedal found triggers a save, because isSaving is never reset; the
                 // current pedal is saved, which is not necessarily this device.
                 if (device.GetDeviceIdentifier().DeviceType == SimDeviceType.Pedal && !isSaving)
@@ -181,10 +189,10 @@ public class ApplicationQuitManager : SingletonMonoBehaviour<ApplicationQuitMana
                     catch (Exception e)
                     {
                         ErrorInformer.AddErrorWithTrace(e.Message, e.StackTrace);
+                        // The callback may never be queued, so the wait below must not wait for it.
+                        profileSaved = true;
                     }
                     
-                    // If the try block throws before the callback is queued, this wait never ends
-                    // and only the force-quit timer stops the shutdown.
                     yield return new WaitUntil(() => profileSaved);
                 }
                 
@@ -198,7 +206,10 @@ public class ApplicationQuitManager : SingletonMonoBehaviour<ApplicationQuitMana
                         Task.Run(() =>
                         {
                             device.Dispose();
-                            devices.Remove(device);
+                            lock (devices)
+                            {
+                                devices.Remove(device);
+                            }
                         });
                     }
                 }
@@ -211,7 +222,7 @@ public class ApplicationQuitManager : SingletonMonoBehaviour<ApplicationQuitMana
             yield return waitForEndOfFrame;
         }
 
-        while (devices.Any(x => x.disposeRunning))
+        while (devicesSnapshot.Any(x => x.disposeRunning))
         {
             yield return waitForEndOfFrame;
         }
@@ -252,6 +263,7 @@ public class ApplicationQuitManager : SingletonMonoBehaviour<ApplicationQuitMana
             {
                 device.PrepareForDispose();
             }
+            bool pedalSaveStarted = false;
 
             while ((DateTime.Now - startTime).TotalSeconds < timeout)
             {
@@ -268,12 +280,16 @@ public class ApplicationQuitManager : SingletonMonoBehaviour<ApplicationQuitMana
                 foreach (var device in devices)
                 {
                     // A pedal that is being saved is skipped for disposal on this pass and is
-                    // checked again on the next one.
+                    // checked again on the next one; it is saved once, on the first such pass.
                     if (device.GetDeviceIdentifier().DeviceType == SimDeviceType.Pedal && IsPedalBeingSavedTo((SimSportsPedal) device))
                     {
                         var pedal =  (SimSportsPedal) device;
-                        PedalProfileManager.SetSettingsToProfileAndSave(pedal.currentProfileGuid, pedal);
-                        pedal.PedalGeneralFunctionsService.SaveAllSettingsWithAction();
+                        if (!pedalSaveStarted)
+                        {
+                            pedalSaveStarted = true;
+                            PedalProfileManager.SetSettingsToProfileAndSave(pedal.currentProfileGuid, pedal);
+                            pedal.PedalGeneralFunctionsService.SaveAllSettingsWithAction();
+                        }
                     }
                     else if (device.ReadyToDispose && !device.disposeRunning && !device.disposed)
                     {

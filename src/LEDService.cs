@@ -42,7 +42,12 @@ public class LEDService
             var result = DAO.SendDataWithReturn(LEDUtilPIC.CreateSetRGBDataPackage(color, onlySaveRGB ? 1 : 0));
             // Reply bytes 2 to 4 hold R, G and B.
             var returnColor = System.Drawing.Color.FromArgb(result[2], result[3], result[4]);
-            returnColor.Equals(color);
+            // Compared by R, G and B alone, as the reply carries no alpha and no colour name.
+            if (!returnColor.Equals(System.Drawing.Color.FromArgb(color.R, color.G, color.B)))
+            {
+                ErrorInformer.AddErrorMessage(string.Format("Set RGB failed - pedals returned {0} instead of {1}", returnColor, color));
+                return;
+            }
             device.RGB = color;
         }
 

@@ -45,10 +45,11 @@ public class LibUsbDfuTest : MonoBehaviour
 
         var paths = StandaloneFileBrowser.OpenFilePanel("Select FW", defaultPath, "bin", false);
         
-        // A cancelled file dialog returns without touching the device, and the device is left
-        // open.
+        // A cancelled file dialog closes the device without writing to it.
         if (paths == null || paths.Length == 0)
         {
+            device.Close();
+            device.Dispose();
             return;
         }
         

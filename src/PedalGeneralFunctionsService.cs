@@ -77,9 +77,10 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
             if (result[0] != 2)
             {
                 ErrorInformer.AddMessageWithTrace("Error while sending serial number", Environment.StackTrace);
+                return;
             }
 
-            // The local serial is updated even when the device reports failure.
+            // The local serial is updated only when the device reports success.
             pedal.SetSerialNumber(serial);
         }
 
@@ -331,14 +332,15 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
 
         var returnData = deviceUsbCommunicator.SendDataWithReturn(data);
 
-        // The reply is parsed before the status check, so AbsActive is set from the reply even
-        // when the status is not success.
+        // The reply is parsed before the status check, but AbsActive is set from it only when
+        // the status is success.
         var absState = StructUtil.Deserialize<PedalUSBAbsCommand>(returnData, 1);
 
         if (returnData[0] != 2)
         {
             ErrorInformer.AddErrorWithTrace(string.Format("Error when setting ABS on Pedals: {0}",
                 (CommunicationResult) returnData[0]));
+            return;
         }
 
         pedal.AbsActive = absState.GameAbs;

@@ -223,6 +223,18 @@ namespace Tests
         }
 
         [Fact]
+        public void WheelbasePluggedWithoutLedPedalLeavesThePedalsHidden()
+        {
+            Build();
+            Click("Leds.Open");
+            Click("Leds.Devices.Open");
+            Change(() => Usb.Attach(new WheelbaseStandIn()), () => WheelbaseDataMediator.GetCurrentSimSportsWheelbase() is { Initialized: true });
+            Assert.True(Active("Leds.Page.Override"));
+            Assert.False(Active("Leds.PedalsObjects") || Active("Leds.PedalsToggle"));
+            Click("Leds.Devices.Close");
+        }
+
+        [Fact]
         public void J54_DesiredStateFromCodeAndUiBecomesCurrent()
         {
             var master = Build((int)DeviceIdleModeEffect.Breathing);

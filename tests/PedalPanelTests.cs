@@ -389,6 +389,23 @@ namespace Tests
         }
 
         [Fact]
+        public void PedalWithoutStoredProfileShowsTheDefaultCurvesNotTheLastPedals()
+        {
+            Build();
+            var device = Plug();
+            int saved = device.SavedCount;
+            Flip("Pedals.MapsToggle");
+            Slide("Pedals.Throttle.Map.Point50", 0.25f);
+            RunUntil(() => device.SavedCount == saved + 2);
+            Stubs.Usb.Detach(device);
+            Scan(() => !MediatorPedalsMaster.pedalFound);
+
+            Plug();
+            Assert.False(Scene.Find<Toggle>("Pedals.MapsToggle").isOn);
+            Assert.Equal(0.5f, Scene.Find<Slider>("Pedals.Throttle.Map.Point50").value, 4);
+        }
+
+        [Fact]
         public void PercentTextIsWholeExceptJustInsideTheEnds()
         {
             Build();

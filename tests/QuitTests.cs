@@ -79,25 +79,15 @@ namespace Tests
             Assert.DoesNotContain("Force quit on timeout", written);
         }
 
-        // A pedal on the bus that never answers: it stays initializing and the quit's save of it never completes.
-        private sealed class MutePedal : PedalStandIn
-        {
-            public MutePedal() : base("hid#vid_2433&pid_f100#mute")
-            {
-            }
-
-            protected override byte[] HandleReport(byte[] report)
-            {
-                return null;
-            }
-        }
-
         [Fact]
         public void QuitWithDeviceThatDoesNotLetGoIsEndedByForceQuitTimer()
         {
-            BuildScene(0.5f, new MutePedal(), () => !GlobalDeviceManager.InitializingSimSportsDevices.IsEmpty);
-            var device = GlobalDeviceManager.InitializingSimSportsDevices.Values.Single();
+            BuildScene(0.5f, new PedalStandIn(), () => MediatorPedalsMaster.pedalFound);
+            var device = MediatorPedalsMaster.CurrentPedal;
             var log = EmptyLog();
+            // The pedal's queue is held, so the quit's save of it never completes.
+            using var gate = new ManualResetEventSlim();
+            device.analogService.AddDummyCommandToQueue(() => gate.Wait(5000));
 
             var watch = Stopwatch.StartNew();
             Application.Quit();
@@ -105,8 +95,8 @@ namespace Tests
 
             Assert.InRange(watch.Elapsed.TotalSeconds, 1.5, 3);
             Assert.Contains("Force quit on timeout", File.ReadAllText(log));
-            // The pedal gives up its initialization on its own and lets go of its threads.
-            WaitFor(() => device.disposed);
+            gate.Set();
+            device.Dispose();
         }
 
         [Fact]

@@ -250,6 +250,8 @@ namespace Tests
             Assert.True(Sample(2000, 1, 0.25));
             Assert.False(Sample(2000, 1, 0.25));
             Assert.True(Sample(2400, 2, 0.3));
+            // Entering a middle sector records its start slot (0.3 of 400 slots), which its deltas measure from.
+            Assert.Equal(120, ((int[])typeof(GlobalSimData).GetField("sectorStartIndex", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null))[1]);
             // A crossing whose lap time is not past the sectors before it only moves the sector on.
             Assert.True(Sample(2300, 3, 0.7));
             Assert.Equal(3, driver.inSector);

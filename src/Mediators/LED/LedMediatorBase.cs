@@ -93,9 +93,14 @@ namespace Mediators.LED
 			switch (deviceChangedEventArgs.deviceIdentifier.DeviceType)
 			{
 				case SimDeviceType.Wheelbase:
-					_toggleGroupHandler.SetToggleState(true, false);
-					SetPossibleDevicesState(false, true);
-					CheckPedalState();
+					// A wheelbase event moves the page to the pedals only when a pedal with LEDs
+					// is there to show; otherwise the layout set by UpdateUI stays.
+					if (pedalHasLEDs)
+					{
+						_toggleGroupHandler.SetToggleState(true, false);
+						SetPossibleDevicesState(false, true);
+						CheckPedalState();
+					}
 				break;
 				case SimDeviceType.Pedal:
 					// Only a pedal removal moves the page to the wheelbase. Adding a pedal keeps

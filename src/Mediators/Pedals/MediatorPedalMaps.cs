@@ -94,8 +94,7 @@ namespace Mediators.Pedals
 			toggleButton.SetButtonState(profile.pedalMapToggleState, true);
 			SetPedalMapsEnabledStateInUI(profile.pedalMapToggleState);
 			
-			// With no stored profile, the default profile sets the toggle, but the graphs are left
-			// as they were.
+			// With no stored profile, the default profile sets both the toggle and the graphs.
 			ApplyCurrentPedalProfileToPedalMapGraph();
 		}
 		
@@ -167,7 +166,8 @@ namespace Mediators.Pedals
 		
 		private void ApplyCurrentPedalProfileToPedalMapGraph()
 		{
-			SimSportsPedalProfileXML profile = PedalProfileManager.GetProfile(MediatorPedalsMaster.CurrentPedal.currentProfileGuid);
+			SimSportsPedalProfileXML profile = PedalProfileManager.GetProfile(MediatorPedalsMaster.CurrentPedal.currentProfileGuid)
+				?? PedalProfileManager.GetDefaultProfileForPedal(MediatorPedalsMaster.CurrentPedal);
 			if (profile == null) return;
 			
 			SetLineCharEntriesFromXmlData(PedalPin.Throttle, profile.throttleMapData);

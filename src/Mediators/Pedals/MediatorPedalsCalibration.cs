@@ -276,7 +276,8 @@ namespace Mediators.Pedals
                     return;
                 }
                 PedalCalibrationDataHandler handler = listCalibrationHandlers[i].Val;
-                handler.SetInputData(inputHolder);
+                // While one pin is calibrated, the others keep getting the zero holder.
+                handler.SetInputData(_isCalibrating && listCalibrationHandlers[i].Key != _pedalBeingCalibrated ? _pedalInputHolderZero : inputHolder);
                 handler.CheckPedalMapWarning(i);
             }
         }
@@ -435,9 +436,9 @@ namespace Mediators.Pedals
         }
 
         /// <summary>
-        /// Reads the measured min and max from the handler, writes them to the pedal and saves. The
-        /// UI is not reset here; on pedals with the in-progress feature the device confirmation
-        /// comes first, and _isCalibrating stays true until a cancel runs.
+        /// Reads the measured min and max from the handler, writes them to the pedal, saves and
+        /// resets the UI as a cancel does; on pedals with the in-progress feature the device
+        /// confirmation comes first.
         /// </summary>
         private void HandleCompletedCalibration(PedalPin pin)
         {
@@ -460,6 +461,7 @@ namespace Mediators.Pedals
             calibrationDataHandler.SetMaxCalibrationSubTitleText(false);
 
             MediatorPedalsMaster.SaveSettingsToCurrentPedal();
+            UnSetCalibrationModeInUi(pin);
         }
 
         private void OnCancelCalibrationButtonClick(PedalPin pin)

@@ -206,7 +206,12 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
         /// <param name="sim_ID"></param>
         public static void SetSimID(Sim_ID sim_ID)
         {
-            // The sim ID is only used to label the key not found log in WriteKeyNotFoundToLog.
+            // The sim ID labels the key not found log in WriteKeyNotFoundToLog; a change of sim
+            // writes and clears the entries gathered under the old one.
+            if (sim_ID != simID)
+            {
+                WriteKeyNotFoundToLog();
+            }
             simID = sim_ID;
         }
 
