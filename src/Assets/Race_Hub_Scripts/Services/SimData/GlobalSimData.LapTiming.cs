@@ -162,7 +162,7 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
 
             // The sector time key is found by offset. Sector 1 maps to KeyShort value 60, so the
             // KeyShort enum must keep its sector-time entries contiguous and in sector order.
-            KeyShort key = (KeyShort)(59 + driversDictionary[driverID].inSector);
+            KeyShort key = KeyShort.CurLpt + driversDictionary[driverID].inSector;
 
             if (driversDictionary[driverID].laps[0].sectors.Length >= driversDictionary[driverID].inSector && driversDictionary[driverID].inSector > 0)
             {

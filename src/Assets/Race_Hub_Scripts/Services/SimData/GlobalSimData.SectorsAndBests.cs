@@ -45,7 +45,7 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
             DriverRH driver = driversDictionary[driverID];
             driver.laps[0].sectors[sectorNumber - 1] = sectorTime;
             driver.sectorCompleted = sectorNumber;
-            KeyShort key = (KeyShort)(59 + sectorNumber);
+            KeyShort key = KeyShort.CurLpt + sectorNumber;
             driver.infoDictionary[key] = sectorTime;
             driver.colorDictionary[key] = sectorTime.inValid ? ColorStyleNamesDisplay.NEGATIVE_RED : ColorStyleNamesDisplay.NORMAL_OFFWHITE;
             if (moveToNextSector)
