@@ -280,22 +280,21 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
 
             if (currentLapTime.totalTimeInMS > 0)
             {
-                // startIndex is the number of slots the car moved since the last write, not an
-                // array position. A gap of 2 to 99 slots is filled by linear interpolation, so
-                // later sector and lap deltas have no zero holes. Larger gaps, such as a teleport
-                // or a reset, are left unfilled.
-                int startIndex = endIndex - driversDictionary[driverID].currentLapIdxWritten;
+                // slotsMoved is the number of slots the car moved since the last write. A gap of 2
+                // to 99 slots is filled by linear interpolation, so later sector and lap deltas
+                // have no zero holes. Larger gaps, such as a teleport or a reset, are left unfilled.
+                int slotsMoved = endIndex - driversDictionary[driverID].currentLapIdxWritten;
 
-                if (startIndex < 100 && startIndex > 1)
+                if (slotsMoved < 100 && slotsMoved > 1)
                 {
                     // Integer division truncates the step. Example: the last write was slot 400 at
                     // 50000 ms, and now slot 405 is at 50500 ms. The step is 500 / 5 = 100, so
                     // slots 401 to 404 get 50100 to 50400, and slot 405 is written exactly below.
-                    int deltaPerStartIndex = (currentLapTime.totalTimeInMS - driversDictionary[driverID].lapsData[0][driversDictionary[driverID].currentLapIdxWritten]) / startIndex;
+                    int timePerSlot = (currentLapTime.totalTimeInMS - driversDictionary[driverID].lapsData[0][driversDictionary[driverID].currentLapIdxWritten]) / slotsMoved;
                     int prevTime = driversDictionary[driverID].lapsData[0][driversDictionary[driverID].currentLapIdxWritten];
-                    for (int i = 1; i < startIndex; i++)
+                    for (int i = 1; i < slotsMoved; i++)
                     {
-                        prevTime += deltaPerStartIndex;
+                        prevTime += timePerSlot;
                         driversDictionary[driverID].lapsData[0][driversDictionary[driverID].currentLapIdxWritten + i] = prevTime;
                     }
                 }
@@ -314,57 +313,57 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
                     var deltaTime = GetDeltaSector(driverID, sector, endIndex, deltaToType);
                     if (deltaTime.HasValue)
                     {
-                        var DsectorTemp = deltaTime.Value;
-                        DsectorTemp.inValid = DsectorTemp.inValid || invalidValue;
+                        var sectorDelta = deltaTime.Value;
+                        sectorDelta.inValid = sectorDelta.inValid || invalidValue;
                         // deltaDictionary is keyed by the reference type plus the sector number.
                         // This again relies on KeyShort values following each reference key in
                         // sector order.
-                        driversDictionary[driverID].deltaDictionary[deltaToType + sector] = DsectorTemp;
-                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaLastSector] = DsectorTemp;
-                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaLastSector] = GetDeltaColor(DsectorTemp);
+                        driversDictionary[driverID].deltaDictionary[deltaToType + sector] = sectorDelta;
+                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaLastSector] = sectorDelta;
+                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaLastSector] = GetDeltaColor(sectorDelta);
                     }
 
                     deltaToType = KeyShort.BestLpt;
                     deltaTime = GetDeltaSector(driverID, sector, endIndex, deltaToType);
                     if (deltaTime.HasValue)
                     {
-                        var DsectorTemp = deltaTime.Value;
-                        DsectorTemp.inValid = DsectorTemp.inValid || invalidValue;
-                        driversDictionary[driverID].deltaDictionary[deltaToType + sector] = DsectorTemp;
-                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaBestSector] = DsectorTemp;
-                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaBestSector] = GetDeltaColor(DsectorTemp);
+                        var sectorDelta = deltaTime.Value;
+                        sectorDelta.inValid = sectorDelta.inValid || invalidValue;
+                        driversDictionary[driverID].deltaDictionary[deltaToType + sector] = sectorDelta;
+                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaBestSector] = sectorDelta;
+                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaBestSector] = GetDeltaColor(sectorDelta);
                     }
 
                     deltaToType = KeyShort.ClassBestLaptime;
                     deltaTime = GetDeltaSector(driverID, sector, endIndex, deltaToType);
                     if (deltaTime.HasValue)
                     {
-                        var DsectorTemp = deltaTime.Value;
-                        DsectorTemp.inValid = DsectorTemp.inValid || invalidValue;
-                        driversDictionary[driverID].deltaDictionary[deltaToType + sector] = DsectorTemp;
-                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaClassBestSector] = DsectorTemp;
-                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaClassBestSector] = GetDeltaColor(DsectorTemp);
+                        var sectorDelta = deltaTime.Value;
+                        sectorDelta.inValid = sectorDelta.inValid || invalidValue;
+                        driversDictionary[driverID].deltaDictionary[deltaToType + sector] = sectorDelta;
+                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaClassBestSector] = sectorDelta;
+                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaClassBestSector] = GetDeltaColor(sectorDelta);
                     }
 
                     deltaToType = KeyShort.SBlpt;
                     deltaTime = GetDeltaSector(driverID, sector, endIndex, deltaToType);
                     if (deltaTime.HasValue)
                     {
-                        var DsectorTemp = deltaTime.Value;
-                        DsectorTemp.inValid = DsectorTemp.inValid || invalidValue;
-                        driversDictionary[driverID].deltaDictionary[deltaToType + sector] = DsectorTemp;
-                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaSBestSector] = DsectorTemp;
-                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaSBestSector] = GetDeltaColor(DsectorTemp);
+                        var sectorDelta = deltaTime.Value;
+                        sectorDelta.inValid = sectorDelta.inValid || invalidValue;
+                        driversDictionary[driverID].deltaDictionary[deltaToType + sector] = sectorDelta;
+                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaSBestSector] = sectorDelta;
+                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaSBestSector] = GetDeltaColor(sectorDelta);
                     }
 
                     deltaTime = GetDeltaSectorPB(sector, endIndex);
                     if (deltaTime.HasValue)
                     {
-                        var DsectorTemp = deltaTime.Value;
-                        DsectorTemp.inValid = DsectorTemp.inValid || invalidValue;
-                        driversDictionary[driverID].deltaDictionary[KeyShort.PBlpt + sector] = DsectorTemp;
-                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaPBestSector] = DsectorTemp;
-                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaPBestSector] = GetDeltaColor(DsectorTemp);
+                        var sectorDelta = deltaTime.Value;
+                        sectorDelta.inValid = sectorDelta.inValid || invalidValue;
+                        driversDictionary[driverID].deltaDictionary[KeyShort.PBlpt + sector] = sectorDelta;
+                        driversDictionary[driverID].infoDictionary[KeyShort.DeltaPBestSector] = sectorDelta;
+                        driversDictionary[driverID].colorDictionary[KeyShort.DeltaPBestSector] = GetDeltaColor(sectorDelta);
                     }
                 }
             }
@@ -577,15 +576,15 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
                 return deltaSector;
             }
 
-            var classTime = personalBestSectorsData[sIndex].sectorData.timesInMS[endIdx] - personalBestSectorsData[sIndex].sectorData.timesInMS[startIdx];
+            var referenceTime = personalBestSectorsData[sIndex].sectorData.timesInMS[endIdx] - personalBestSectorsData[sIndex].sectorData.timesInMS[startIdx];
 
-            if (classTime < 0)
+            if (referenceTime < 0)
             {
                 return deltaSector;
             }
             // A negative value means the current sector is running ahead of the reference. The
             // running sector's invalid flag carries over.
-            deltaSector = new CustomTimes(driverTime - classTime, driversDictionary[driverID].laps[0].sectors[sIndex].inValid, 3, true);
+            deltaSector = new CustomTimes(driverTime - referenceTime, driversDictionary[driverID].laps[0].sectors[sIndex].inValid, 3, true);
 
             return deltaSector;
         }
@@ -673,17 +672,17 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
                     compareTimes = driversDictionary[driverID].lapsData[bestLapNum];
                     break;
                 case KeyShort.ClassBestLaptime:
-                    SessionBestObject bestObjectFull = GetClassBestSectorObject(sector, driversDictionary[driverID].carClassName);
-                    if (bestObjectFull == null)
+                    SessionBestObject classBestObject = GetClassBestSectorObject(sector, driversDictionary[driverID].carClassName);
+                    if (classBestObject == null)
                     {
                         return deltaSector;
                     }
-                    if (!driversDictionary.ContainsKey(bestObjectFull.driverID))
+                    if (!driversDictionary.ContainsKey(classBestObject.driverID))
                     {
-                        AddKeyNotFount("driversDictionary", bestObjectFull.driverID.ToString() + "] @ 2833");
+                        AddKeyNotFount("driversDictionary", classBestObject.driverID.ToString() + "] @ 2833");
                         return deltaSector;
                     }
-                    compareTimes = driversDictionary[bestObjectFull.driverID].lapsData[bestObjectFull.lapNum];
+                    compareTimes = driversDictionary[classBestObject.driverID].lapsData[classBestObject.lapNum];
                     break;
                 case KeyShort.SBlpt:
                     SessionBestObject sessionBestObject = GetSessionBestSectorObject(sector);
@@ -729,13 +728,13 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
                 return deltaSector;
             }
 
-            int classTime = compareTimes[endIndex] - compareTimes[sectorStartIndex[sIndex]];
+            int referenceTime = compareTimes[endIndex] - compareTimes[sectorStartIndex[sIndex]];
 
-            if (classTime < 0)
+            if (referenceTime < 0)
             {
                 return deltaSector;
             }
-            deltaSector = new CustomTimes(driverTime - classTime, driversDictionary[driverID].laps[0].sectors[sIndex].inValid, 3, true);
+            deltaSector = new CustomTimes(driverTime - referenceTime, driversDictionary[driverID].laps[0].sectors[sIndex].inValid, 3, true);
 
             return deltaSector;
         }
