@@ -196,7 +196,7 @@ namespace Tests
             Assert.Equal("GT3", GlobalSimData.GetDriver(8).carClassName);
             Assert.Equal(3, GlobalSimData.GetDriversLapCount(8));
             Assert.True(GlobalSimData.GetDriversFinishedState(8));
-            Assert.Equal(5000, GlobalSimData.GetDriverTimePenaltiesList(8).totalTimeInMS);
+            Assert.Equal(5000, GlobalSimData.GetDriverTimePenalty(8).totalTimeInMS);
             Assert.Equal("Finished", GlobalSimData.GetValue_Drivers_InfoDict(8, KeyShort.DriverState));
             Assert.Equal((0, -1), (GlobalSimData.GetDriversInSector(Driver), GlobalSimData.GetDriversSectorCompleted(Driver)));
             Assert.Equal((0, (int?)null, (int?)null), (GlobalSimData.GetPosCount(), GlobalSimData.GetDriverByPos(1), GlobalSimData.GetPosByDriverId(Driver)));

@@ -1037,7 +1037,7 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
         /// </summary>
         /// <param name="driverID"></param>
         /// <returns></returns>
-        public static CustomTimes GetDriverTimePenaltiesList(int driverID)
+        public static CustomTimes GetDriverTimePenalty(int driverID)
         {
             if (!driversDictionary.ContainsKey(driverID))
             {
