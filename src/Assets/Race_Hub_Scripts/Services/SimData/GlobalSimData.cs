@@ -252,12 +252,12 @@ namespace Assets.Race_Hub_Scripts.Services.SimData
             if (keyNotFoundDictionary.Count > 0)
             {
                 ErrorInformer.AddErrorMessage("Sim_ID: " + simID.ToString() + " keyNotFound:");
-                foreach (string key1 in keyNotFoundDictionary.Keys)
+                foreach (string dictName in keyNotFoundDictionary.Keys)
                 {
-                    foreach (string key2 in keyNotFoundDictionary[key1].Keys)
+                    foreach (string keyIdName in keyNotFoundDictionary[dictName].Keys)
                     {
-                        int val = keyNotFoundDictionary[key1][key2];
-                        ErrorInformer.AddErrorMessage(key1 + "[" + key2 + " " + val.ToString() + "x");
+                        int count = keyNotFoundDictionary[dictName][keyIdName];
+                        ErrorInformer.AddErrorMessage(dictName + "[" + keyIdName + " " + count.ToString() + "x");
                     }
                 }
             }
