@@ -152,7 +152,7 @@ namespace Assets.Race_Hub_Scripts.Services.Analog
         /// </summary>
         public void ReadFlash(int startAddress, int endAddress)
         {
-            Action a = () =>
+            DAO.AddToQueue(() =>
             {
                 List<byte> extendedFlashValues = new List<byte>();
                 for (int flashAddr = startAddress; flashAddr < endAddress; ++flashAddr)
@@ -178,14 +178,13 @@ namespace Assets.Race_Hub_Scripts.Services.Analog
                 // stored.
                 pedal.flashContents = extendedFlashValues;
 
-            };
-            DAO.AddToQueue(a);
+            });
         }
 
         #region Connected
         public void GetPeripheralConnectionState()
         {
-            Action a = () =>
+            DAO.AddToQueue(() =>
             {
                 byte[] readInBuffer = DAO.SendDataWithReturn(
                     AnalogUtilPIC.CreateGetPeripheralConnectionStateDataPackage(),
@@ -215,8 +214,7 @@ namespace Assets.Race_Hub_Scripts.Services.Analog
                         $"Peripheral connection state call failed in device {pedal.GetDeviceHashId()} with result: " +
                         $"{Enum.GetName(typeof(CommunicationResult), readInBuffer[0])}");
                 }
-            };
-            DAO.AddToQueue(a);
+            });
         }
 
         private bool PeripheralConnectionPackageValidationFunc(CommunicationThread communicationThread)
