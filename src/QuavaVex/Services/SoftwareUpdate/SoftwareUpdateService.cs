@@ -388,9 +388,9 @@ namespace QuavaVex.Services.SoftwareUpdate {
             OnSoftwareVersionChecked();
         }
 
-        private static bool CheckOnlineBuildNumber(string buildNumberLocal) {
+        private static bool CheckOnlineBuildNumber(string onlineBuildNumberText) {
             try {
-                var              onlineBuildNumber = long.Parse(buildNumberLocal);
+                var              onlineBuildNumber = long.Parse(onlineBuildNumberText);
                 ErrorInformer.AddMessage("Online Build Number is: " + onlineBuildNumber);
                 
                 ErrorInformer.AddMessage("Application version is: " + Application.version);
@@ -486,13 +486,13 @@ namespace QuavaVex.Services.SoftwareUpdate {
         public static string DownloadLatestFirmware(SimDeviceType deviceType, string fwType) {
             string fileName = "";
             string savePath = "";
-            var    tUrl     = LEGACY_DOWNLOAD_URL_BASE + "ice/";
+            var    url      = LEGACY_DOWNLOAD_URL_BASE + "ice/";
             fileName = "SimSports_" + fwType + ".hex";
             savePath = DownloadFolder + fileName;
             if (deviceType == SimDeviceType.Display) {
                 fileName = "UGTLCDV2-" + fwType + ".hex";
                 savePath = DownloadFolder + fileName;
-                tUrl     = LEGACY_DOWNLOAD_URL_BASE + "lcd/";
+                url      = LEGACY_DOWNLOAD_URL_BASE + "lcd/";
             }
 
             try {
@@ -507,7 +507,7 @@ namespace QuavaVex.Services.SoftwareUpdate {
 
             try {
                 var client = new WebClient();
-                client.DownloadFile(tUrl + fileName, savePath);
+                client.DownloadFile(url + fileName, savePath);
             }
             catch (Exception e) {
                 ErrorInformer.AddErrorMessage(e.ToString());
@@ -772,10 +772,10 @@ namespace QuavaVex.Services.SoftwareUpdate {
         }
 
         private static bool UpdateOldPedalBootloader(PidVidHolder[] bootloaderIds, bool openUsbDevice, ref LibUsbDfu.Device usbDevice) {
-            LibUsbDotNet.Main.UsbRegDeviceList pedalBootloaders2 = UsbDevice.AllDevices.FindAll(x => x.Vid == 1155 && x.Pid == 0xDF11);
-            if (pedalBootloaders2.Count > 1) {
+            LibUsbDotNet.Main.UsbRegDeviceList pedalBootloaders = UsbDevice.AllDevices.FindAll(x => x.Vid == 1155 && x.Pid == 0xDF11);
+            if (pedalBootloaders.Count > 1) {
                 DisableFirmwareUpdateMode();
-                ErrorInformer.AddMessageWithTrace($"Found {pedalBootloaders2.Count} STM bootloader devices during attempted bootloader update - aborting");
+                ErrorInformer.AddMessageWithTrace($"Found {pedalBootloaders.Count} STM bootloader devices during attempted bootloader update - aborting");
                 DialogBoxHandler.SpawnConfirmationDialogAsync("Pedal Bootloader Update", "Detected multiple devices in Bootloader/DFU/Update mode. Please disconnect your peripherals, except for the pedals, and try again. A new update will be installed on your pedals, which avoids this issue going forward.\n\nIf you are unable to resolve this issue please contact support");
                 return false;
             }
@@ -1096,7 +1096,7 @@ namespace QuavaVex.Services.SoftwareUpdate {
                     DateTime lastTime = DateTime.Now;
                     List<int> bytesPerSecondOverTime = new List<int>();
                     int bytesPerSecondOverTimeMax = 50;
-                    client.DownloadProgressChanged += (obj, args) => {
+                    client.DownloadProgressChanged += (sender, args) => {
                         long bytesSinceLastUpdate = args.BytesReceived - bytesRecievedLast;
                         var secondsSinceLast = (DateTime.Now - lastTime).TotalSeconds;
                         int bytesPerSecondSinceLast = (int)(bytesSinceLastUpdate / secondsSinceLast);
@@ -1116,7 +1116,7 @@ namespace QuavaVex.Services.SoftwareUpdate {
                         lastTime = DateTime.Now;
                         bytesRecievedLast = args.BytesReceived;
                     };
-                    client.DownloadFileCompleted += (obj, args) => {
+                    client.DownloadFileCompleted += (sender, args) => {
                         if (args.Error != null) {
                             ErrorInformer.AddException(args.Error);
                             failureAction.Invoke();
