@@ -584,14 +584,12 @@ namespace QuavaVex.Services.SoftwareUpdate {
         }
 
         private static string GetLocalFirmwareFileName(string stringFromEnums) {
-            string fileName = FIRMWARE_NAME_BASE + FIRMWARE_NAME_SEPARATOR + stringFromEnums + ".bin";
-            return fileName;
+            return FIRMWARE_NAME_BASE + FIRMWARE_NAME_SEPARATOR + stringFromEnums + ".bin";
         }
 
         private static string GetLocalFirmwareFilePath(string stringFromEnums) {
             string fileName = FIRMWARE_NAME_BASE + FIRMWARE_NAME_SEPARATOR + stringFromEnums + ".bin";
-            string savePath = DownloadFolder + "Firmware\\" + stringFromEnums + "\\" + fileName;
-            return savePath;
+            return DownloadFolder + "Firmware\\" + stringFromEnums + "\\" + fileName;
         }
         
         public static void UpdateSimSportsDeviceFirmware(SimSportsDevice device) {
@@ -780,9 +778,7 @@ namespace QuavaVex.Services.SoftwareUpdate {
                 return false;
             }
 
-            bool updateBootloader = UpdatePedalBootloader(usbDevice);
-
-            if (updateBootloader) {
+            if (UpdatePedalBootloader(usbDevice)) {
                 PidVidHolder bootloaderInfo = null;
                 foreach (var pidVidHolder in bootloaderIds) {
                     if (pidVidHolder.Vid.Equals(0x2433)) {
