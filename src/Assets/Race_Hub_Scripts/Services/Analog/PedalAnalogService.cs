@@ -260,7 +260,7 @@ namespace Assets.Race_Hub_Scripts.Services.Analog
             }
             // The mode comes from the first data byte of the struct read at offset 1.
             var deserialized = StructUtil.Deserialize<UsbPacketCommandPacketHid>(readBuffer, 1);
-            PedalCalibrationModeType calibrationMode = (PedalCalibrationModeType)deserialized.data.FixedElementField;
+            PedalCalibrationModeType calibrationMode = (PedalCalibrationModeType)deserialized.data.value;
             pedal.SetCalibrationType(calibrationMode);
         }
 
@@ -294,7 +294,7 @@ namespace Assets.Race_Hub_Scripts.Services.Analog
                 usbCommand = (byte)PedalSubFunctions.Set_Analog_Options,
                 subCommand = (byte)SetAnalogOptions.Set_Calibration_Mode,
             };
-            command.data.FixedElementField = (byte)mode;
+            command.data.value = (byte)mode;
             byte[] usbData = StructUtil.Serialize(command, 0);
             byte[] readBuffer = DAO.SendDataWithReturn(usbData, FuncUtil.CreateUsbValidationFunc(
                     DeviceCollection.General,
@@ -307,7 +307,7 @@ namespace Assets.Race_Hub_Scripts.Services.Analog
                 return;
             }
             var deserialized = StructUtil.Deserialize<UsbPacketCommandPacketHid>(readBuffer, 1);
-            PedalCalibrationModeType returned = (PedalCalibrationModeType)deserialized.data.FixedElementField;
+            PedalCalibrationModeType returned = (PedalCalibrationModeType)deserialized.data.value;
             // The device must echo the requested mode. The local state changes only after a
             // successful, matching reply, so any failure leaves it as it was.
             if (returned != mode)
@@ -342,7 +342,7 @@ namespace Assets.Race_Hub_Scripts.Services.Analog
                 subCommand = (byte)SetAnalogOptions.Set_Calibration_In_Progress,
             };
             // The flag is sent as 0 or 1.
-            command.data.FixedElementField = Convert.ToByte(isInProgress);
+            command.data.value = Convert.ToByte(isInProgress);
             byte[] usbData = StructUtil.Serialize(command, 4);
             byte[] readBuffer = DAO.SendDataWithReturn(usbData, FuncUtil.CreateUsbValidationFunc(
                     DeviceCollection.General,
@@ -355,7 +355,7 @@ namespace Assets.Race_Hub_Scripts.Services.Analog
                 return;
             }
             UsbPacketCommandPacketHid deserialized = StructUtil.Deserialize<UsbPacketCommandPacketHid>(readBuffer, 1);
-            bool returned = Convert.ToBoolean(deserialized.data.FixedElementField);
+            bool returned = Convert.ToBoolean(deserialized.data.value);
             // As with the calibration mode, the local flag is updated only when the echoed value
             // matches.
             if (returned != isInProgress)

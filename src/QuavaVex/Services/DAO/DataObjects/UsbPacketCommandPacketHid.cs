@@ -14,6 +14,6 @@ namespace QuavaVex.Services.DAO.DataObjects
     [StructLayout(LayoutKind.Sequential, Pack = 1, Size = 61)]
     public struct UsbPacketData
     {
-        public byte FixedElementField;
+        public byte value;
     }
 }
