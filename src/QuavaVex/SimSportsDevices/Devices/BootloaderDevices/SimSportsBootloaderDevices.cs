@@ -211,12 +211,12 @@ namespace QuavaVex.SimSportsDevices.Devices.BootloaderDevices
 
             using (USBDevice usbDevice = new USBDevice(UsbDeviceInfo))
             {
-                string Name = usbDevice.Descriptor.Product;
-                string Manufacturer = usbDevice.Descriptor.Manufacturer;
+                string product = usbDevice.Descriptor.Product;
+                string manufacturer = usbDevice.Descriptor.Manufacturer;
 
-                if (Name.Equals("Invicta Pedals - DFU") || Name.Equals("Pedals - DFU"))
+                if (product.Equals("Invicta Pedals - DFU") || product.Equals("Pedals - DFU"))
                 {
-                    if (Manufacturer.Equals("Calvelin SimSports"))
+                    if (manufacturer.Equals("Calvelin SimSports"))
                     {
                         UnsafeFlag = false;
                         return;
