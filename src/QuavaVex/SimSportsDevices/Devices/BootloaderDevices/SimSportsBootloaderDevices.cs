@@ -102,11 +102,9 @@ namespace QuavaVex.SimSportsDevices.Devices.BootloaderDevices
         /// </summary>
         public string GetDeviceInfoString()
         {
-            string infoString = $"{PidVidHolder} | Path: {UsbDeviceInfo.DevicePath} " +
-                                "\nManufacturer: " + UsbDeviceInfo.Manufacturer +
-                                " | Description: " + UsbDeviceInfo.DeviceDescription;
-
-            return infoString;
+            return $"{PidVidHolder} | Path: {UsbDeviceInfo.DevicePath} " +
+                   "\nManufacturer: " + UsbDeviceInfo.Manufacturer +
+                   " | Description: " + UsbDeviceInfo.DeviceDescription;
         }
 
         public void Dispose()
