@@ -471,12 +471,12 @@ namespace QuavaVex.SimSportsDevices.Devices.BootloaderDevices
             }
         }
 
+        private static ulong AddressFirmwareStart => 134348800;
+
         /// <summary>
         /// This wheel-with-display class has only the USB constructor, so it cannot be created
         /// through the CAN route.
         /// </summary>
-        private static ulong AddressFirmwareStart => 134348800;
-
         public SimSportsBootloaderSteeringWheelWithDisplay(USBDeviceInfo usbDeviceInfo, PidVidHolder pidVidHolder) : base(
             usbDeviceInfo, pidVidHolder)
         {
