@@ -102,11 +102,9 @@ namespace QuavaVex.SimSportsDevices.Devices.BootloaderDevices
         /// </summary>
         public string GetDeviceInfoString()
         {
-            string infoString = $"{PidVidHolder} | Path: {UsbDeviceInfo.DevicePath} " +
-                                "\nManufacturer: " + UsbDeviceInfo.Manufacturer +
-                                " | Description: " + UsbDeviceInfo.DeviceDescription;
-
-            return infoString;
+            return $"{PidVidHolder} | Path: {UsbDeviceInfo.DevicePath} " +
+                   "\nManufacturer: " + UsbDeviceInfo.Manufacturer +
+                   " | Description: " + UsbDeviceInfo.DeviceDescription;
         }
 
         public void Dispose()
@@ -211,12 +209,12 @@ namespace QuavaVex.SimSportsDevices.Devices.BootloaderDevices
 
             using (USBDevice usbDevice = new USBDevice(UsbDeviceInfo))
             {
-                string Name = usbDevice.Descriptor.Product;
-                string Manufacturer = usbDevice.Descriptor.Manufacturer;
+                string product = usbDevice.Descriptor.Product;
+                string manufacturer = usbDevice.Descriptor.Manufacturer;
 
-                if (Name.Equals("Invicta Pedals - DFU") || Name.Equals("Pedals - DFU"))
+                if (product.Equals("Invicta Pedals - DFU") || product.Equals("Pedals - DFU"))
                 {
-                    if (Manufacturer.Equals("Calvelin SimSports"))
+                    if (manufacturer.Equals("Calvelin SimSports"))
                     {
                         UnsafeFlag = false;
                         return;
@@ -473,12 +471,12 @@ namespace QuavaVex.SimSportsDevices.Devices.BootloaderDevices
             }
         }
 
+        private static ulong AddressFirmwareStart => 134348800;
+
         /// <summary>
         /// This wheel-with-display class has only the USB constructor, so it cannot be created
         /// through the CAN route.
         /// </summary>
-        private static ulong AddressFirmwareStart => 134348800;
-
         public SimSportsBootloaderSteeringWheelWithDisplay(USBDeviceInfo usbDeviceInfo, PidVidHolder pidVidHolder) : base(
             usbDeviceInfo, pidVidHolder)
         {
