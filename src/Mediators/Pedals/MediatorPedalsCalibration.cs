@@ -172,14 +172,14 @@ namespace Mediators.Pedals
         {
             SetDeadzoneDataInBackend(type, pedalPin, value);
 
-            int readOnlyAnalogPin;
+            int savedDeadzone;
             switch (type)
             {
                 case PedalCalibration.InnerDeadzone:
-                    readOnlyAnalogPin = _analogPinsDict[pedalPin].DeadzoneMinPercent;
+                    savedDeadzone = _analogPinsDict[pedalPin].DeadzoneMinPercent;
                     break;
                 case PedalCalibration.OuterDeadzone:
-                    readOnlyAnalogPin = _analogPinsDict[pedalPin].DeadzoneMaxPercent;
+                    savedDeadzone = _analogPinsDict[pedalPin].DeadzoneMaxPercent;
                     break;
                 case PedalCalibration.MinCalibration:
                 case PedalCalibration.MaxCalibration:
@@ -191,7 +191,7 @@ namespace Mediators.Pedals
             
             // Compares against the snapshot, not the live pin, because SetDeadzoneDataInBackend
             // has just written the live value.
-            if (value == readOnlyAnalogPin)
+            if (value == savedDeadzone)
             {
                 return;
             }
@@ -221,14 +221,14 @@ namespace Mediators.Pedals
             
             // Deadzones are capped at 45. A value of 60, for example, becomes 45 and the slider is
             // moved back to 45 so the UI never shows a value the device did not get.
-            var deadzoneSliderValue = CheckIfDeadzoneValueTooHigh(value);
+            var deadzoneTooHigh = CheckIfDeadzoneValueTooHigh(value);
             
-            if (deadzoneSliderValue)
+            if (deadzoneTooHigh)
             {
                 value = 45;
             }
 
-            if (deadzoneSliderValue)
+            if (deadzoneTooHigh)
             {
                 SetDeadzoneValueInUi(pedalPin, value, type);
             }
@@ -299,11 +299,11 @@ namespace Mediators.Pedals
 
         private void SetDeadzoneValueInUi(PedalPin pedalPin, ushort value, PedalCalibration type)
         {
-            PedalCalibrationDataHandler firstPair =
+            PedalCalibrationDataHandler calibrationDataHandler =
                 listCalibrationHandlers.First(x => x.Key == pedalPin)
                     .Val;
 
-            firstPair.SetDeadzoneInUI(type, value);
+            calibrationDataHandler.SetDeadzoneInUI(type, value);
         }
 
         /// <summary>
@@ -321,16 +321,16 @@ namespace Mediators.Pedals
                     continue;
                 }
                 
-                var pin = MediatorPedalsMaster.CurrentPedal.analogSettings.AnalogPins[i];
+                var analogPin = MediatorPedalsMaster.CurrentPedal.analogSettings.AnalogPins[i];
                 // In automatic mode the slider positions are left as UpdateCalibrationInteractable
                 // set them (zero and hidden), but the text still shows the stored values.
                 if (!toggleCalibrationMode.GetButtonState())
                 {
-                    calibrationDataHandler.SetDeadzoneInUI(PedalCalibration.InnerDeadzone, (ushort)pin.DeadzoneMinPercent);
-                    calibrationDataHandler.SetDeadzoneInUI(PedalCalibration.OuterDeadzone, (ushort)pin.DeadzoneMaxPercent);
+                    calibrationDataHandler.SetDeadzoneInUI(PedalCalibration.InnerDeadzone, (ushort)analogPin.DeadzoneMinPercent);
+                    calibrationDataHandler.SetDeadzoneInUI(PedalCalibration.OuterDeadzone, (ushort)analogPin.DeadzoneMaxPercent);
                 }
-                SetDeadzoneTextOnPedalCalibrationDataHandler(calibrationDataHandler, pin.DeadzoneMinPercent, PedalCalibration.InnerDeadzone);
-                SetDeadzoneTextOnPedalCalibrationDataHandler(calibrationDataHandler, pin.DeadzoneMaxPercent, PedalCalibration.OuterDeadzone);
+                SetDeadzoneTextOnPedalCalibrationDataHandler(calibrationDataHandler, analogPin.DeadzoneMinPercent, PedalCalibration.InnerDeadzone);
+                SetDeadzoneTextOnPedalCalibrationDataHandler(calibrationDataHandler, analogPin.DeadzoneMaxPercent, PedalCalibration.OuterDeadzone);
             }
         }
 
