@@ -248,7 +248,7 @@ namespace Handlers.Pedals
             var normGamepad = NormalizationUtil.GetNormalizedValue(pedalInputHolder.gamepad, 0, 65535);
             // The outer deadzone is measured down from the top. For example 0.1 puts its edge at
             // 0.9.
-            var htOut = 1f - _normalizedCalibrationDict[PedalCalibration.OuterDeadzone];
+            var outerDeadzoneEdge = 1f - _normalizedCalibrationDict[PedalCalibration.OuterDeadzone];
             var normPrimaryArea = normGamepad;
             // A zero input skips the remap, so the primary area collapses onto the inner deadzone
             // edge.
@@ -259,7 +259,7 @@ namespace Handlers.Pedals
                 // 0.5 on the bar.
                 normPrimaryArea = NormalizationUtil.GetRawValue(normGamepad, 
                     _normalizedCalibrationDict[PedalCalibration.InnerDeadzone], 
-                    htOut);
+                    outerDeadzoneEdge);
             }
 
             calibrationBarHandler.SetArea(dictInputAreaIndex[PedalInputArea.Primary],
@@ -276,34 +276,34 @@ namespace Handlers.Pedals
             if (normGamepad >= 1)
             {
                 calibrationBarHandler.SetArea(dictInputAreaIndex[PedalInputArea.DeadzoneHigh],
-                    htOut, 
-                    Mathf.Max(htOut, normCalibrated));
+                    outerDeadzoneEdge, 
+                    Mathf.Max(outerDeadzoneEdge, normCalibrated));
             }
             else
             {
                 calibrationBarHandler.SetArea(dictInputAreaIndex[PedalInputArea.DeadzoneHigh],
-                    htOut, 
-                    htOut);
+                    outerDeadzoneEdge, 
+                    outerDeadzoneEdge);
             }
             SetInputTextString(GetInputPercentageText(normGamepad));
         }
 
-        private string GetInputPercentageText(float percentage)
+        private string GetInputPercentageText(float normalizedInput)
         {
-            _inputTempPercentage = (percentage * 100);
-            _inputThousandsPercentage = (int)(percentage * 1000);
-            var roundedPercentage = _inputTempPercentage;
+            _inputTempPercentage = (normalizedInput * 100);
+            _inputThousandsPercentage = (int)(normalizedInput * 1000);
+            var inputPercentage = _inputTempPercentage;
             // Values just inside 0% or 100% get one decimal, so they never read as a flat 0% or
             // 100%. For example 0.0004 gives 0.4 thousandths, which truncates to 0 and is bumped
             // to 0.1%. 0.9995 gives 99.9%.
-            if (roundedPercentage is > 99f and < 100f || roundedPercentage is < 1f and > 0f)
+            if (inputPercentage is > 99f and < 100f || inputPercentage is < 1f and > 0f)
             {
                 if (_inputThousandsPercentage == 0)
                 {
                     _inputThousandsPercentage++;
                 }
                 // Uses the invariant culture so the decimal separator is always a dot.
-                _inputString = ((roundedPercentage = _inputThousandsPercentage / 10f).ToString(CultureInfo.InvariantCulture) + "%");
+                _inputString = ((_inputThousandsPercentage / 10f).ToString(CultureInfo.InvariantCulture) + "%");
             }
             else
             {
@@ -411,8 +411,7 @@ namespace Handlers.Pedals
         {
             // First throws if the pedal has no analog pin numbered as the brake.
             var pedalPinConfig = MediatorPedalsMaster.CurrentPedal.AnalogSettings.AnalogPins.First(x => x.pinNumber == (int)PedalPin.Brake);
-            var maxCalibration = NormalizationUtil.GetNormalizedValue(pedalPinConfig.CalibrationMax, 0, 65535);
-            return maxCalibration;
+            return NormalizationUtil.GetNormalizedValue(pedalPinConfig.CalibrationMax, 0, 65535);
         }
 
         public void SetBrakePressureText(float normalizedInput)
@@ -435,16 +434,16 @@ namespace Handlers.Pedals
 
         }
         
-        private int GetNormalizedPressureOfMax(float normMax)
+        private int GetNormalizedPressureOfMax(float normalizedValue)
         {
             var pinInfo = MediatorPedalsMaster.Instance.GetPedalPinRangeInfo(PedalPin.Brake);
             // Percentage of the brake's calibration range, rounded half up and clamped to 0..100.
             // For example, with min 0.2, max 0.8 and input 0.5, the result is 50. If min equals
             // max, the division by zero produces NaN or infinity before the clamp.
-            var input = Mathf.Clamp(
-                (normMax - pinInfo.CalibrationRangeMin) / (pinInfo.CalibrationRangeMax - pinInfo.CalibrationRangeMin) *
+            var pressurePercent = Mathf.Clamp(
+                (normalizedValue - pinInfo.CalibrationRangeMin) / (pinInfo.CalibrationRangeMax - pinInfo.CalibrationRangeMin) *
                 100 + 0.5f, 0, 100);
-            return (int)input;
+            return (int)pressurePercent;
         }
         
         #endregion
@@ -587,15 +586,13 @@ namespace Handlers.Pedals
         {
             // Converts 0..1 to 0..65535, rounded half up. For example 0.5 gives 32768. A value
             // above 1 would overflow the ushort cast.
-            var data = (ushort)(_normalizedCalibrationDict[type] * 65535 + 0.5f);
-            return data;
+            return (ushort)(_normalizedCalibrationDict[type] * 65535 + 0.5f);
         }
         
         public int GetUIData(PedalCalibration type)
         {
             // Truncates rather than rounds. For example 0.129 gives 12.
-            var data = (int)(_normalizedCalibrationDict[type] * 100);
-            return data;
+            return (int)(_normalizedCalibrationDict[type] * 100);
         }
         
         public void SetCalibrationBarGameObjectActive(bool state)
