@@ -177,9 +177,7 @@ namespace Mediators.Pedals
 
 		private void SetLineCharEntriesFromXmlData(PedalPin pin, PedalMapDataXML axisXMLData)
 		{
-			List<LineEntry> entries = axisXMLData.GetLineEntries();
-			
-			SetLineChartEntries(pin, entries);
+			SetLineChartEntries(pin, axisXMLData.GetLineEntries());
 		}
 
 		public ushort[] GetPedalMapDataFromUiData(List<LineEntry> lineEntries, int pedalMapDataCount)
