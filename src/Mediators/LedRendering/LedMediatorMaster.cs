@@ -295,11 +295,9 @@ namespace Mediators.LedRendering
 		/// </summary>
 		private void SetIdleModeBrightnessSlider()
 		{
-			float brightnessValue = IdleModeBrightness;
-
 			// Maps the stored raw brightness into the slider's normalized range using the same raw
 			// limits as the brightness sub-panel.
-			float normalizedBrightness = NormalizationUtil.GetNormalizedValue(brightnessValue,
+			float normalizedBrightness = NormalizationUtil.GetNormalizedValue(IdleModeBrightness,
 				ledMediatorBrightness.rawRangeMin, ledMediatorBrightness.rawRangeMax, false, false);
 
 			// The slider only takes input while an idle effect is selected.
