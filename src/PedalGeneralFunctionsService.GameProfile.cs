@@ -19,7 +19,7 @@ public partial class PedalGeneralFunctionsService
 
         var returnData = deviceUsbCommunicator.SendDataWithReturn(data, DeviceCollection.Analog);
 
-        if (returnData[0] == 2)
+        if (returnData[0] == (byte)CommunicationResult.Success)
         {
             pedal.currentProfileGuid = profileID;
         }

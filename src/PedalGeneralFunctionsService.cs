@@ -74,7 +74,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
             var result = deviceUsbCommunicator.SendDataWithReturn(GeneralFunctionsUtilPIC.SetProductSerial(serialNumberBytes));
             // A first byte of 2 is treated as success throughout this class; other values are
             // logged as a CommunicationResult.
-            if (result[0] != 2)
+            if (result[0] != (byte)CommunicationResult.Success)
             {
                 ErrorInformer.AddMessageWithTrace("Error while sending serial number", Environment.StackTrace);
                 return;
@@ -95,7 +95,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
             // to the constructor.
             var returnData = pedal.analogService.DAO.SendDataWithReturn(GeneralFunctionsUtilPIC.GetProductSerial());
 
-            if (returnData[0] == 2)
+            if (returnData[0] == (byte)CommunicationResult.Success)
             {
                 // Bytes 2 to 11, ten ASCII characters, matching the length SetProductSerial
                 // insists on.
@@ -128,7 +128,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
             return;
         }
 
-        if (buffer[0] == 2)
+        if (buffer[0] == (byte)CommunicationResult.Success)
         {
             // A nonzero byte past the end of the version struct means the reply carries a
             // date-based version string rather than the struct, so the string parser is used.
@@ -162,7 +162,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
 
             // Both the status byte and the echoed second byte must be 2 before byte 3 is read as
             // the hardware id.
-            if (returnData[0] == 2 &&
+            if (returnData[0] == (byte)CommunicationResult.Success &&
                 returnData[1] == 2)
             {
                 pedal.MechOverridesContainer.HwIdActual = (SimSportsPedalHardwareId)returnData[3];
@@ -213,7 +213,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
             });
 
             var result = deviceUsbCommunicator.SendDataWithReturn(overrideData);
-            if (result[0] != 2)
+            if (result[0] != (byte)CommunicationResult.Success)
             {
                 ErrorInformer.AddErrorWithTrace("Error while sending Mech Override");
             }
@@ -232,7 +232,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
                 UsbGroupCommand = PedalSubFunctions.Get_Mech_Overrides
             });
             var result = deviceUsbCommunicator.SendDataWithReturn(data);
-            if (result[0] != 2)
+            if (result[0] != (byte)CommunicationResult.Success)
             {
                 ErrorInformer.AddMessageWithTrace("Error while getting Mech Override");
                 return;
@@ -266,7 +266,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
                 UsbGroupCommand = PedalSubFunctions.Get_Mech_Layout
             });
             var result = deviceUsbCommunicator.SendDataWithReturn(data);
-            if (result[0] != 2)
+            if (result[0] != (byte)CommunicationResult.Success)
             {
                 ErrorInformer.AddMessageWithTrace("Error while getting Mech Override");
                 return;
@@ -306,7 +306,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
             });
 
         var returnData = deviceUsbCommunicator.SendDataWithReturn(data);
-        if (returnData[0] != 2)
+        if (returnData[0] != (byte)CommunicationResult.Success)
         {
             ErrorInformer.AddErrorWithTrace(string.Format("Error when setting ABS on Pedals: {0}", (CommunicationResult)returnData[0]));
         }
@@ -336,7 +336,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
         // the status is success.
         var absState = StructUtil.Deserialize<PedalUSBAbsCommand>(returnData, 1);
 
-        if (returnData[0] != 2)
+        if (returnData[0] != (byte)CommunicationResult.Success)
         {
             ErrorInformer.AddErrorWithTrace(string.Format("Error when setting ABS on Pedals: {0}",
                 (CommunicationResult) returnData[0]));
@@ -368,7 +368,7 @@ public partial class PedalGeneralFunctionsService : ICommunicationService, IDisp
         var returnData = deviceUsbCommunicator.SendDataWithReturn(data, DeviceCollection.Analog);
 
         // A null reply falls through to the else branch, which reports it separately.
-        if (returnData?[0] == 2)
+        if (returnData?[0] == (byte)CommunicationResult.Success)
         {
             // The profile GUID is the 16 bytes at offsets 2 to 17.
             var guidData = returnData[2..18];
