@@ -13,9 +13,9 @@ public class LEDService
     private readonly DeviceUsbCommunicatorHidV2 DAO;
     private SimSportsPedal device;
 
-    public LEDService(DeviceUsbCommunicatorHidV2 dAO, SimSportsPedal device)
+    public LEDService(DeviceUsbCommunicatorHidV2 dao, SimSportsPedal device)
     {
-        DAO = dAO;
+        DAO = dao;
         this.device = device;
     }
 
@@ -64,8 +64,7 @@ public class LEDService
             }
 
             var result = DAO.SendDataWithReturn(LEDUtilPIC.CreateGetRGBBrightnessDataPackage());
-            var color = System.Drawing.Color.FromArgb(result[2], result[3], result[4]);
-            device.RGB = color;
+            device.RGB = System.Drawing.Color.FromArgb(result[2], result[3], result[4]);
         }
 
         DAO.AddToQueue(Action);
@@ -104,17 +103,16 @@ public class LEDService
         var uiLedBuffer = bufferData.GetBuffer();
         for (var j = 0; j < uiLedBuffer.Count; j++)
         {
-            var simDeviceLed = uiLedBuffer[j];
             // Copies the rendered buffer into device.Leds by index; the buffer must not hold more
             // entries than the device has LEDs.
-            device.Leds[j] = simDeviceLed;
+            device.Leds[j] = uiLedBuffer[j];
         }
 
         while (runningCount < numberOfLeds)
         {
-            var actualWriteCount = numberOfLeds - runningCount;
+            var remainingCount = numberOfLeds - runningCount;
             // For example, 45 LEDs go out as 19, 19 and 7, at offsets 0, 19 and 38.
-            var numLedsInCurrentMsg = actualWriteCount >= 19 ? 19 : actualWriteCount;
+            var numLedsInCurrentMsg = remainingCount >= 19 ? 19 : remainingCount;
 
             // number of leds in current message
             buffer[2] = (byte)(numLedsInCurrentMsg & 0xFF);
