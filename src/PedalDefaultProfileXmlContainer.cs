@@ -41,8 +41,8 @@ public class PedalDefaultProfileXmlContainer
     /// <summary>
     /// For example, a device named "X" gives "Base X Profile.xml".
     /// </summary>
-    public string GetDefaultFileName(SimSportsPedal steeringWheel)
+    public string GetDefaultFileName(SimSportsPedal pedal)
     {
-        return "Base " + steeringWheel.GetDeviceName() +" Profile.xml";
+        return "Base " + pedal.GetDeviceName() +" Profile.xml";
     }
 }
