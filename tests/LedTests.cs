@@ -103,7 +103,7 @@ namespace Tests
         private static LEDProfile Profile(string id, float brightness) => new LEDProfile { id = id, serializablesSingle = new DefaultLEDSerializables { idleModeBrightness = brightness } };
 
         [Fact]
-        public void J47_IdleWithoutSimShowsChosenEffectAndLightsPedal()
+        public void IdleWithoutSimShowsChosenEffectAndLightsPedal()
         {
             var master = Build((int)DeviceIdleModeEffect.Wave);
             var pedal = Plug();
@@ -115,7 +115,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J48_UnsetIdleSettingBecomesRandomAndSettingChangesSwitchEffect()
+        public void UnsetIdleSettingBecomesRandomAndSettingChangesSwitchEffect()
         {
             var master = Build();
             Assert.Equal((int)DeviceIdleModeEffect.Random, PlayerPrefs.GetInt("LedIdleMode", -1));
@@ -133,7 +133,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J49_BrightnessDragShowsPercentLetGoSavesDefaultProfileChangeReloadsWithoutSaving()
+        public void BrightnessDragShowsPercentLetGoSavesDefaultProfileChangeReloadsWithoutSaving()
         {
             Build();
             var slider = Scene.Find<Slider>("Leds.IdleBrightness");
@@ -149,7 +149,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J50_CarAssistToggleSavesDefaultProfileWithCurrentBrightnessAsCurrent()
+        public void CarAssistToggleSavesDefaultProfileWithCurrentBrightnessAsCurrent()
         {
             Build();
             Profiles.UpdateOrAddProfile(Profile("Other", 0.6f), true);
@@ -160,7 +160,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J51_OpenPanelStopsIdleEffectAndDisablesIdleMenuWithoutLedDeviceClosingRestartsIt()
+        public void OpenPanelStopsIdleEffectAndDisablesIdleMenuWithoutLedDeviceClosingRestartsIt()
         {
             var master = Build((int)DeviceIdleModeEffect.Breathing);
             Click("Leds.Open");
@@ -175,7 +175,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J52_SubPanelOpenNotifiesOnlyItsMediator()
+        public void SubPanelOpenNotifiesOnlyItsMediator()
         {
             var master = Build((int)DeviceIdleModeEffect.Breathing);
             Click("Leds.Brightness.Open");
@@ -189,7 +189,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J53_DevicePageShowsPedalLedsOrOverridePageAndFollowsPlugging()
+        public void DevicePageShowsPedalLedsOrOverridePageAndFollowsPlugging()
         {
             Build();
             var pedal = Plug();
@@ -235,7 +235,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J54_DesiredStateFromCodeAndUiBecomesCurrent()
+        public void DesiredStateFromCodeAndUiBecomesCurrent()
         {
             var master = Build((int)DeviceIdleModeEffect.Breathing);
             master.ChangeDesiredMediatorStateFromUI((int)LedMediatorState.Blank);
@@ -248,7 +248,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J55_LedQueriesAndFlagDemo()
+        public void LedQueriesAndFlagDemo()
         {
             var master = Build((int)DeviceIdleModeEffect.Wave);
             Assert.Equal(Effects, LedMediatorMaster.GetDeviceIdleEffects().Select(e => e.Key));
@@ -268,7 +268,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J56_IdleMenuButtonFollowsPluggedLedDevices()
+        public void IdleMenuButtonFollowsPluggedLedDevices()
         {
             Build();
             var button = Scene.Find<Button>("Leds.IdleMenu");
@@ -281,7 +281,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J57_QuitSendsDarkPedalFrameAndSetsQuitColourWithoutForceQuit()
+        public void QuitSendsDarkPedalFrameAndSetsQuitColourWithoutForceQuit()
         {
             var master = Build((int)DeviceIdleModeEffect.Breathing);
             var pedal = Plug();

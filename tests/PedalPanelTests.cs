@@ -90,7 +90,7 @@ namespace Tests
         private MediatorPedalMaps Maps => (MediatorPedalMaps)Scene.FindField(typeof(MediatorPedalsMaster), "mediatorPedalMaps").GetValue(_master);
 
         [Fact]
-        public void J23_PanelEnableWaitsForThePedalAndDisableStopsLiveInput()
+        public void PanelEnableWaitsForThePedalAndDisableStopsLiveInput()
         {
             Build();
             var device = Plug(configure: d => d.DeadzoneMin[0] = 7);
@@ -107,7 +107,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J24_PedalPressMovesBarDeadzoneAreasPercentTextAndMapPoint()
+        public void PedalPressMovesBarDeadzoneAreasPercentTextAndMapPoint()
         {
             Build();
             var device = Plug(configure: d =>
@@ -129,7 +129,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J27_ClutchConnectAndDisconnectShowAndHideClutchBarAndMap()
+        public void ClutchConnectAndDisconnectShowAndHideClutchBarAndMap()
         {
             Build();
             var device = Plug();
@@ -141,7 +141,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J28_ModeToggleSwitchesPedalSavesDimsCalibrateButtonsAndHidesDeadzoneSliders()
+        public void ModeToggleSwitchesPedalSavesDimsCalibrateButtonsAndHidesDeadzoneSliders()
         {
             Build();
             var device = Plug();
@@ -160,7 +160,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J29_DeadzoneSliderAt60IsHeldAt45OnDeviceAndSliderAndSaved()
+        public void DeadzoneSliderAt60IsHeldAt45OnDeviceAndSliderAndSaved()
         {
             Build();
             var device = Plug();
@@ -172,7 +172,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J30_PanelOpenShowsStoredDeadzonesClutchStateAndBrakeMaximum()
+        public void PanelOpenShowsStoredDeadzonesClutchStateAndBrakeMaximum()
         {
             Build();
             Plug(configure: d =>
@@ -191,7 +191,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J31_ManualCalibrationWritesMinWithPaddingAndMaxSavesAndCancelRestoresBars()
+        public void ManualCalibrationWritesMinWithPaddingAndMaxSavesAndCancelRestoresBars()
         {
             Build();
             var device = Plug();
@@ -222,7 +222,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J32_CalibrationSubPanelMovesPedalModelToFixedPose()
+        public void CalibrationSubPanelMovesPedalModelToFixedPose()
         {
             Build(open: false);
             Click("Pedals.Calibration.Open");
@@ -230,7 +230,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J33_OpeningThePanelAppliesTheStoredProfileSilently()
+        public void OpeningThePanelAppliesTheStoredProfileSilently()
         {
             var guid = Guid.NewGuid();
             var throttle = new PedalMapDataXML().GetLineEntries();
@@ -257,7 +257,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J34_DraggingAGraphPointSendsTheCurveAndLetGoSavesAndWarns()
+        public void DraggingAGraphPointSendsTheCurveAndLetGoSavesAndWarns()
         {
             Build();
             var device = Plug();
@@ -277,7 +277,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J35_MapsToggleSwitchesCurvesOnEveryPinAndSavesAfterTheQueue()
+        public void MapsToggleSwitchesCurvesOnEveryPinAndSavesAfterTheQueue()
         {
             Build();
             var device = Plug();
@@ -296,7 +296,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J36_CurveDataForProfileCodeIsSortedClampedAndConverted()
+        public void CurveDataForProfileCodeIsSortedClampedAndConverted()
         {
             Build();
             Maps.SetLineChartEntries(PedalPin.Brake, new List<LineEntry> { new LineEntry(100, 120), new LineEntry(0, -5), new LineEntry(50, 40) });
@@ -309,7 +309,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J37_RangeInfoComesFromTheVariantTablesOrTheDefaultWithAnError()
+        public void RangeInfoComesFromTheVariantTablesOrTheDefaultWithAnError()
         {
             Build();
             Plug(configure: d =>
@@ -330,7 +330,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J38_SaveWritesProfileFileAndFlashAndClearsIsSavingWhenDone()
+        public void SaveWritesProfileFileAndFlashAndClearsIsSavingWhenDone()
         {
             Build();
             var device = Plug();
@@ -365,7 +365,7 @@ namespace Tests
         }
 
         [Fact]
-        public void J46_ProfilesAreStoredAndFoundAgainByTheGameProfileId()
+        public void ProfilesAreStoredAndFoundAgainByTheGameProfileId()
         {
             Build();
             var device = Plug();
