@@ -218,7 +218,7 @@ namespace Tests
             var progress = new ConcurrentQueue<(float part, bool done)>();
             var failures = 0;
             Action<float, int, bool> onProgress = (part, bytesPerSecond, done) => progress.Enqueue((part, done));
-            System.Action onFailure = () => Interlocked.Increment(ref failures);
+            Action onFailure = () => Interlocked.Increment(ref failures);
             using (new DownloadServer())
             {
                 RunUpdateCheck();
