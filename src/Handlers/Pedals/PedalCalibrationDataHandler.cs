@@ -103,7 +103,7 @@ namespace Handlers.Pedals
                 calibrationBarHandler.AddButtonCancelClickedAction(OnCancelButtonOnClick);
             }
             
-            //Notifies PedalCalibrationControlHandler about input from the deadzone low slider
+            //Notifies MediatorPedalsCalibration about input from the deadzone low slider
             private void OnDeadzoneLowSliderChanged(float value)
             {
                 // Stores the value before notifying, because GetFirmwareDeadzoneData reads it back
@@ -117,7 +117,7 @@ namespace Handlers.Pedals
                         GetFirmwareDeadzoneData(PedalCalibration.InnerDeadzone));
             }
 
-            //Notifies PedalCalibrationControlHandler about input from the deadzone high slider
+            //Notifies MediatorPedalsCalibration about input from the deadzone high slider
             private void OnDeadzoneHighSliderChanged(float value)
             {
                 _normalizedCalibrationDict[PedalCalibration.OuterDeadzone] = value;
@@ -129,7 +129,7 @@ namespace Handlers.Pedals
                         GetFirmwareDeadzoneData(PedalCalibration.OuterDeadzone));
             }
 
-            //Notifies PedalCalibrationControlHandler about input from the deadzone low sliders drag end event
+            //Notifies MediatorPedalsCalibration about input from the deadzone low sliders drag end event
             private void OnDeadzoneLowSliderDragEnd(float value)
             {
                 _normalizedCalibrationDict[PedalCalibration.InnerDeadzone] = value;
@@ -141,7 +141,7 @@ namespace Handlers.Pedals
                     GetFirmwareDeadzoneData(PedalCalibration.InnerDeadzone));
             }
 
-            //Notifies PedalCalibrationControlHandler about input from the deadzone high sliders drag end event
+            //Notifies MediatorPedalsCalibration about input from the deadzone high sliders drag end event
             private void OnDeadzoneHighSliderDragEnd(float value)
             {
                 _normalizedCalibrationDict[PedalCalibration.OuterDeadzone] = value;
@@ -153,7 +153,7 @@ namespace Handlers.Pedals
                     GetFirmwareDeadzoneData(PedalCalibration.OuterDeadzone));
             }
 
-            //Runs OnCalibrationButtonClick method in the PedalCalibrationControlHandler 
+            //Runs OnCalibrationButtonClick method in the MediatorPedalsCalibration 
             private void OnCalibrationButtonOnClick()
             {
                 // Listeners run before the messages are shown, so a listener that hides them is
@@ -173,7 +173,7 @@ namespace Handlers.Pedals
 
         #region UISetters
 
-        //Sets the deadzone sliders to the specified normalized value (used in PedalCalibrationControlHandler)
+        //Sets the deadzone sliders to the specified normalized value (used in MediatorPedalsCalibration)
         public void SetDeadzoneInUI(PedalCalibration type, ushort value)
         {
             // The incoming deadzone is a percentage. For example 5 becomes 0.05 on the bar.
