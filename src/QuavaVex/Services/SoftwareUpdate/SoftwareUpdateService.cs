@@ -832,14 +832,14 @@ namespace QuavaVex.Services.SoftwareUpdate {
             try {
                 usbDevice.DownloadFirmware(rawMemory);
                 usbDevice.Manifest();
-                usbDevice.Close();
-                usbDevice.Dispose();
             }
             catch (Exception e) {
                 ErrorInformer.AddException(e);
+                return false;
+            }
+            finally {
                 usbDevice.Close();
                 usbDevice.Dispose();
-                return false;
             }
 
             return true;
